@@ -1,0 +1,19 @@
+using System;
+using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower;
+
+/// <summary>
+/// Clears the error data on every JSON-RPC error reply, so exception details such as stack traces
+/// are not sent to the UI.
+/// </summary>
+public class NoStackTraceJsonRpc(IJsonRpcMessageHandler messageHandler, object target) : JsonRpc(messageHandler, target)
+{
+    protected override JsonRpcError.ErrorDetail CreateErrorDetails(JsonRpcRequest request, Exception exception)
+    {
+        var errorDetail = base.CreateErrorDetails(request, exception);
+        errorDetail.Data = null;
+        return errorDetail;
+    }
+}

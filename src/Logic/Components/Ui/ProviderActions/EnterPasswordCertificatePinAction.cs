@@ -1,0 +1,17 @@
+using System;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+/// <summary>
+/// The function takes the entered pin and produces the signed data from it.
+/// </summary>
+public class EnterPasswordCertificatePinAction : UserAction
+{
+	public RemedyProperties RemedyProperties { get; }
+	public Func<string, SignedData> CreateSignedDataFunction { get; }
+	public string Pin { get; set; }
+
+	public override string Type => "enterPasswordCertificatePin";
+}

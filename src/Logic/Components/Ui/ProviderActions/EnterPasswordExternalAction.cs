@@ -1,0 +1,14 @@
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+/// <summary>
+/// Prompt for an external provider, identified to the UI by Name.
+/// </summary>
+public class EnterPasswordExternalAction : UserAction
+{
+	public RemedyProperties RemedyProperties { get; }
+	public string Name { get; }
+
+	public override string Type => "enterPasswordExternal";
+}

@@ -1,0 +1,20 @@
+using System;
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Account.Types;
+using Shared.Client.Logic.Components.Controller.Contracts.Websocket;
+using Shared.Common;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+/// <summary>
+/// The Provider property hides the base member of the same name. LiveAppInstance ties the login to
+/// a specific app instance.
+/// </summary>
+public class ExternalLoginAction : AuthenticationLoginAction
+{
+	public bool LoginInProgress { get; set; }
+	public string Username { get; set; }
+	public new string Provider { get; set; }
+	public bool SwitchUser { get; set; }
+	public Guid? LiveAppInstance { get; set; }
+}

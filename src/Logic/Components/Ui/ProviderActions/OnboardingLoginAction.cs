@@ -1,0 +1,17 @@
+using System.Threading.Tasks;
+using Shared.Client.App.Interfaces;
+using Shared.Service.Exceptions;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+public abstract class OnboardingLoginAction : LoginAction
+{
+	/// <summary>
+	/// Onboarding actions always reject service responses with their own exception type.
+	/// </summary>
+	public override Task ServiceResponseAsync(IConfiguratorManager configurationManager)
+	{
+		throw new OnboardingProviderNotSupportedException(
+			"On-boarding with two-factor authentication is not supported");
+	}
+}

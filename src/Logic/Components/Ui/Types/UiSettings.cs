@@ -1,0 +1,24 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.Ui.Types;
+
+public class UiSettings
+{
+	public UiSettings()
+	{
+	}
+}
+
+/// <summary>
+/// Fields at their default value (Type 0, Value false) are left out of the JSON.
+/// </summary>
+public class UiSettingsChanged
+{
+    [JsonPropertyName("type")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public int Type;
+
+	[JsonPropertyName("value")]
+	[JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+	public bool Value;
+	}

@@ -1,0 +1,27 @@
+using System;
+
+namespace Shared.Client.Logic.Provider
+{
+    public class OverrideSrcIpProvider
+    {
+        private string? _overrideSrcIp;
+
+        public event Action? OnOverrideSrcUpdated;
+
+        public string? OverrideSrcIp
+        {
+            get => _overrideSrcIp;
+            set
+            {
+                var tempOverrideSrcIp = _overrideSrcIp;
+                _overrideSrcIp = value;
+                // Listeners are notified only on a real change, so setting the same value twice
+                // raises no event.
+                if (_overrideSrcIp != tempOverrideSrcIp)
+                {
+                    OnOverrideSrcUpdated?.Invoke();
+                }
+            }
+        }
+    }
+}
