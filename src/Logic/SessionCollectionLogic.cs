@@ -10,7 +10,6 @@ using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Extensions;
 using Shared.Debug;
 
 

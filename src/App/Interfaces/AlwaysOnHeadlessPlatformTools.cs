@@ -1,4 +1,3 @@
-using Shared.Client.Tokens;
 
 namespace Shared.Client.App.Interfaces;
 

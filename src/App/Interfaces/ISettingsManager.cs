@@ -5,7 +5,6 @@ using System.Text.Json.Serialization;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Debug;
 using Shared.Utility.Json;
-using Version = Shared.Utility.Version.Version;
 
 namespace Shared.Client.App.Interfaces;
 

@@ -1,17 +1,13 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
-using System.Text.Unicode;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Debug;
 using Shared.Extensions;
-using Shared.Proxy;
 using Shared.Utility.Json;
 using Shared.Vpn;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Linq;
 using System.Collections.Generic;
@@ -9,7 +8,6 @@ using System.Net;
 using System.Net.Sockets;
 
 using Shared.Debug;
-using Shared.Utility;
 using Shared.Client.Spa;
 using Shared.Extensions;
 using Shared.Vpn;

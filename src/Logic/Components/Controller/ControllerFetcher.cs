@@ -15,7 +15,6 @@ using Shared.Client.Tokens;
 using Shared.Client.Tokens.Contracts;
 using Shared.Communication.Rpc.Fetcher.Factory;
 using Shared.Cryptography;
-using Shared.Debug;
 using Shared.Extensions;
 using Shared.Http.Exceptions;
 using Log = Shared.Debug.Log;

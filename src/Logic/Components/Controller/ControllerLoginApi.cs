@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Security;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using DnsClient;

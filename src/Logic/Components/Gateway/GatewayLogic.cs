@@ -14,7 +14,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using Shared.Extensions;
-using Shared.Client.Logic.Components.ControlChannel.Factory;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Gateway

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Shared.Client.App;
 using Shared.Client.App.Connection;
 using Shared.Client.App.Interfaces;
@@ -10,7 +9,6 @@ using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui.Interfaces;
-using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Resources;
 using Shared.Debug;

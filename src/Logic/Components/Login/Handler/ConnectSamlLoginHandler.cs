@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
@@ -8,7 +7,6 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
 using Shared.Debug;
-using Shared.Extensions;
 using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Login.Handler

@@ -1,8 +1,5 @@
-using System.Security;
 using System.Threading.Tasks;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Logic.Components.Profiles;
-using Shared.Client.Tokens;
 using Shared.Cryptography;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions;

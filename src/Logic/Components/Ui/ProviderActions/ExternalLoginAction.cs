@@ -1,8 +1,4 @@
 using System;
-using Shared.Client.App.Interfaces;
-using Shared.Client.Logic.Components.Account.Types;
-using Shared.Client.Logic.Components.Controller.Contracts.Websocket;
-using Shared.Common;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Service.Exceptions;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions;

@@ -1,5 +1,3 @@
-using System;
-using Shared.Client.Logic.Components.UserAction.Types;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
