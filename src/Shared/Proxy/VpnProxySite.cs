@@ -522,7 +522,7 @@ namespace Shared.Proxy
                     else
                     {
                         uint fragmentHdrTotalLength = GetUInt32(packet, 6);
-                        uint fragmentHdrLength = (uint)(dataLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                        uint fragmentHdrLength = (uint)(dataLen - CTRL_FRAGMENT_HDR_SIZE);
                         ulong fragmentRemaining = (ulong)fragmentHdrTotalLength + fragmentHdrLength;
                         if (fragmentPacketPos == 0)
                         {
