@@ -7,3 +7,9 @@ public class SpaConfigWithMode
     public string Name { get; set; }
     public string Key { get; set; }
 }
+
+public class SpaConfig
+{
+    public string Name { get; set; }
+    public string Key { get; set; }
+}

@@ -11,4 +11,6 @@ public class SecureBytes
     }
 
     public SecureBytes Clone() => new(_bytes);
+
+    internal byte[] ToArray() => (byte[])_bytes.Clone();
 }

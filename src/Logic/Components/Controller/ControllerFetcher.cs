@@ -10,7 +10,6 @@ using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.IdentityProviders;
-using Shared.Client.State;
 using Shared.Client.Tokens;
 using Shared.Client.Tokens.Contracts;
 using Shared.Communication.Rpc.Fetcher.Factory;

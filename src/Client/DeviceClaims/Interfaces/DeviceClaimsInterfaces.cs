@@ -1,0 +1,27 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Tokens;
+
+namespace Shared.Client.DeviceClaims.Interfaces;
+
+/// <summary>What identifies this device to the controller.</summary>
+public class DeviceInfo
+{
+    public string DeviceId { get; init; }
+    public string Hostname { get; init; }
+    public string OsName { get; init; }
+    public string OsVersion { get; init; }
+}
+
+public interface ISystemInformationProvider
+{
+    DeviceInfo DeviceInfo { get; }
+}
+
+/// <summary>Runs the device claims the controller asks for and holds the resulting token.</summary>
+public interface IDeviceClaimsHandler
+{
+    DeviceClaimsToken DeviceClaimsToken { get; }
+    Task StartDeviceClaimsUpdateAsync(List<OnDemandClaimContract> onDemandClaims, List<DeviceScriptChecksumContract> deviceScriptChecksums,
+        Func<IEnumerable<string>, List<DeviceScriptFileContract>> download);
+    void CleanUp();
+}

@@ -1,0 +1,37 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+
+namespace Shared.Client.Logic.Components.UserAction.Types;
+
+/// <summary>Which claim a gateway's remedy asks for, and from which identity provider.</summary>
+public class RemedyProperties(string claimSuffix, Guid providerId, string name)
+{
+    public string ClaimSuffix { get; } = claimSuffix;
+    public Guid ProviderId { get; } = providerId;
+    public string Name { get; } = name;
+
+    public override string ToString() => $"ClaimSuffix: {ClaimSuffix}, ProviderId: {ProviderId}, Name: {Name}";
+}
+
+public class OtpRequestInformation
+{
+    public RemedyProperties RemedyProperties { get; init; }
+    public string Otp { get; set; }
+    public string State { get; init; }
+    public bool SendPassword { get; init; }
+    public bool Push { get; init; }
+    public bool FIDO2 { get; init; }
+    public int Timeout { get; init; }
+
+    public override string ToString() => $"{RemedyProperties}, State: {State}, SendPassword: {SendPassword}, Push: {Push}, FIDO2: {FIDO2}, Timeout: {Timeout}";
+}
+
+public class EnterPasswordInfo
+{
+    public RemedyProperties RemedyProperties { get; init; }
+    public string SamlToken { get; init; }
+    public string IdToken { get; init; }
+    public SignedData SignedData { get; init; }
+    public string Password { get; init; }
+
+    public override string ToString() => $"{RemedyProperties}, Password: {(string.IsNullOrEmpty(Password) ? "" : "***")}";
+}

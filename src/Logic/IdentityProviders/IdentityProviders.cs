@@ -1,0 +1,62 @@
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Resources;
+using Shared.Client.Tokens;
+
+namespace Shared.Client.Logic.IdentityProviders;
+
+/// <summary>An identity provider of the collective, and the sign-in request it makes.</summary>
+public abstract class IdentityProvider
+{
+    public Guid Id { get; init; }
+    public string Name { get; init; }
+
+    public abstract LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo);
+
+    /// <summary>Forgets the provider's one-time sign-in token (such as a SAML response); removeStored also drops what it stored.</summary>
+    public virtual void DiscardToken(bool removeStored = false)
+    {
+    }
+
+    protected T Fill<T>(T contract, DeviceInfo deviceInfo) where T : LoginContract
+    {
+        contract.ProviderName = Name;
+        contract.DeviceId = deviceInfo?.DeviceId;
+        contract.Hostname = deviceInfo?.Hostname;
+        return contract;
+    }
+
+    public static IdentityProvider CreateDefaultProviderFromContract(ProviderNameObject contract) => contract.Type switch
+    {
+        "Credentials" => new CredentialProvider { Id = contract.Id, Name = contract.Name },
+        "Saml" => new SamlProvider { Id = contract.Id, Name = contract.Name, RedirectUrl = contract.RedirectUrl },
+        _ => throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider)
+    };
+
+    public override string ToString() => $"{GetType().Name} '{Name}'";
+}
+
+/// <summary>Signs in with a username and password.</summary>
+public class CredentialProvider : IdentityProvider
+{
+    public Credentials Credentials { get; set; }
+
+    public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) =>
+        Fill(new CredentialsLoginContract { Username = Credentials?.Username, Password = Credentials?.Password }, deviceInfo);
+}
+
+/// <summary>Signs in through the browser; the identity provider's response is sent to the controller.</summary>
+public class SamlProvider : IdentityProvider
+{
+    public string RedirectUrl { get; set; }
+    public string SamlResponse { get; set; }
+
+    public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) =>
+        Fill(new SamlLoginContract { SamlResponse = SamlResponse }, deviceInfo);
+
+    public override void DiscardToken(bool removeStored = false)
+    {
+        SamlResponse = null;
+    }
+}

@@ -1,0 +1,113 @@
+// Part of the stand-in for the collective's servers: the process that holds them. It makes its own CA
+// and JWT signing key at start and serves the controller's REST API over HTTPS on 127.0.0.1 only.
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+namespace Collective;
+
+public sealed class CollectiveServer : IAsyncDisposable
+{
+    private readonly CertificateAuthority authority;
+    private readonly CertificateAuthority nextAuthority;
+    private WebApplication app;
+    private ControllerApi controller;
+    private X509Certificate2 serverCertificate;
+    private bool disposed;
+
+    private CollectiveServer(CollectiveConfig config, string dataDirectory)
+    {
+        Config = config;
+        DataDirectory = dataDirectory;
+        LogsDirectory = Path.Combine(dataDirectory, "logs");
+        authority = CertificateAuthority.Create("Collective Stand-in CA");
+        nextAuthority = config.NextCa ? CertificateAuthority.Create("Collective Stand-in Next CA") : null;
+        SigningKey = RSA.Create(2048);
+    }
+
+    public CollectiveConfig Config { get; }
+    public string DataDirectory { get; }
+    public string LogsDirectory { get; }
+    public int Port { get; private set; }
+    public Uri ControllerUrl { get; private set; }
+    public X509Certificate2 Ca => authority.Certificate;
+    public string CaPem => authority.Pem;
+    public string CaFingerprint => authority.Fingerprint;
+    public X509Certificate2 NextCa => nextAuthority?.Certificate;
+    public string NextCaPem => nextAuthority?.Pem;
+    public RSA SigningKey { get; }
+    public string SigningKeyPublicPem => SigningKey.ExportSubjectPublicKeyInfoPem();
+
+    internal CertificateAuthority Authority => authority;
+
+    public static CollectiveConfig LoadConfig(string path)
+    {
+        return CollectiveConfig.Load(path);
+    }
+
+    public static async Task<CollectiveServer> StartAsync(CollectiveConfig config, string dataDirectory, int port = 0)
+    {
+        ArgumentNullException.ThrowIfNull(config);
+        var server = new CollectiveServer(config, Path.GetFullPath(dataDirectory));
+        Directory.CreateDirectory(server.LogsDirectory);
+
+        server.serverCertificate = server.authority.IssueServerCertificate();
+        var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
+        builder.Logging.ClearProviders();
+        builder.Host.UseConsoleLifetime(options => options.SuppressStatusMessages = true);
+        builder.WebHost.ConfigureKestrel(kestrel =>
+            kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(https => https.ServerCertificateSelector = (_, _) => server.serverCertificate)));
+
+        var app = builder.Build();
+        app.Use(async (HttpContext context, RequestDelegate next) =>
+        {
+            try
+            {
+                await next(context);
+                Console.WriteLine($"{context.Request.Method} {context.Request.Path} {context.Response.StatusCode}");
+            }
+            catch
+            {
+                Console.WriteLine($"{context.Request.Method} {context.Request.Path} 500");
+                throw;
+            }
+        });
+        server.controller = new ControllerApi(config, new TokenIssuer(config, server.SigningKey), server.authority,
+            server.nextAuthority, server.LogsDirectory);
+        server.controller.Map(app);
+
+        await app.StartAsync();
+        server.app = app;
+        server.Port = new Uri(app.Urls.First()).Port;
+        server.ControllerUrl = new Uri($"https://127.0.0.1:{server.Port}");
+        return server;
+    }
+
+    // Rotates the CA: from now on the controller's TLS certificate is issued by the next CA.
+    public void RotateCa()
+    {
+        serverCertificate = nextAuthority.IssueServerCertificate();
+    }
+
+    public string ProfileLink(string providerName)
+    {
+        return $"https://127.0.0.1:{Port}/?provider={Uri.EscapeDataString(providerName ?? "")}&fingerprint={CaFingerprint}";
+    }
+
+    // Completes when the process is asked to stop (Ctrl-C, SIGTERM).
+    public Task WaitForShutdownAsync()
+    {
+        return app.WaitForShutdownAsync();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (disposed)
+        {
+            return;
+        }
+        disposed = true;
+        await app.StopAsync();
+        await app.DisposeAsync();
+    }
+}

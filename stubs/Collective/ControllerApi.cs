@@ -1,0 +1,388 @@
+// Part of the stand-in for the collective's servers: the controller's REST API (sign-in, one-time
+// passwords, entitlement tokens, client certificates, identity providers, device scripts, logs).
+using System.Buffers.Text;
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace Collective;
+
+internal sealed partial class ControllerApi(
+    CollectiveConfig config, TokenIssuer tokens, CertificateAuthority ca, CertificateAuthority nextCa, string logsDirectory)
+{
+    private static readonly JsonSerializerOptions ReadOptions = new(JsonSerializerDefaults.Web);
+
+    private readonly ConcurrentDictionary<string, byte> loggedOut = new();
+    private readonly ConcurrentDictionary<(string User, string Device), string> onBoardingCookies = new();
+    // Secrets handed out by an OTP initialisation: pending until a code checks against them, then the user's.
+    private readonly ConcurrentDictionary<string, string> pendingSecrets = new();
+    private readonly ConcurrentDictionary<string, string> confirmedSecrets = new();
+
+    public void Map(WebApplication app)
+    {
+        app.Use(async (HttpContext context, RequestDelegate next) =>
+        {
+            try
+            {
+                await next(context);
+            }
+            catch (JsonException) when (!context.Response.HasStarted)
+            {
+                await Error(400, "The request body is not valid JSON").ExecuteAsync(context);
+            }
+        });
+        app.MapPost("/authentication/", Login);
+        app.MapGet("/authentication/refresh-token", RefreshToken);
+        app.MapPost("/authentication/otp/initialize/", OtpInitializeWithBody);
+        app.MapGet("/authentication/otp/initialize/", OtpInitializeByQuery);
+        app.MapPost("/authentication/otp/", VerifyOtp);
+        app.MapPost("/authentication/on-boarding/otp/initialize/", OnBoardingOtpInitialize);
+        app.MapPost("/authentication/on-boarding/otp/", OnBoardingOtp);
+        app.MapGet("/authorization/", Authorization);
+        app.MapPost("/authentication/enter-password", EnterPassword);
+        app.MapPost("/authentication/logout/", Logout);
+        app.MapPost("/certificate-authority/csr/client/", SignClientCertificate);
+        app.MapGet("/certificate-authority/ca/", () => Results.Json(new { certificate = ca.Pem }));
+        app.MapGet("/certificate-authority/ca/next", NextCa);
+        app.MapGet("/identity-providers/{name}", (string name) => Provider(config.FindProvider(name)));
+        app.MapGet("/identity-providers/by-id/{id}", (string id) =>
+            Provider(Guid.TryParse(id, out var guid) ? config.IdentityProviders.FirstOrDefault(p => p.Id == guid) : null));
+        app.MapGet("/device-scripts/download", DeviceScripts);
+        app.MapPost("/logs/{id}", UploadLogs);
+    }
+
+    private async Task<IResult> Login(HttpRequest request)
+    {
+        var login = await ReadBody<LoginContract>(request);
+        if (CheckCredentials(login, out var user) is { } failure)
+        {
+            return failure;
+        }
+        if (UserSecret(user) is not null
+            && (login.OnBoardingCookie is null || onBoardingCookies.GetValueOrDefault((user.Username, login.DeviceId ?? "")) != login.OnBoardingCookie))
+        {
+            return Results.Json(new
+            {
+                otpRequired = true,
+                otpMessage = "Enter the code from your authenticator app",
+                username = user.Username,
+                message = "On-boarding requires a one-time password",
+            }, statusCode: 412);
+        }
+        return Results.Json(AuthenticationResponse(user, tokens.ClaimsToken(user, config.FindProvider(login.ProviderName).Name, []), null));
+    }
+
+    private IResult RefreshToken(HttpRequest request)
+    {
+        if (Authenticate(request, out var caller) is { } failure)
+        {
+            return failure;
+        }
+        return Results.Json(new { claimsToken = tokens.ClaimsToken(caller.User, caller.Provider, caller.Claims) });
+    }
+
+    private async Task<IResult> OtpInitializeWithBody(HttpRequest request)
+    {
+        if (Authenticate(request, out var caller) is { } failure)
+        {
+            return failure;
+        }
+        await ReadBody<OtpInitializeContract>(request);
+        return OtpInitialize(caller.User);
+    }
+
+    // The query's provider_id is not needed: the token names the user.
+    private IResult OtpInitializeByQuery(HttpRequest request)
+    {
+        return Authenticate(request, out var caller) ?? OtpInitialize(caller.User);
+    }
+
+    private async Task<IResult> VerifyOtp(HttpRequest request)
+    {
+        if (Authenticate(request, out var caller) is { } failure)
+        {
+            return failure;
+        }
+        var body = await ReadBody<OtpCheckContract>(request);
+        if (!OtpMatches(caller.User, body.Otp))
+        {
+            return Error(401, "Invalid one-time password");
+        }
+        var token = tokens.ClaimsToken(caller.User, caller.Provider, caller.Claims.Append(body.ClaimSuffix));
+        return Results.Json(AuthenticationResponse(caller.User, token, null));
+    }
+
+    private async Task<IResult> OnBoardingOtpInitialize(HttpRequest request)
+    {
+        var login = await ReadBody<LoginContract>(request);
+        return CheckCredentials(login, out var user) ?? OtpInitialize(user);
+    }
+
+    private async Task<IResult> OnBoardingOtp(HttpRequest request)
+    {
+        var login = await ReadBody<LoginContract>(request);
+        if (CheckCredentials(login, out var user) is { } failure)
+        {
+            return failure;
+        }
+        if (!OtpMatches(user, login.Otp?.Otp))
+        {
+            return Results.Json(new { failureType = "Otp", message = "Invalid one-time password" }, statusCode: 401);
+        }
+        var cookie = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+        onBoardingCookies[(user.Username, login.DeviceId ?? "")] = cookie;
+        return Results.Json(AuthenticationResponse(user, tokens.ClaimsToken(user, config.FindProvider(login.ProviderName).Name, []), cookie));
+    }
+
+    private IResult Authorization(HttpRequest request)
+    {
+        if (Authenticate(request, out var caller, out _) is { } failure)
+        {
+            return failure;
+        }
+        if (!caller.User.Licensed)
+        {
+            return Error(402, "The user license limit has been reached");
+        }
+        return Results.Json(new
+        {
+            entitlementTokens = tokens.EntitlementTokens(caller.User),
+            ringfenceRules = Array.Empty<object>(),
+            proxyAutoConfigUrl = (string)null,
+            proxyAutoConfigPersist = false,
+            trustedNetworkCheckDnsSuffix = (string)null,
+            clientSettings = (object)null,
+            profileSettings = (object)null,
+            helpUrl = (string)null,
+            messageOfTheDay = config.MessageOfTheDay,
+            clientUpdateUrl = (string)null,
+            forceClientUpdate = false,
+            claimsToken = (string)null,
+        });
+    }
+
+    private async Task<IResult> EnterPassword(HttpRequest request)
+    {
+        if (Authenticate(request, out var caller) is { } failure)
+        {
+            return failure;
+        }
+        var body = await ReadBody<EnterPasswordContract>(request);
+        if (body.Password is null || body.Password != caller.User.Password)
+        {
+            return Error(401, "Invalid password");
+        }
+        return Results.Json(new { claimsToken = tokens.ClaimsToken(caller.User, caller.Provider, caller.Claims.Append(body.ClaimSuffix)) });
+    }
+
+    private IResult Logout(HttpRequest request)
+    {
+        if (Authenticate(request, out var caller) is { } failure)
+        {
+            return failure;
+        }
+        loggedOut.TryAdd(caller.Jti, 0);
+        return Results.Json(new { });
+    }
+
+    private async Task<IResult> SignClientCertificate(HttpRequest request)
+    {
+        if (Authenticate(request, out var caller) is { } failure)
+        {
+            return failure;
+        }
+        var body = await ReadBody<CsrContract>(request);
+        try
+        {
+            using var key = RSA.Create();
+            key.ImportFromPem(body.PublicKey);
+            using var certificate = ca.IssueClientCertificate(key, new X500DistinguishedName(caller.DistinguishedName ?? ""));
+            return Results.Json(new { certificate = certificate.ExportCertificatePem() });
+        }
+        catch (Exception e) when (e is ArgumentException or CryptographicException)
+        {
+            return Error(400, "The public key is not an RSA public key in PEM: " + e.Message);
+        }
+    }
+
+    private IResult NextCa(HttpRequest request)
+    {
+        return Authenticate(request, out _)
+            ?? (nextCa is null ? Error(404, "No next CA") : Results.Json(new { certificate = nextCa.Pem }));
+    }
+
+    private IResult DeviceScripts(HttpRequest request)
+    {
+        if (Authenticate(request, out _) is { } failure)
+        {
+            return failure;
+        }
+        var names = request.Query["name"].ToHashSet();
+        var scripts = Array.Empty<(string Name, string Data)>();
+        return Results.Json(new { data = scripts.Where(s => names.Contains(s.Name)).Select(s => new { name = s.Name, data = s.Data }) });
+    }
+
+    private async Task<IResult> UploadLogs(HttpRequest request, string id)
+    {
+        if (Authenticate(request, out _) is { } failure)
+        {
+            return failure;
+        }
+        var hostname = request.Query["hostname"].FirstOrDefault() ?? "unknown";
+        var path = Path.Combine(logsDirectory, $"{Sanitise(id)}-{Sanitise(hostname)}.zip");
+        Directory.CreateDirectory(logsDirectory);
+        await using (var file = File.Create(path))
+        {
+            await request.Body.CopyToAsync(file);
+        }
+        return Results.Json(new { });
+    }
+
+    private static IResult Provider(IdentityProviderConfig provider)
+    {
+        return provider is null
+            ? Error(404, "Unknown identity provider")
+            : Results.Json(new { id = provider.Id, name = provider.Name, type = provider.Type, redirectUrl = (string)null });
+    }
+
+    private IResult CheckCredentials(LoginContract login, out UserConfig user)
+    {
+        user = null;
+        if (config.FindProvider(login.ProviderName) is null)
+        {
+            return Error(401, "unknown identity provider");
+        }
+        var candidate = config.FindUser(login.Username);
+        if (candidate is null || login.Password is null || candidate.Password != login.Password)
+        {
+            return Error(401, "Invalid username or password");
+        }
+        user = candidate;
+        return null;
+    }
+
+    private IResult Authenticate(HttpRequest request, out Caller caller)
+    {
+        return Authenticate(request, out caller, out _);
+    }
+
+    // Null when the bearer's claims token holds and is not logged out; else the 401 to send.
+    private IResult Authenticate(HttpRequest request, out Caller caller, out BearerContract bearer)
+    {
+        caller = null;
+        bearer = null;
+        string header = request.Headers.Authorization;
+        if (header is null || !header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+        {
+            return Error(401, "A bearer token is required");
+        }
+        try
+        {
+            bearer = JsonSerializer.Deserialize<BearerContract>(Convert.FromBase64String(header[7..].Trim()), ReadOptions);
+        }
+        catch (Exception e) when (e is FormatException or JsonException)
+        {
+            return Error(401, "The bearer token is not base64 JSON");
+        }
+        caller = tokens.ReadClaimsToken(bearer?.ClaimsToken);
+        if (caller is null)
+        {
+            return Error(401, "The claims token is invalid or expired");
+        }
+        if (loggedOut.ContainsKey(caller.Jti))
+        {
+            caller = null;
+            return Error(401, "The claims token has been logged out");
+        }
+        return null;
+    }
+
+    private IResult OtpInitialize(UserConfig user)
+    {
+        if (UserSecret(user) is not null)
+        {
+            return Results.Json(new { type = "Existing", inputType = "numeric", responseMessage = "Enter your one-time password" });
+        }
+        var secret = Totp.NewSecret();
+        pendingSecrets[user.Username] = secret;
+        return Results.Json(new
+        {
+            type = "Secret",
+            secret,
+            barcode = "",
+            otpAuthUrl = $"otpauth://totp/{Uri.EscapeDataString(user.Username)}?secret={secret}",
+            inputType = "numeric",
+        });
+    }
+
+    private string UserSecret(UserConfig user)
+    {
+        return user.OtpSecret ?? confirmedSecrets.GetValueOrDefault(user.Username);
+    }
+
+    private bool OtpMatches(UserConfig user, string code)
+    {
+        var now = DateTimeOffset.UtcNow;
+        if (UserSecret(user) is { } secret)
+        {
+            return Totp.Check(secret, code, now);
+        }
+        if (pendingSecrets.TryGetValue(user.Username, out var pending) && Totp.Check(pending, code, now))
+        {
+            confirmedSecrets[user.Username] = pending;
+            pendingSecrets.TryRemove(user.Username, out _);
+            return true;
+        }
+        return false;
+    }
+
+    private static object AuthenticationResponse(UserConfig user, string claimsToken, string onBoardingCookie)
+    {
+        object passwordWarning = null;
+        if (user.PasswordExpiresInDays is int days)
+        {
+            passwordWarning = new
+            {
+                message = $"Your password expires in {days} days",
+                expires = DateTime.UtcNow.AddDays(days).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
+            };
+        }
+        return new
+        {
+            claimsToken,
+            onDemandClaims = Array.Empty<string>(),
+            deviceScriptChecksums = Array.Empty<string>(),
+            verifiedDnsNamesJwts = Array.Empty<string>(),
+            onBoardingCookie,
+            dnsServers = Array.Empty<string>(),
+            dnsSearchDomains = Array.Empty<string>(),
+            blockLocalDnsRequests = false,
+            enforceWindowsNetworkProfileAsDomain = false,
+            passwordWarning,
+            inactivityTimeoutMinutes = 0,
+            networkInactivityTimeoutEnabled = false,
+        };
+    }
+
+    private static async Task<T> ReadBody<T>(HttpRequest request) where T : new()
+    {
+        using var buffer = new MemoryStream();
+        await request.Body.CopyToAsync(buffer);
+        return buffer.Length == 0 ? new T() : JsonSerializer.Deserialize<T>(buffer.ToArray(), ReadOptions) ?? new T();
+    }
+
+    private static IResult Error(int status, string message)
+    {
+        return Results.Json(new { message }, statusCode: status);
+    }
+
+    private static string Sanitise(string text)
+    {
+        return UnsafeCharacters().Replace(text, "_");
+    }
+
+    [GeneratedRegex("[^A-Za-z0-9._-]")]
+    private static partial Regex UnsafeCharacters();
+}

@@ -1,0 +1,95 @@
+// Part of the stand-in for the collective's servers: the controller's claims tokens and entitlement
+// tokens (RS256 JWTs signed with the server's own key), computed from the data file.
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace Collective;
+
+// Who a verified claims token speaks for.
+internal sealed record Caller(string Jti, UserConfig User, string DistinguishedName, string Provider, IReadOnlyList<string> Claims);
+
+internal sealed class TokenIssuer(CollectiveConfig config, RSA signingKey)
+{
+    private const int Lifetime = 3600;
+
+    public string ClaimsToken(UserConfig user, string provider, IEnumerable<string> claims)
+    {
+        var issuedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        return Jwt.Create(new
+        {
+            jti = Guid.NewGuid().ToString(),
+            sub = user.Username,
+            dn = user.DistinguishedName,
+            idp = provider,
+            iat = issuedAt,
+            exp = issuedAt + Lifetime,
+            claims = claims.Where(c => !string.IsNullOrEmpty(c)).Distinct().ToDictionary(c => c, _ => true),
+        }, signingKey);
+    }
+
+    // One token for each of the user's sites, in the order of the file's site list.
+    public List<string> EntitlementTokens(UserConfig user)
+    {
+        var issuedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var host = config.Users.IndexOf(user) + 2;
+        return config.Sites
+            .Where(site => user.Sites.Contains(site.Name, StringComparer.OrdinalIgnoreCase))
+            .Select(site => Jwt.Create(new
+            {
+                jti = Guid.NewGuid().ToString(),
+                sub = user.Username,
+                iat = issuedAt,
+                exp = issuedAt + Lifetime,
+                allocatedIpv4 = site.Ipv4Prefix + host,
+                allocatedIpv6 = (string)null,
+                site = new
+                {
+                    id = site.Id,
+                    name = site.Name,
+                    description = site.Description,
+                    apiVersion = 1,
+                    spaKey = (string)null,
+                    spaKeyName = (string)null,
+                    routes = site.Routes,
+                    excludedRoutes = site.ExcludedRoutes,
+                    entitlementBasedRouting = site.EntitlementBasedRouting,
+                    gateways = site.Gateways.Select(g => new
+                    {
+                        name = g.Name,
+                        host = g.Port == 0 ? "127.0.0.1" : $"127.0.0.1:{g.Port}",
+                        vpnProtocol = g.VpnProtocol,
+                        weight = g.Weight,
+                    }),
+                    connectionBrokers = Array.Empty<object>(),
+                },
+                entitlements = site.Entitlements.Select(e => new { name = e.Name, policyNames = e.PolicyNames }),
+            }, signingKey))
+            .ToList();
+    }
+
+    // The caller of a claims token whose signature and expiry hold and whose user is in the file; else null.
+    public Caller ReadClaimsToken(string token)
+    {
+        if (Jwt.Verify(token, signingKey, DateTimeOffset.UtcNow) is not { } payload)
+        {
+            return null;
+        }
+        var user = config.FindUser(Text(payload, "sub"));
+        var jti = Text(payload, "jti");
+        if (user is null || string.IsNullOrEmpty(jti))
+        {
+            return null;
+        }
+        var claims = new List<string>();
+        if (payload.TryGetProperty("claims", out var map) && map.ValueKind == JsonValueKind.Object)
+        {
+            claims.AddRange(map.EnumerateObject().Where(p => p.Value.ValueKind == JsonValueKind.True).Select(p => p.Name));
+        }
+        return new Caller(jti, user, Text(payload, "dn"), Text(payload, "idp"), claims);
+    }
+
+    private static string Text(JsonElement payload, string name)
+    {
+        return payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+    }
+}
