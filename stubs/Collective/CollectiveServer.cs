@@ -1,8 +1,10 @@
 // Part of the stand-in for the collective's servers: the process that holds them. It makes its own CA
-// and JWT signing key at start and serves the controller's REST API over HTTPS on 127.0.0.1 only.
+// and JWT signing key at start, serves the controller's REST API over HTTPS on 127.0.0.1 only and starts
+// a gateway end for each gateway of each site.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.Json.Nodes;
 
 namespace Collective;
 
@@ -10,6 +12,7 @@ public sealed class CollectiveServer : IAsyncDisposable
 {
     private readonly CertificateAuthority authority;
     private readonly CertificateAuthority nextAuthority;
+    private readonly List<GatewayEnd> gateways = [];
     private WebApplication app;
     private ControllerApi controller;
     private X509Certificate2 serverCertificate;
@@ -72,9 +75,23 @@ public sealed class CollectiveServer : IAsyncDisposable
                 throw;
             }
         });
-        server.controller = new ControllerApi(config, new TokenIssuer(config, server.SigningKey), server.authority,
-            server.nextAuthority, server.LogsDirectory);
+        var gatewayPorts = new Dictionary<GatewayConfig, int>();
+        var tokens = new TokenIssuer(config, server.SigningKey, gatewayPorts);
+        server.controller = new ControllerApi(config, tokens, server.authority, server.nextAuthority, server.LogsDirectory);
         server.controller.Map(app);
+        app.MapPost("/stand-in/gateways/{gatewayName}/{method}", server.CallGateway);
+
+        var gatewayCertificate = server.authority.IssueServerCertificate();
+        X509Certificate2[] roots = server.nextAuthority is null ? [server.Ca] : [server.Ca, server.NextCa];
+        foreach (var site in config.Sites)
+        {
+            foreach (var gateway in site.Gateways)
+            {
+                var end = new GatewayEnd(gateway, site.Name, tokens, server.controller.LoggedOut, gatewayCertificate, roots);
+                server.gateways.Add(end);
+                gatewayPorts[gateway] = end.Port;
+            }
+        }
 
         await app.StartAsync();
         server.app = app;
@@ -89,6 +106,11 @@ public sealed class CollectiveServer : IAsyncDisposable
         serverCertificate = nextAuthority.IssueServerCertificate();
     }
 
+    public GatewayEnd Gateway(string gatewayName)
+    {
+        return gateways.FirstOrDefault(g => g.Name == gatewayName) ?? throw new KeyNotFoundException($"No gateway {gatewayName}");
+    }
+
     public string ProfileLink(string providerName)
     {
         return $"https://127.0.0.1:{Port}/?provider={Uri.EscapeDataString(providerName ?? "")}&fingerprint={CaFingerprint}";
@@ -100,6 +122,28 @@ public sealed class CollectiveServer : IAsyncDisposable
         return app.WaitForShutdownAsync();
     }
 
+    // The admin endpoint: calls the method on every session of the gateway, with the request body as params.
+    private async Task<IResult> CallGateway(string gatewayName, string method, HttpRequest request)
+    {
+        if (gateways.FirstOrDefault(g => g.Name == gatewayName) is not { } gateway)
+        {
+            return Results.Json(new { message = "Unknown gateway" }, statusCode: 404);
+        }
+        var parameters = await JsonNode.ParseAsync(request.Body);
+        var replies = await Task.WhenAll(gateway.Sessions.Select(async session =>
+        {
+            try
+            {
+                return new JsonObject { ["user"] = session.User, ["result"] = await session.CallAsync(method, parameters) };
+            }
+            catch (GatewayCallException e)
+            {
+                return new JsonObject { ["user"] = session.User, ["error"] = new JsonObject { ["code"] = e.Code, ["message"] = e.Message } };
+            }
+        }));
+        return Results.Text(new JsonArray(replies).ToJsonString(), "application/json");
+    }
+
     public async ValueTask DisposeAsync()
     {
         if (disposed)
@@ -107,6 +151,10 @@ public sealed class CollectiveServer : IAsyncDisposable
             return;
         }
         disposed = true;
+        foreach (var gateway in gateways)
+        {
+            gateway.Dispose();
+        }
         await app.StopAsync();
         await app.DisposeAsync();
     }

@@ -14,7 +14,8 @@ internal sealed partial class ControllerApi(
 {
     private static readonly JsonSerializerOptions ReadOptions = new(JsonSerializerDefaults.Web);
 
-    private readonly ConcurrentDictionary<string, byte> loggedOut = new();
+    // The ids of logged-out claims tokens, shared with the gateways.
+    public ConcurrentDictionary<string, byte> LoggedOut { get; } = new();
     private readonly ConcurrentDictionary<(string User, string Device), string> onBoardingCookies = new();
     // Secrets handed out by an OTP initialisation: pending until a code checks against them, then the user's.
     private readonly ConcurrentDictionary<string, string> pendingSecrets = new();
@@ -183,7 +184,7 @@ internal sealed partial class ControllerApi(
         {
             return failure;
         }
-        loggedOut.TryAdd(caller.Jti, 0);
+        LoggedOut.TryAdd(caller.Jti, 0);
         return Results.Json(new { });
     }
 
@@ -291,7 +292,7 @@ internal sealed partial class ControllerApi(
         {
             return Error(401, "The claims token is invalid or expired");
         }
-        if (loggedOut.ContainsKey(caller.Jti))
+        if (LoggedOut.ContainsKey(caller.Jti))
         {
             caller = null;
             return Error(401, "The claims token has been logged out");

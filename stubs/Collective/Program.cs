@@ -1,5 +1,5 @@
 // Part of the stand-in for the collective's servers: the command line that starts them and prints the
-// profile link of the controller.
+// profile link of the controller and the gateways' addresses.
 namespace Collective;
 
 public static class Program
@@ -47,6 +47,13 @@ public static class Program
         await using var server = await CollectiveServer.StartAsync(config, dataDirectory, port ?? config.Port);
         Console.WriteLine($"Profile link: {server.ProfileLink(config.IdentityProviders.FirstOrDefault()?.Name)}");
         Console.WriteLine($"Controller: {server.ControllerUrl}");
+        foreach (var site in config.Sites)
+        {
+            foreach (var gateway in site.Gateways)
+            {
+                Console.WriteLine($"Gateway {gateway.Name} of {site.Name} on 127.0.0.1:{server.Gateway(gateway.Name).Port}");
+            }
+        }
         await server.WaitForShutdownAsync();
         return 0;
     }

@@ -8,7 +8,8 @@ namespace Collective;
 // Who a verified claims token speaks for.
 internal sealed record Caller(string Jti, UserConfig User, string DistinguishedName, string Provider, IReadOnlyList<string> Claims);
 
-internal sealed class TokenIssuer(CollectiveConfig config, RSA signingKey)
+// The gateways' ports come from the gateway ends once they listen.
+internal sealed class TokenIssuer(CollectiveConfig config, RSA signingKey, IReadOnlyDictionary<GatewayConfig, int> gatewayPorts)
 {
     private const int Lifetime = 3600;
 
@@ -56,7 +57,7 @@ internal sealed class TokenIssuer(CollectiveConfig config, RSA signingKey)
                     gateways = site.Gateways.Select(g => new
                     {
                         name = g.Name,
-                        host = g.Port == 0 ? "127.0.0.1" : $"127.0.0.1:{g.Port}",
+                        host = $"127.0.0.1:{gatewayPorts.GetValueOrDefault(g, g.Port)}",
                         vpnProtocol = g.VpnProtocol,
                         weight = g.Weight,
                     }),
@@ -70,8 +71,20 @@ internal sealed class TokenIssuer(CollectiveConfig config, RSA signingKey)
     // The caller of a claims token whose signature and expiry hold and whose user is in the file; else null.
     public Caller ReadClaimsToken(string token)
     {
-        if (Jwt.Verify(token, signingKey, DateTimeOffset.UtcNow) is not { } payload)
+        return ReadClaimsToken(token, out _);
+    }
+
+    // As above; `expired` tells a token whose signature holds but whose exp has passed.
+    public Caller ReadClaimsToken(string token, out bool expired)
+    {
+        expired = false;
+        if (VerifySignature(token) is not { } payload)
         {
+            return null;
+        }
+        if (payload.GetProperty("exp").GetInt64() <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+        {
+            expired = true;
             return null;
         }
         var user = config.FindUser(Text(payload, "sub"));
@@ -88,7 +101,13 @@ internal sealed class TokenIssuer(CollectiveConfig config, RSA signingKey)
         return new Caller(jti, user, Text(payload, "dn"), Text(payload, "idp"), claims);
     }
 
-    private static string Text(JsonElement payload, string name)
+    // The payload of a token signed with the server's key, whatever its exp (which is a number); else null.
+    public JsonElement? VerifySignature(string token)
+    {
+        return Jwt.Verify(token, signingKey, DateTimeOffset.MinValue);
+    }
+
+    public static string Text(JsonElement payload, string name)
     {
         return payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
     }

@@ -1,13 +1,16 @@
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Debug;
 
 namespace Shared.Client.DeviceClaims;
 
 /// <summary>Builds the device claims token from this device's information. No device scripts are run here.</summary>
-public class DeviceClaimsHandler(ISystemInformationProvider systemInformationProvider) : IDeviceClaimsHandler
+public class DeviceClaimsHandler(ISystemInformationProvider systemInformationProvider) : IDeviceClaimsHandler, IDeviceClaimsTokenConsumer
 {
+    public event Action<DeviceClaimsToken> DeviceClaimsUpdated;
+
     public DeviceClaimsToken DeviceClaimsToken { get; private set; }
 
     public Task StartDeviceClaimsUpdateAsync(List<OnDemandClaimContract> onDemandClaims, List<DeviceScriptChecksumContract> deviceScriptChecksums,
@@ -22,6 +25,7 @@ public class DeviceClaimsHandler(ISystemInformationProvider systemInformationPro
         {
             Claims = new Dictionary<string, object> { ["deviceId"] = device.DeviceId, ["hostname"] = device.Hostname, ["os"] = device.OsName }
         };
+        DeviceClaimsUpdated?.Invoke(DeviceClaimsToken);
         return Task.CompletedTask;
     }
 

@@ -314,7 +314,7 @@ namespace Shared.Proxy
                 return;
             }
             var vpnDeployment = Utility.Json.Serializer.ToObject<VpnDeployment>(deploymentJson);
-            if (vpnDeployment.Equals(_vpnDeployment))
+            if (vpnDeployment.Equals(_vpnDeployment) && p12 == _p12 && ca == _ca)
             {
                 return;
             }

@@ -20,6 +20,12 @@ public enum VpnErrorCode
     CrlCertRevoked = 7
 }
 
+public static class VpnErrorCodeExtensions
+{
+    /// <summary>The gateway refused the client certificate, which a renewed certificate may mend.</summary>
+    public static bool IsBadClientCertificate(this VpnErrorCode code) => code == VpnErrorCode.BadClientCertificate;
+}
+
 /// <summary>The error a shim call hands back; None on success.</summary>
 public struct VpnDriverError
 {

@@ -168,13 +168,13 @@ public class ControlChannelClientRpcService(IControlChannelRemedyEvents receiver
         }
         catch (NotImplementedException)
         {
-            throw new RemoteInvocationException("Log collection is not supported on this Client.", -33000, null);
+            throw new LocalRpcException("Log collection is not supported on this Client.") { ErrorCode = -33000 };
         }
         catch (Exception e)
         {
             Log.Error($"Failed to collect logs. {e}");
             // Any other failure goes back to the gateway as -32000 with the message.
-            throw new RemoteInvocationException($"Failed to collect logs. {e.Message}", -32000, null);
+            throw new LocalRpcException($"Failed to collect logs. {e.Message}") { ErrorCode = -32000 };
         }
     }
 
@@ -195,6 +195,6 @@ public class ControlChannelClientRpcService(IControlChannelRemedyEvents receiver
         }
 
         Log.Warn($"Failed to convert control channel contract.");
-        throw new RemoteInvocationException("Invalid request", (int)JsonRpcErrorCode.InvalidRequest, null);
+        throw new LocalRpcException("Invalid request") { ErrorCode = (int)JsonRpcErrorCode.InvalidRequest };
     }
 }

@@ -5,7 +5,6 @@ using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
-using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.ControlChannel.Factory.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Base.Types;

@@ -6,9 +6,8 @@ using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Communication.Rpc;
 using Shared.Debug;
-using Shared.Service.Interfaces;
 using Shared.Ssl;
-using Shared.Utility;
+using Json = Shared.Utility.Json;
 using Shared.Vpn;
 using StreamJsonRpc;
 

@@ -2,7 +2,7 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Shared.Base.Stream.Interfaces;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
-using Shared.Utility;
+using Json = Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.VpnDriver;
 

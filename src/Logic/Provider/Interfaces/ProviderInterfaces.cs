@@ -2,6 +2,9 @@ using System.Security.Cryptography;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.Gateway.Types;
+using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Spa;
 using Shared.Client.Tokens;
 
@@ -37,6 +40,32 @@ public interface ITokenProvider
     bool RefreshClaimsToken(string tokenId);
     bool UpdateTokenId(string tokenId);
     void CleanUp();
+}
+
+/// <summary>The session's sites: the config to deploy and the statuses the driver reports.</summary>
+public interface ISiteStatusProvider
+{
+    event Action<SiteConfig> OnSiteConfigUpdated;
+    bool Suspended { get; }
+
+    /// <summary>Null until there are entitlement tokens.</summary>
+    SiteConfig SiteConfig { get; }
+    Components.Sites.Types.Sites Sites { get; set; }
+
+    /// <summary>Signed in, holding a VPN certificate and not suspended.</summary>
+    bool ArePrerequisitesFulfilled();
+
+    /// <summary>The gateways the driver is to drop; the queue is emptied.</summary>
+    List<DisconnectedGateway> PopDisconnectedSites();
+    void SetAllSitesDisconnected();
+    void HandleGatewayConfigRelay(string siteId, GatewayConfigRelay gatewayConfigRelay);
+}
+
+/// <summary>Holds the device claims token that goes with the user's tokens to the gateways.</summary>
+public interface IDeviceClaimsTokenConsumer
+{
+    event Action<DeviceClaimsToken> DeviceClaimsUpdated;
+    DeviceClaimsToken DeviceClaimsToken { get; }
 }
 
 public delegate void VpnCertificateInfoUpdated();

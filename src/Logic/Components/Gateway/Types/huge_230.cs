@@ -8,6 +8,7 @@ namespace Shared.Client.Logic.Components.Gateway.Types
     /// </summary>
     public readonly struct ConnectionBroker
     {
+        [JsonConstructor]
         public ConnectionBroker(string id, string address)
         {
             this.Id = id;
@@ -79,6 +80,7 @@ namespace Shared.Client.Logic.Components.Gateway.Types
     /// </summary>
     public readonly struct Gateway
     {
+        [JsonConstructor]
         public Gateway(string id, string address, string protocol, int weight)
         {
             this.Id = id;

@@ -34,6 +34,12 @@ public class MotdConsumable : IConsumable
     public static IConsumable GetFullScreen(string collective, string message) => new MotdConsumable(collective, message, true);
 }
 
+/// <summary>Takes the remedies a gateway asks for, as user actions.</summary>
+public interface IRemedyConsumer
+{
+    Task ConsumeAsync(IConsumable consumable);
+}
+
 /// <summary>Answers the remedies a gateway asks for: one-time passwords and passwords.</summary>
 public interface IRemedyActionHandler
 {

@@ -5,6 +5,12 @@ namespace Shared.Client.Logic.Components.UserAction.Types;
 /// <summary>Which claim a gateway's remedy asks for, and from which identity provider.</summary>
 public class RemedyProperties(string claimSuffix, Guid providerId, string name)
 {
+    /// <summary>A provider id that is not a GUID gives Guid.Empty.</summary>
+    public RemedyProperties(string claimSuffix, string providerId, string name)
+        : this(claimSuffix, Guid.TryParse(providerId, out var id) ? id : Guid.Empty, name)
+    {
+    }
+
     public string ClaimSuffix { get; } = claimSuffix;
     public Guid ProviderId { get; } = providerId;
     public string Name { get; } = name;

@@ -1,0 +1,20 @@
+using Shared.Base.Types;
+using Shared.Client.Logic.Components.ClientApps;
+
+namespace Shared.Client.Logic.Components.Gateway.Interfaces;
+
+public interface IGatewayLogic : IDisposable
+{
+    bool IsConnected { get; }
+    bool NeedsUpdate { get; }
+    string GatewayName { get; }
+    void ForceReconnect();
+    void NotifySitesUnreachableUpdated(IEnumerable<string> siteNames);
+    void Process(Time currentTime);
+}
+
+public interface IGatewayLogicFactory
+{
+    IGatewayLogic? CreateGatewayLogic(string siteId, string gatewayName, string debugName, ClientAppSource clientAppSource);
+    int GetNumberOfGateways(string siteId);
+}

@@ -1,0 +1,238 @@
+using System.Text.Json.Nodes;
+using Collective;
+using Shared.Base.Stream.Interfaces;
+using Shared.Base.Types;
+using Shared.Client.App;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Gateway.Factory;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
+using Shared.Debug;
+using Shared.Vpn;
+
+namespace Security.Tests.Sites;
+
+/// <summary>
+/// A signed-in session whose sites go through the in-process VPN driver to the stand-in gateways, joined
+/// as the session joins them: site status provider, VPN driver logic, gateway logic factory and sites logic.
+/// </summary>
+[Collection("Proxy device")]
+public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommunicationFactory
+{
+    private readonly string _directory = Directory.CreateTempSubdirectory().FullName;
+    private readonly List<IConsumable> _remedies = new();
+    private readonly List<ITextMessageCommunication> _driverLinks = new();
+    private CollectiveServer _server;
+    private TokenProvider _tokens;
+    private CertificateProvider _certificates;
+    private ControllerApi _api;
+    private ControllerLoginApi _login;
+    private VpnDriverService _driver;
+    private SiteStatusProvider _siteStatus;
+    private VpnDriverLogic _vpnDriverLogic;
+    private SitesLogic _sites;
+    private LogPackageHandler _logs;
+
+    private async Task SignInAsync(string foreignVpnCertificate = null)
+    {
+        var config = CollectiveServer.LoadConfig(Path.Combine(AppContext.BaseDirectory, "collective.json"));
+        _server = await CollectiveServer.StartAsync(config, Path.Combine(_directory, "collective"));
+        var storage = new JsonSecureStorage(Path.Combine(_directory, "secure.json"));
+        var url = new ControllerUrl(_server.ControllerUrl);
+        if (foreignVpnCertificate != null)
+        {
+            storage.StoreClientCertificate(ControllerCertificate.CreateCertificateStorageName(url, "CN=alice,OU=users"), foreignVpnCertificate);
+        }
+        _tokens = new TokenProvider();
+        _certificates = new CertificateProvider(storage, _tokens);
+        var systemInformation = new SystemInformationProvider();
+        var deviceClaims = new DeviceClaimsHandler(systemInformation);
+        _api = new ControllerApi(storage, systemInformation, _certificates, _tokens, new Setup(storage), deviceClaims, new OverrideSrcIpProvider(), 10);
+        _login = new ControllerLoginApi(_api, _certificates, storage, _tokens, false);
+        _login.InitializeController(url, _server.CaFingerprint, "local", null, out var provider, out _, out _);
+        ((CredentialProvider)provider).Credentials = new Credentials("alice", "alice-password");
+        await _login.LoginAsync(new LoginData { ControllerUrl = url, IdentityProvider = provider }, new AuthenticationDisplayMessages());
+
+        _driver = new VpnDriverService();
+        var driverClient = new VpnDriverClient(new VpnDriverCommunication(this), "vpnd");
+        _siteStatus = new SiteStatusProvider(_tokens, _certificates);
+        _vpnDriverLogic = new VpnDriverLogic(driverClient, new RetryTimer(1), _siteStatus, _certificates);
+        _logs = new LogPackageHandler();
+        _sites = new SitesLogic(new GatewayLogicFactory(driverClient, _tokens, deviceClaims, _siteStatus, this, _logs));
+        _siteStatus.UpdateSiteConfig();
+    }
+
+    ITextMessageCommunication ITextCommunicationFactory.Create()
+    {
+        var link = _driver.Create();
+        _driverLinks.Add(link);
+        return link;
+    }
+
+    Task IRemedyConsumer.ConsumeAsync(IConsumable consumable)
+    {
+        lock (_remedies)
+        {
+            _remedies.Add(consumable);
+        }
+        return Task.CompletedTask;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_sites != null)
+        {
+            await _sites.DisposeAsync();
+            _vpnDriverLogic.Dispose();
+            _siteStatus.Dispose();
+        }
+        _login?.Dispose();
+        if (_server != null)
+        {
+            await _server.DisposeAsync();
+        }
+        Directory.Delete(_directory, true);
+    }
+
+    /// <summary>The session's tick, as the session logic runs it, until the condition holds.</summary>
+    private async Task RunUntilAsync(Func<bool> condition, int seconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+            var now = Time.GetTimeInSecondsSinceStart();
+            _vpnDriverLogic.Process(now);
+            var changed = _siteStatus.GetSitesOnChange(out var sites);
+            await _sites.SynchronizeSitesAsync(sites, changed, now);
+            await Task.Delay(50);
+        }
+    }
+
+    private async Task<GatewaySession> SessionAsync(string gateway, Func<GatewaySession, bool> condition = null)
+    {
+        GatewaySession session = null;
+        await RunUntilAsync(() => (session = _server.Gateway(gateway).Sessions.FirstOrDefault(s => condition?.Invoke(s) ?? true)) != null);
+        return session;
+    }
+
+    private string SiteStatus(string site) => _siteStatus.Sites.Statuses.TryGetValue(site, out var status) ? status.Status : null;
+
+    [Fact]
+    public async Task SitesComeUpLogInSendNewTokensAndReportUnreachableSites()
+    {
+        await SignInAsync();
+
+        var sessionA = await SessionAsync("gwA1");
+        await SessionAsync("gwB1");
+        Assert.Equal("up", SiteStatus("siteA"));
+        Assert.Equal("up", SiteStatus("siteB"));
+        Assert.Equal("alice", sessionA.User);
+        Assert.Equal(_tokens.ClaimsToken.Info.TokenId, sessionA.ClaimsTokenId);
+        Assert.Equal(_tokens.GetEntitlementToken("siteA").TokenInfo.TokenId, sessionA.EntitlementTokenId);
+        Assert.Contains("deviceId", sessionA.DeviceClaims);
+
+        _tokens.AuthorizationData = _tokens.AuthorizationData;
+        await RunUntilAsync(() => sessionA.TokenUpdates == 1);
+
+        _sites.NotifySitesUnreachableUpdated(["siteA"], ["siteB"]);
+        await RunUntilAsync(() => sessionA.UnreachableSites != null);
+        Assert.Equal(["siteB"], sessionA.UnreachableSites);
+    }
+
+    [Fact]
+    public async Task GatewayCallsReachTheirHandlers()
+    {
+        await SignInAsync();
+        var session = await SessionAsync("gwA1");
+        var providerId = Guid.NewGuid().ToString();
+
+        await session.CallAsync("display-message", new JsonObject { ["message"] = "hello", ["actionIdentifier"] = "a1" });
+        await session.CallAsync("otp-authentication", new JsonObject { ["message"] = "otp", ["providerId"] = providerId, ["claimSuffix"] = "otp", ["displayName"] = "Token" });
+        await session.CallAsync("password-authentication", new JsonObject { ["message"] = "pw", ["providerId"] = "local", ["name"] = "Local" });
+        await session.CallAsync("reason", new JsonObject { ["message"] = "why" });
+        await session.CallAsync("remedy-actions-one-of", new JsonObject
+        {
+            ["groupId"] = "g1",
+            ["displayName"] = "Pick one",
+            ["actions"] = new JsonArray(new JsonObject { ["type"] = "otp-authentication", ["message"] = "otp", ["providerId"] = providerId }, new JsonObject { ["type"] = "reason", ["message"] = "why" })
+        });
+        Assert.Collection(_remedies,
+            remedy => Assert.Equal("hello", Assert.IsType<RemedyDisplayMessage>(remedy).Message),
+            remedy => Assert.Equal(Guid.Parse(providerId), Assert.IsType<RemedyOtp>(remedy).RemedyProperties.ProviderId),
+            remedy => Assert.Equal(Guid.Empty, Assert.IsType<RemedyEnterPassword>(remedy).RemedyProperties.ProviderId),
+            remedy => Assert.Equal("why", Assert.IsType<RemedyReason>(remedy).Message),
+            remedy => Assert.Equal("g1", Assert.IsType<RemedyOtp>(remedy).GroupId),
+            remedy => Assert.Equal("Pick one", Assert.IsType<RemedyReason>(remedy).RemedyProperties.Name));
+
+        await session.CallAsync("app-update", new JsonObject { ["apps"] = new JsonObject { ["wiki"] = new JsonObject { ["url"] = "https://wiki" } } });
+        Assert.Equal("https://wiki", _sites.ClientAppSources["siteA"].Apps["wiki"].Properties["url"].GetString());
+
+        var unsupported = await Assert.ThrowsAsync<GatewayCallException>(() => session.CallAsync("send-logs", new JsonObject { ["id"] = "l1", ["hostname"] = "h" }));
+        Assert.Equal(-33000, unsupported.Code);
+        _logs.OnUploadLogsAsync += _api.UploadLogsAsync;
+        await session.CallAsync("send-logs", new JsonObject { ["id"] = "l1", ["hostname"] = "h" });
+        Assert.Single(Directory.GetFiles(_server.LogsDirectory, "l1-*"));
+
+        await session.CallAsync("token-renewal-notification", new JsonObject { ["id"] = _tokens.ClaimsToken.Info.TokenId, ["timeLeft"] = 60 });
+        Assert.Equal(TokenValidity.Expiring, _tokens.ClaimsTokenValidity);
+        await session.CallAsync("token-revocation", new JsonObject { ["id"] = _tokens.GetEntitlementToken("siteA").TokenInfo.TokenId, ["reason"] = "policy" });
+        Assert.Equal(TokenValidity.Expired, _tokens.EntitlementTokensValidity);
+
+        _tokens.EntitlementTokensValidity = TokenValidity.Valid;
+        session.Remove("maintenance");
+        await SessionAsync("gwA1", s => s.Logins == 2);
+    }
+
+    [Fact]
+    public async Task ARevokedClaimsTokenAsksForANewOne()
+    {
+        await SignInAsync();
+        var session = await SessionAsync("gwA1");
+
+        _server.Gateway("gwA1").RevokeToken(_tokens.ClaimsToken.Info.TokenId);
+        _tokens.AuthorizationData = _tokens.AuthorizationData;
+        await RunUntilAsync(() => _tokens.ClaimsTokenValidity == TokenValidity.Expired);
+        Assert.Equal(0, session.TokenUpdates);
+    }
+
+    [Fact]
+    public async Task LosingATunnelOrTheDriverReconnects()
+    {
+        await SignInAsync();
+        var first = await SessionAsync("gwA1");
+        // The device ignores tunnels lost while its deploy still waits, half a second after the first site is up.
+        await Task.Delay(1000);
+
+        first.Drop();
+        await RunUntilAsync(() => SiteStatus("siteA") != "up");
+        var second = await SessionAsync("gwA1", s => s != first);
+
+        _driverLinks.Last().Dispose();
+        await RunUntilAsync(() => SiteStatus("siteB") == "disconnected");
+        await RunUntilAsync(() => SiteStatus("siteA") == "up" && SiteStatus("siteB") == "up");
+        await SessionAsync("gwA1", s => s == second && s.Logins == 2);
+    }
+
+    [Fact]
+    public async Task ARefusedClientCertificateIsRenewed()
+    {
+        await SignInAsync(TestPki.ClientP12);
+
+        await RunUntilAsync(() => _certificates.CertificationForceUpdate == CertificationForceUpdate.VpnCert &&
+                                  _siteStatus.Sites.Statuses.Values.All(status => status.VpnErrorCode == VpnErrorCode.BadClientCertificate));
+
+        Assert.True(_api.UpdateVpnCertificate());
+        await SessionAsync("gwA1");
+    }
+}
