@@ -11,6 +11,10 @@ using Shared.Client.Logic.Components.Gateway.Factory;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.UserAction.Types.Password;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.IdentityProviders;
@@ -42,8 +46,10 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
     private VpnDriverLogic _vpnDriverLogic;
     private SitesLogic _sites;
     private LogPackageHandler _logs;
+    private ActionCenter _actions;
+    private UserActionLifeCycleLogic _userActions;
 
-    private async Task SignInAsync(string foreignVpnCertificate = null)
+    private async Task SignInAsync(string foreignVpnCertificate = null, bool userActions = false)
     {
         var config = CollectiveServer.LoadConfig(Path.Combine(AppContext.BaseDirectory, "collective.json"));
         _server = await CollectiveServer.StartAsync(config, Path.Combine(_directory, "collective"));
@@ -68,7 +74,9 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         _siteStatus = new SiteStatusProvider(_tokens, _certificates);
         _vpnDriverLogic = new VpnDriverLogic(driverClient, new RetryTimer(1), _siteStatus, _certificates);
         _logs = new LogPackageHandler();
-        _sites = new SitesLogic(new GatewayLogicFactory(driverClient, _tokens, deviceClaims, _siteStatus, this, _logs));
+        _actions = new ActionCenter();
+        _userActions = new UserActionLifeCycleLogic(_actions, _api, provider);
+        _sites = new SitesLogic(new GatewayLogicFactory(driverClient, _tokens, deviceClaims, _siteStatus, userActions ? _userActions : this, _logs));
         _siteStatus.UpdateSiteConfig();
     }
 
@@ -234,5 +242,40 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
 
         Assert.True(_api.UpdateVpnCertificate());
         await SessionAsync("gwA1");
+    }
+
+    [Fact]
+    public async Task RemediesWarningsAndTheMessageOfTheDayBecomeUserActions()
+    {
+        await SignInAsync(userActions: true);
+        var session = await SessionAsync("gwA1");
+        string confirmed = null;
+        _actions.OnMessageOfTheDayConfirmed += (collective, message) => confirmed = $"{collective}: {message}";
+
+        await session.CallAsync("display-message", new JsonObject { ["message"] = "hello", ["actionIdentifier"] = "a1" });
+        await session.CallAsync("password-authentication", new JsonObject
+        {
+            ["message"] = "Password, please", ["providerId"] = "5d5b7a3c-1111-4c1e-9a53-0c7e0a000001", ["claimSuffix"] = "pw", ["actionIdentifier"] = "a2"
+        });
+        var consumables = new List<IConsumable> { new PasswordWarningConsumable("expires soon", DateTime.Now.AddDays(3)), MotdConsumable.GetFullScreen("127.0.0.1", "welcome") };
+        await _userActions.ConsumeAsync(consumables);
+        Assert.Empty(consumables);
+        Assert.Equal(["displayMessage", "enterPasswordCredentials", "passwordExpiration", "messageOfTheDay"], _actions.GetPendingConsumerActions().Select(action => action.Type));
+
+        await _actions.GetUserActionFromId("a1").SubmitAsync();
+        var password = (EnterPasswordCredentialsAction)_actions.GetUserActionFromId("a2");
+        password.Password = "guess";
+        await password.SubmitAsync();
+        Assert.Same(password, _actions.GetUserActionFromId("a2"));
+        var claimsTokenId = _tokens.ClaimsToken.Info.TokenId;
+        password.Password = "alice-password";
+        await password.SubmitAsync();
+        Assert.Null(_actions.GetUserActionFromId("a2"));
+        await RunUntilAsync(() => session.ClaimsTokenId != claimsTokenId);
+
+        await _actions.GetUserActionFromId("message-of-the-day").SubmitAsync();
+        Assert.Equal("127.0.0.1: welcome", confirmed);
+        await _userActions.RemoveRequestsAsync(typeof(PasswordExpirationAction));
+        Assert.Empty(_actions.GetPendingConsumerActions());
     }
 }

@@ -9,6 +9,13 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public class EnterPasswordCertificateAction : UserAction
 {
+	public EnterPasswordCertificateAction(string id, string message, RemedyProperties remedyProperties, Func<SignedData> createSignedDataFunction, string groupId)
+		: base(id, message, null, groupId, isError: false)
+	{
+		RemedyProperties = remedyProperties;
+		CreateSignedDataFunction = createSignedDataFunction;
+	}
+
 	public RemedyProperties RemedyProperties { get; }
 	public Func<SignedData> CreateSignedDataFunction { get; }
 

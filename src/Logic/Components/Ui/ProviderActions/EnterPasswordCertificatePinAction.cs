@@ -9,6 +9,13 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public class EnterPasswordCertificatePinAction : UserAction
 {
+	public EnterPasswordCertificatePinAction(string id, string message, RemedyProperties remedyProperties, Func<string, SignedData> createSignedDataFunction, string groupId)
+		: base(id, message, null, groupId, isError: false)
+	{
+		RemedyProperties = remedyProperties;
+		CreateSignedDataFunction = createSignedDataFunction;
+	}
+
 	public RemedyProperties RemedyProperties { get; }
 	public Func<string, SignedData> CreateSignedDataFunction { get; }
 	public string Pin { get; set; }

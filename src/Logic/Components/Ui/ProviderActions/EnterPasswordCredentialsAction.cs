@@ -7,6 +7,12 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public class EnterPasswordCredentialsAction : UserAction
 {
+	public EnterPasswordCredentialsAction(string id, string message, RemedyProperties remedyProperties, string groupId)
+		: base(id, message, null, groupId, isError: false)
+	{
+		RemedyProperties = remedyProperties;
+	}
+
 	public RemedyProperties RemedyProperties { get; }
 	public string Password { get; set; }
 

@@ -41,3 +41,11 @@ public class EnterPasswordInfo
 
     public override string ToString() => $"{RemedyProperties}, Password: {(string.IsNullOrEmpty(Password) ? "" : "***")}";
 }
+
+/// <summary>The sign-in flags the UI sends for stored and remembered credentials and for auto-login.</summary>
+public interface IAuthenticationsAction
+{
+    bool RememberMe { get; set; }
+    bool UseStoredCredentials { get; set; }
+    bool AutoLoginOngoing { get; set; }
+}

@@ -1,0 +1,118 @@
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Password;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Debug;
+
+namespace Shared.Client.Logic.Components.UserAction;
+
+/// <summary>
+/// Turns consumables (gateway remedies, password warnings, the message of the day) into actions in the
+/// session's action center, and hands each answer to the controller before the action is removed.
+/// </summary>
+public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi controllerApi, IdentityProvider identityProvider)
+    : IRemedyConsumer, IAsyncDisposable
+{
+    public async Task ConsumeAsync(IEnumerable<IConsumable> consumables)
+    {
+        var pending = consumables.ToList();
+        if (consumables is ICollection<IConsumable> { IsReadOnly: false } collection)
+        {
+            collection.Clear();
+        }
+        foreach (var consumable in pending)
+        {
+            await ConsumeAsync(consumable).ConfigureAwait(false);
+        }
+    }
+
+    public Task ConsumeAsync(IConsumable consumable)
+    {
+        Log.Debug($"Consuming '{consumable.GetType().Name}'.");
+        switch (consumable)
+        {
+            case RemedyDisplayMessage remedy:
+                return RequestAsync(new DisplayMessageAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId), _ => Task.FromResult(true));
+            case RemedyEnterPassword remedy when ProviderOf(remedy.RemedyProperties) is CredentialProvider:
+                return RequestAsync(new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, remedy.GroupId),
+                    action => Task.FromResult(ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy.RemedyProperties, Password = action.Password })));
+            case PasswordWarningConsumable warning:
+                return ReplaceAsync(new PasswordExpirationAction(warning.Message, warning.Expires));
+            case MotdConsumable motd:
+                return RequestAsync(new MessageOfTheDayAction(motd.Collective, motd.Message), action =>
+                {
+                    actionCenter.ConfirmMessageOfTheDay(action.Collective, action.Message);
+                    return Task.FromResult(true);
+                });
+            default:
+                Log.Warn($"'{consumable.GetType().Name}' is not supported.");
+                return Task.CompletedTask;
+        }
+    }
+
+    public async Task RemoveRequestsAsync(Type actionType)
+    {
+        foreach (var action in actionCenter.GetPendingConsumerActions().Where(actionType.IsInstanceOfType))
+        {
+            await actionCenter.RemoveRequestAsync(action, true).ConfigureAwait(false);
+        }
+    }
+
+    public Task ProcessAsync() => Task.CompletedTask;
+
+    public async ValueTask DisposeAsync()
+    {
+        await RemoveRequestsAsync(typeof(Ui.ProviderActions.UserAction)).ConfigureAwait(false);
+    }
+
+    private async Task ReplaceAsync<T>(T action) where T : Ui.ProviderActions.UserAction
+    {
+        await RemoveRequestsAsync(typeof(T)).ConfigureAwait(false);
+        await RequestAsync(action, _ => Task.FromResult(true)).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Shows the action until an answer is accepted; an accepted answer also removes the other actions of
+    /// its group, and cancelling removes the action.
+    /// </summary>
+    private Task RequestAsync<T>(T action, Func<T, Task<bool>> answerAsync) where T : Ui.ProviderActions.UserAction
+    {
+        action.OnUserInputAsync += async () =>
+        {
+            if (!await answerAsync(action).ConfigureAwait(false))
+            {
+                return;
+            }
+            var answered = actionCenter.GetPendingConsumerActions().OfType<Ui.ProviderActions.UserAction>()
+                .Where(pending => pending == action || (action.GroupId != null && pending.GroupId == action.GroupId));
+            foreach (var pending in answered)
+            {
+                await actionCenter.RemoveRequestAsync(pending, true).ConfigureAwait(false);
+            }
+        };
+        action.OnCancelAsync += () => actionCenter.RemoveRequestAsync(action, true);
+        return actionCenter.RequestNewInputAsync(action);
+    }
+
+    private bool ValidateEnterPassword(EnterPasswordInfo info)
+    {
+        if (controllerApi.ValidateEnterPassword(info, out var errorMessage))
+        {
+            return true;
+        }
+        Log.Warn($"The answer to '{info.RemedyProperties}' was not accepted: {errorMessage}");
+        return false;
+    }
+
+    /// <summary>The session's identity provider when the remedy names it, else the one the controller names.</summary>
+    private IdentityProvider ProviderOf(RemedyProperties remedyProperties)
+    {
+        return remedyProperties.ProviderId == identityProvider?.Id
+            ? identityProvider
+            : IdentityProvider.CreateDefaultProviderFromContract(controllerApi.FetchIdentityProviderById(remedyProperties.ProviderId));
+    }
+}
