@@ -55,6 +55,8 @@ public sealed class UserConfig
     public List<string> Sites { get; set; } = [];
     public bool Licensed { get; set; }
     public string OtpSecret { get; set; }
+    // "totp" (the default) or "push": a push user's one-time passwords are approvals given through the stand-in.
+    public string OtpType { get; set; }
     public int? PasswordExpiresInDays { get; set; }
 }
 

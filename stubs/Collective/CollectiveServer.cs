@@ -80,6 +80,8 @@ public sealed class CollectiveServer : IAsyncDisposable
         server.controller = new ControllerApi(config, tokens, server.authority, server.nextAuthority, server.LogsDirectory);
         server.controller.Map(app);
         app.MapPost("/stand-in/gateways/{gatewayName}/{method}", server.CallGateway);
+        app.MapPost("/stand-in/push/{username}/approve", (string username) => server.AnswerPushResult(username, true));
+        app.MapPost("/stand-in/push/{username}/deny", (string username) => server.AnswerPushResult(username, false));
 
         var gatewayCertificate = server.authority.IssueServerCertificate();
         X509Certificate2[] roots = server.nextAuthority is null ? [server.Ca] : [server.Ca, server.NextCa];
@@ -109,6 +111,21 @@ public sealed class CollectiveServer : IAsyncDisposable
     public GatewayEnd Gateway(string gatewayName)
     {
         return gateways.FirstOrDefault(g => g.Name == gatewayName) ?? throw new KeyNotFoundException($"No gateway {gatewayName}");
+    }
+
+    // Completes with the username of a pending push (a push user's OTP request waiting for its answer).
+    public Task<string> WaitForPushAsync(TimeSpan? timeout = null)
+    {
+        return controller.WaitForPushAsync(timeout ?? TimeSpan.FromSeconds(20));
+    }
+
+    // Approves or denies the user's pending push; KeyNotFoundException when none is pending.
+    public void AnswerPush(string username, bool approve)
+    {
+        if (!controller.AnswerPush(username, approve))
+        {
+            throw new KeyNotFoundException($"No push pending for {username}");
+        }
     }
 
     public string ProfileLink(string providerName)
@@ -142,6 +159,13 @@ public sealed class CollectiveServer : IAsyncDisposable
             }
         }));
         return Results.Text(new JsonArray(replies).ToJsonString(), "application/json");
+    }
+
+    private IResult AnswerPushResult(string username, bool approve)
+    {
+        return controller.AnswerPush(username, approve)
+            ? Results.Json(new { })
+            : Results.Json(new { message = "No push pending" }, statusCode: 404);
     }
 
     public async ValueTask DisposeAsync()

@@ -13,6 +13,7 @@ internal sealed class LoginContract
     public string ProviderName { get; set; }
     public string Username { get; set; }
     public string Password { get; set; }
+    public string SamlResponse { get; set; }
     public string DeviceId { get; set; }
     public string Hostname { get; set; }
     public string OnBoardingCookie { get; set; }

@@ -1,7 +1,9 @@
 // Part of the stand-in for the collective's servers: the controller's REST API (sign-in, one-time
-// passwords, entitlement tokens, client certificates, identity providers, device scripts, logs).
+// passwords and push approvals, entitlement tokens, client certificates, identity providers, device
+// scripts, logs) and the sign-in page of its SAML identity provider.
 using System.Buffers.Text;
 using System.Collections.Concurrent;
+using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -20,6 +22,10 @@ internal sealed partial class ControllerApi(
     // Secrets handed out by an OTP initialisation: pending until a code checks against them, then the user's.
     private readonly ConcurrentDictionary<string, string> pendingSecrets = new();
     private readonly ConcurrentDictionary<string, string> confirmedSecrets = new();
+    // The jti of each SAML assertion that has been spent on a claims token.
+    private readonly ConcurrentDictionary<string, byte> usedAssertions = new();
+    // A push user's pending push, answered by AnswerPush.
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<bool>> pendingPushes = new(StringComparer.OrdinalIgnoreCase);
 
     public void Map(WebApplication app)
     {
@@ -47,9 +53,11 @@ internal sealed partial class ControllerApi(
         app.MapPost("/certificate-authority/csr/client/", SignClientCertificate);
         app.MapGet("/certificate-authority/ca/", () => Results.Json(new { certificate = ca.Pem }));
         app.MapGet("/certificate-authority/ca/next", NextCa);
-        app.MapGet("/identity-providers/{name}", (string name) => Provider(config.FindProvider(name)));
-        app.MapGet("/identity-providers/by-id/{id}", (string id) =>
-            Provider(Guid.TryParse(id, out var guid) ? config.IdentityProviders.FirstOrDefault(p => p.Id == guid) : null));
+        app.MapGet("/identity-providers/{name}", (string name, HttpRequest request) => Provider(config.FindProvider(name), request));
+        app.MapGet("/identity-providers/by-id/{id}", (string id, HttpRequest request) =>
+            Provider(Guid.TryParse(id, out var guid) ? config.IdentityProviders.FirstOrDefault(p => p.Id == guid) : null, request));
+        app.MapGet("/saml/{provider}", SamlPage);
+        app.MapPost("/saml/{provider}", SamlSignIn);
         app.MapGet("/device-scripts/download", DeviceScripts);
         app.MapPost("/logs/{id}", UploadLogs);
     }
@@ -61,16 +69,20 @@ internal sealed partial class ControllerApi(
         {
             return failure;
         }
-        if (UserSecret(user) is not null
+        if ((IsPush(user) || UserSecret(user) is not null)
             && (login.OnBoardingCookie is null || onBoardingCookies.GetValueOrDefault((user.Username, login.DeviceId ?? "")) != login.OnBoardingCookie))
         {
             return Results.Json(new
             {
                 otpRequired = true,
-                otpMessage = "Enter the code from your authenticator app",
+                otpMessage = IsPush(user) ? "Approve the push notification" : "Enter the code from your authenticator app",
                 username = user.Username,
                 message = "On-boarding requires a one-time password",
             }, statusCode: 412);
+        }
+        if (!SpendAssertion(login))
+        {
+            return Error(401, "The SAML response has been used");
         }
         return Results.Json(AuthenticationResponse(user, tokens.ClaimsToken(user, config.FindProvider(login.ProviderName).Name, []), null));
     }
@@ -107,7 +119,7 @@ internal sealed partial class ControllerApi(
             return failure;
         }
         var body = await ReadBody<OtpCheckContract>(request);
-        if (!OtpMatches(caller.User, body.Otp))
+        if (!await OtpAccepted(caller.User, body.Otp, request))
         {
             return Error(401, "Invalid one-time password");
         }
@@ -128,9 +140,13 @@ internal sealed partial class ControllerApi(
         {
             return failure;
         }
-        if (!OtpMatches(user, login.Otp?.Otp))
+        if (!await OtpAccepted(user, login.Otp?.Otp, request))
         {
             return Results.Json(new { failureType = "Otp", message = "Invalid one-time password" }, statusCode: 401);
+        }
+        if (!SpendAssertion(login))
+        {
+            return Error(401, "The SAML response has been used");
         }
         var cookie = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
         onBoardingCookies[(user.Username, login.DeviceId ?? "")] = cookie;
@@ -171,7 +187,14 @@ internal sealed partial class ControllerApi(
             return failure;
         }
         var body = await ReadBody<EnterPasswordContract>(request);
-        if (body.Password is null || body.Password != caller.User.Password)
+        if (body.SamlResponse is not null)
+        {
+            if (ReadAssertion(body.SamlResponse, null) != caller.User || !usedAssertions.TryAdd(AssertionId(body.SamlResponse), 0))
+            {
+                return Error(401, "Invalid SAML response");
+            }
+        }
+        else if (body.Password is null || body.Password != caller.User.Password)
         {
             return Error(401, "Invalid password");
         }
@@ -241,19 +264,89 @@ internal sealed partial class ControllerApi(
         return Results.Json(new { });
     }
 
-    private static IResult Provider(IdentityProviderConfig provider)
+    // A SAML provider's redirectUrl is its sign-in page on this server.
+    private static IResult Provider(IdentityProviderConfig provider, HttpRequest request)
     {
+        var redirectUrl = provider?.Type == "Saml"
+            ? $"https://127.0.0.1:{request.HttpContext.Connection.LocalPort}/saml/{Uri.EscapeDataString(provider.Name)}"
+            : null;
         return provider is null
             ? Error(404, "Unknown identity provider")
-            : Results.Json(new { id = provider.Id, name = provider.Name, type = provider.Type, redirectUrl = (string)null });
+            : Results.Json(new { id = provider.Id, name = provider.Name, type = provider.Type, redirectUrl });
+    }
+
+    private IResult SamlPage(string provider, HttpRequest request)
+    {
+        if (config.FindProvider(provider) is not { Type: "Saml" } idp)
+        {
+            return Results.NotFound();
+        }
+        var relayState = WebUtility.HtmlEncode(request.Query["relayState"].FirstOrDefault() ?? "");
+        return Results.Content(
+            $"""
+            <html><body><form method="post" action="/saml/{Uri.EscapeDataString(idp.Name)}">
+            <input name="username"> <input name="password" type="password">
+            <input type="hidden" name="relayState" value="{relayState}"> <button>Sign in</button>
+            </form></body></html>
+            """, "text/html");
+    }
+
+    // Sends the browser back to the relay state with an assertion for the user.
+    private async Task<IResult> SamlSignIn(string provider, HttpRequest request)
+    {
+        if (config.FindProvider(provider) is not { Type: "Saml" } idp)
+        {
+            return Results.NotFound();
+        }
+        var form = request.HasFormContentType ? await request.ReadFormAsync() : FormCollection.Empty;
+        var user = config.FindUser(form["username"]);
+        string password = form["password"];
+        if (user is null || password is null || user.Password != password)
+        {
+            return Results.Content("<html><body>Invalid username or password</body></html>", "text/html", statusCode: 401);
+        }
+        string relayState = form["relayState"];
+        var assertion = tokens.SamlAssertion(user.Username, idp.Name);
+        return Results.Redirect(relayState + (relayState?.Contains('?') == true ? "&" : "?") + "SAMLResponse=" + Uri.EscapeDataString(assertion));
+    }
+
+    // The user of an unused, unexpired SAML assertion of this server for the provider (any SAML provider
+    // when null); else null.
+    private UserConfig ReadAssertion(string assertion, string provider)
+    {
+        if (tokens.Verify(assertion) is not { } payload || TokenIssuer.Text(payload, "aud") != "saml"
+            || TokenIssuer.Text(payload, "jti") is not { Length: > 0 } jti || usedAssertions.ContainsKey(jti)
+            || config.FindProvider(TokenIssuer.Text(payload, "idp")) is not { Type: "Saml" } idp
+            || (provider is not null && idp.Name != provider))
+        {
+            return null;
+        }
+        return config.FindUser(TokenIssuer.Text(payload, "sub"));
+    }
+
+    private static string AssertionId(string assertion)
+    {
+        return TokenIssuer.Text(Jwt.Parse(assertion), "jti");
+    }
+
+    // A SAML login's assertion is spent when a claims token is issued for it; false when it already was.
+    private bool SpendAssertion(LoginContract login)
+    {
+        return config.FindProvider(login.ProviderName)?.Type != "Saml" || usedAssertions.TryAdd(AssertionId(login.SamlResponse), 0);
     }
 
     private IResult CheckCredentials(LoginContract login, out UserConfig user)
     {
         user = null;
-        if (config.FindProvider(login.ProviderName) is null)
+        var provider = config.FindProvider(login.ProviderName);
+        if (provider is null)
         {
             return Error(401, "unknown identity provider");
+        }
+        if (provider.Type == "Saml")
+        {
+            user = ReadAssertion(login.SamlResponse, provider.Name);
+            return user is null ? Error(401, "Invalid or used SAML response") : null;
         }
         var candidate = config.FindUser(login.Username);
         if (candidate is null || login.Password is null || candidate.Password != login.Password)
@@ -302,6 +395,10 @@ internal sealed partial class ControllerApi(
 
     private IResult OtpInitialize(UserConfig user)
     {
+        if (IsPush(user))
+        {
+            return Results.Json(new { type = "Push", sendPassword = false, timeout = 30 });
+        }
         if (UserSecret(user) is not null)
         {
             return Results.Json(new { type = "Existing", inputType = "numeric", responseMessage = "Enter your one-time password" });
@@ -321,6 +418,56 @@ internal sealed partial class ControllerApi(
     private string UserSecret(UserConfig user)
     {
         return user.OtpSecret ?? confirmedSecrets.GetValueOrDefault(user.Username);
+    }
+
+    private static bool IsPush(UserConfig user)
+    {
+        return string.Equals(user.OtpType, "push", StringComparison.OrdinalIgnoreCase);
+    }
+
+    // For a push user (whatever the code) whether the push is approved within 30 s; else whether the code matches.
+    private async Task<bool> OtpAccepted(UserConfig user, string code, HttpRequest request)
+    {
+        if (!IsPush(user))
+        {
+            return OtpMatches(user, code);
+        }
+        var answer = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        pendingPushes[user.Username] = answer;
+        try
+        {
+            return await answer.Task.WaitAsync(TimeSpan.FromSeconds(30), request.HttpContext.RequestAborted);
+        }
+        catch (Exception e) when (e is TimeoutException or OperationCanceledException)
+        {
+            return false;
+        }
+        finally
+        {
+            pendingPushes.TryRemove(KeyValuePair.Create(user.Username, answer));
+        }
+    }
+
+    // The username of a pending push once there is one.
+    public async Task<string> WaitForPushAsync(TimeSpan timeout)
+    {
+        var deadline = DateTime.UtcNow + timeout;
+        string username;
+        while ((username = pendingPushes.Keys.FirstOrDefault()) is null)
+        {
+            if (DateTime.UtcNow >= deadline)
+            {
+                throw new TimeoutException("No push is pending");
+            }
+            await Task.Delay(20);
+        }
+        return username;
+    }
+
+    // False when no push of the user is pending.
+    public bool AnswerPush(string username, bool approve)
+    {
+        return pendingPushes.TryRemove(username ?? "", out var answer) && answer.TrySetResult(approve);
     }
 
     private bool OtpMatches(UserConfig user, string code)

@@ -1,5 +1,5 @@
-// Part of the stand-in for the collective's servers: the controller's claims tokens and entitlement
-// tokens (RS256 JWTs signed with the server's own key), computed from the data file.
+// Part of the stand-in for the collective's servers: the controller's claims tokens, entitlement
+// tokens and SAML assertions (RS256 JWTs signed with the server's own key), computed from the data file.
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -66,6 +66,27 @@ internal sealed class TokenIssuer(CollectiveConfig config, RSA signingKey, IRead
                 entitlements = site.Entitlements.Select(e => new { name = e.Name, policyNames = e.PolicyNames }),
             }, signingKey))
             .ToList();
+    }
+
+    // The SAML identity provider's assertion for the user: audience "saml", good for five minutes.
+    public string SamlAssertion(string username, string provider)
+    {
+        var issuedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        return Jwt.Create(new
+        {
+            jti = Guid.NewGuid().ToString(),
+            sub = username,
+            idp = provider,
+            aud = "saml",
+            iat = issuedAt,
+            exp = issuedAt + 300,
+        }, signingKey);
+    }
+
+    // The payload of a token signed with the server's key whose exp has not passed; else null.
+    public JsonElement? Verify(string token)
+    {
+        return Jwt.Verify(token, signingKey, DateTimeOffset.UtcNow);
     }
 
     // The caller of a claims token whose signature and expiry hold and whose user is in the file; else null.

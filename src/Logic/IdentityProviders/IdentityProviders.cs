@@ -12,6 +12,9 @@ public abstract class IdentityProvider
     public Guid Id { get; init; }
     public string Name { get; init; }
 
+    /// <summary>A renewed sign-in needs the user; otherwise the stored sign-in is sent again.</summary>
+    public virtual bool RequireUiAction => false;
+
     public abstract LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo);
 
     /// <summary>Forgets the provider's one-time sign-in token (such as a SAML response); removeStored also drops what it stored.</summary>
@@ -51,6 +54,8 @@ public class SamlProvider : IdentityProvider
 {
     public string RedirectUrl { get; set; }
     public string SamlResponse { get; set; }
+
+    public override bool RequireUiAction => true;
 
     public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) =>
         Fill(new SamlLoginContract { SamlResponse = SamlResponse }, deviceInfo);

@@ -6,6 +6,7 @@ using Shared.Client.App;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Cryptography;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Gateway.Factory;
 using Shared.Client.Logic.Components.Login;
@@ -48,6 +49,8 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
     private LogPackageHandler _logs;
     private ActionCenter _actions;
     private UserActionLifeCycleLogic _userActions;
+    private CredentialProvider _provider;
+    private ControllerLogic _controller;
 
     private async Task SignInAsync(string foreignVpnCertificate = null, bool userActions = false)
     {
@@ -66,7 +69,8 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         _api = new ControllerApi(storage, systemInformation, _certificates, _tokens, new Setup(storage), deviceClaims, new OverrideSrcIpProvider(), 10);
         _login = new ControllerLoginApi(_api, _certificates, storage, _tokens, false);
         _login.InitializeController(url, _server.CaFingerprint, "local", null, out var provider, out _, out _);
-        ((CredentialProvider)provider).Credentials = new Credentials("alice", "alice-password");
+        _provider = (CredentialProvider)provider;
+        _provider.Credentials = new Credentials("alice", "alice-password");
         await _login.LoginAsync(new LoginData { ControllerUrl = url, IdentityProvider = provider }, new AuthenticationDisplayMessages());
 
         _driver = new VpnDriverService();
@@ -77,6 +81,7 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         _actions = new ActionCenter();
         _userActions = new UserActionLifeCycleLogic(_actions, _api, provider);
         _sites = new SitesLogic(new GatewayLogicFactory(driverClient, _tokens, deviceClaims, _siteStatus, userActions ? _userActions : this, _logs));
+        _controller = new ControllerLogic(url, provider, _api, _userActions, _tokens, _certificates, _siteStatus, 3600);
         _siteStatus.UpdateSiteConfig();
     }
 
@@ -120,6 +125,7 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         {
             Assert.True(DateTime.UtcNow < end, "timed out");
             var now = Time.GetTimeInSecondsSinceStart();
+            await _controller.ProcessAsync(now);
             _vpnDriverLogic.Process(now);
             var changed = _siteStatus.GetSitesOnChange(out var sites);
             await _sites.SynchronizeSitesAsync(sites, changed, now);
@@ -203,15 +209,15 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
     }
 
     [Fact]
-    public async Task ARevokedClaimsTokenAsksForANewOne()
+    public async Task ARevokedClaimsTokenIsReplaced()
     {
         await SignInAsync();
         var session = await SessionAsync("gwA1");
 
-        _server.Gateway("gwA1").RevokeToken(_tokens.ClaimsToken.Info.TokenId);
+        var revoked = _tokens.ClaimsToken.Info.TokenId;
+        _server.Gateway("gwA1").RevokeToken(revoked);
         _tokens.AuthorizationData = _tokens.AuthorizationData;
-        await RunUntilAsync(() => _tokens.ClaimsTokenValidity == TokenValidity.Expired);
-        Assert.Equal(0, session.TokenUpdates);
+        await RunUntilAsync(() => session.ClaimsTokenId != revoked);
     }
 
     [Fact]
@@ -240,7 +246,6 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         await RunUntilAsync(() => _certificates.CertificationForceUpdate == CertificationForceUpdate.VpnCert &&
                                   _siteStatus.Sites.Statuses.Values.All(status => status.VpnErrorCode == VpnErrorCode.BadClientCertificate));
 
-        Assert.True(_api.UpdateVpnCertificate());
         await SessionAsync("gwA1");
     }
 
@@ -276,6 +281,31 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         await _actions.GetUserActionFromId("message-of-the-day").SubmitAsync();
         Assert.Equal("127.0.0.1: welcome", confirmed);
         await _userActions.RemoveRequestsAsync(typeof(PasswordExpirationAction));
+        Assert.Empty(_actions.GetPendingConsumerActions());
+    }
+
+    [Fact]
+    public async Task TheControllerTickRenewsTokensAndAsksTheUserWhenTheSignInIsRefused()
+    {
+        await SignInAsync(userActions: true);
+        var session = await SessionAsync("gwA1");
+        var claims = session.ClaimsTokenId;
+        await session.CallAsync("token-renewal-notification", new JsonObject { ["id"] = claims, ["timeLeft"] = 60 });
+        await RunUntilAsync(() => session.ClaimsTokenId != claims);
+        var entitlement = session.EntitlementTokenId;
+        await session.CallAsync("token-revocation", new JsonObject { ["id"] = entitlement, ["reason"] = "policy" });
+        await RunUntilAsync(() => session.EntitlementTokenId != entitlement);
+
+        _provider.Credentials = new Credentials("alice", "old-password");
+        claims = session.ClaimsTokenId;
+        await session.CallAsync("token-revocation", new JsonObject { ["id"] = claims, ["reason"] = "password changed" });
+        CredentialsLoginAction login = null;
+        await RunUntilAsync(() => (login = _actions.GetPendingConsumerActions().OfType<CredentialsLoginAction>().FirstOrDefault()) != null);
+        Assert.Equal("alice", login.Username);
+        login.Password = new SecureBytes("alice-password"u8.ToArray());
+        await login.SubmitAsync();
+        // While the claims token is expired the driver is closed, so the sites come back on new tunnels.
+        await SessionAsync("gwA1", s => s.ClaimsTokenId != claims);
         Assert.Empty(_actions.GetPendingConsumerActions());
     }
 }

@@ -6,6 +6,7 @@ using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Password;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.UserAction;
@@ -17,6 +18,17 @@ namespace Shared.Client.Logic.Components.UserAction;
 public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi controllerApi, IdentityProvider identityProvider)
     : IRemedyConsumer, IAsyncDisposable
 {
+    private ProviderHandler _providerHandler;
+    private TaskCompletionSource _tokenRenewal;
+
+    public ProviderHandler CreateProviderHandler(IdentityProvider provider)
+    {
+        return _providerHandler = new ProviderHandlerFactory(actionCenter).CreateProviderHandler(provider);
+    }
+
+    /// <summary>Completes when no interactive renewal is pending.</summary>
+    public Task TokenRenewalResultAsync() => _tokenRenewal?.Task ?? Task.CompletedTask;
+
     public async Task ConsumeAsync(IEnumerable<IConsumable> consumables)
     {
         var pending = consumables.ToList();
@@ -40,6 +52,8 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
             case RemedyEnterPassword remedy when ProviderOf(remedy.RemedyProperties) is CredentialProvider:
                 return RequestAsync(new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, remedy.GroupId),
                     action => Task.FromResult(ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy.RemedyProperties, Password = action.Password })));
+            case TokenRenewalConsumable renewal:
+                return RenewTokenAsync(renewal);
             case PasswordWarningConsumable warning:
                 return ReplaceAsync(new PasswordExpirationAction(warning.Message, warning.Expires));
             case MotdConsumable motd:
@@ -52,6 +66,17 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
                 Log.Warn($"'{consumable.GetType().Name}' is not supported.");
                 return Task.CompletedTask;
         }
+    }
+
+    private Task RenewTokenAsync(TokenRenewalConsumable renewal)
+    {
+        var tokenRenewal = _tokenRenewal = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        return _providerHandler.RenewTokenAsync(() =>
+        {
+            renewal.OnRenewed();
+            tokenRenewal.TrySetResult();
+            return Task.CompletedTask;
+        }, null, false, false);
     }
 
     public async Task RemoveRequestsAsync(Type actionType)

@@ -1,3 +1,4 @@
+using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Controller.Contracts;
 
 namespace Shared.Client.Logic.Components.UserAction.Types;
@@ -48,4 +49,21 @@ public interface IAuthenticationsAction
     bool RememberMe { get; set; }
     bool UseStoredCredentials { get; set; }
     bool AutoLoginOngoing { get; set; }
+}
+
+/// <summary>The user is to sign in again through the identity provider; onRenewed follows a completed sign-in.</summary>
+public class TokenRenewalConsumable(Action onRenewed) : Interfaces.IConsumable
+{
+    public Action OnRenewed { get; } = onRenewed;
+}
+
+/// <summary>A renewed sign-in asks for a second factor; the callbacks tell how it ended.</summary>
+public class RenewalMfaConsumable(string otpMessage, Func<PostAuthenticationResponse, Task> onNewClaimsToken, Action onAuthenticationExpired,
+    Action onFailure, Func<Task> onCollectiveFailover) : Interfaces.IConsumable
+{
+    public string OtpMessage { get; } = otpMessage;
+    public Func<PostAuthenticationResponse, Task> OnNewClaimsToken { get; } = onNewClaimsToken;
+    public Action OnAuthenticationExpired { get; } = onAuthenticationExpired;
+    public Action OnFailure { get; } = onFailure;
+    public Func<Task> OnCollectiveFailover { get; } = onCollectiveFailover;
 }
