@@ -345,6 +345,11 @@ internal sealed partial class ControllerApi(
         }
         if (provider.Type == "Saml")
         {
+            if (string.IsNullOrEmpty(login.SamlResponse))
+            {
+                // No response yet: the user is to sign in with the identity provider first.
+                return Error(303, "Sign in with the identity provider");
+            }
             user = ReadAssertion(login.SamlResponse, provider.Name);
             return user is null ? Error(401, "Invalid or used SAML response") : null;
         }

@@ -1,6 +1,7 @@
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 
@@ -41,9 +42,12 @@ public abstract class IdentityProvider
 }
 
 /// <summary>Signs in with a username and password.</summary>
-public class CredentialProvider : IdentityProvider
+public class CredentialProvider : IdentityProvider, IRememberMe
 {
     public Credentials Credentials { get; set; }
+
+    /// <summary>The credentials sign in again without asking.</summary>
+    public bool RememberMe { get; set; }
 
     public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) =>
         Fill(new CredentialsLoginContract { Username = Credentials?.Username, Password = Credentials?.Password }, deviceInfo);
@@ -53,15 +57,20 @@ public class CredentialProvider : IdentityProvider
 public class SamlProvider : IdentityProvider
 {
     public string RedirectUrl { get; set; }
-    public string SamlResponse { get; set; }
+
+    /// <summary>The identity provider's response; empty until the user signed in in the browser.</summary>
+    public string Token { get; set; }
+
+    /// <summary>The user, when the controller named it for an on-boarding.</summary>
+    public string Username { get; set; }
 
     public override bool RequireUiAction => true;
 
     public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) =>
-        Fill(new SamlLoginContract { SamlResponse = SamlResponse }, deviceInfo);
+        Fill(new SamlLoginContract { SamlResponse = Token }, deviceInfo);
 
     public override void DiscardToken(bool removeStored = false)
     {
-        SamlResponse = null;
+        Token = null;
     }
 }

@@ -17,9 +17,12 @@ public static class ControllerOnBoarding
     /// <summary>Null for a provider that names no user before signing in.</summary>
     public static string DistinguishedOnBoardingCookieKey(string caCertificate, IdentityProvider provider, DeviceInfo deviceInfo)
     {
-        return provider is CredentialProvider { Credentials.Username: { Length: > 0 } username }
-            ? DistinguishedOnBoardingCookieKey(caCertificate, username, deviceInfo)
-            : null;
+        return provider switch
+        {
+            CredentialProvider { Credentials.Username: { Length: > 0 } username } => DistinguishedOnBoardingCookieKey(caCertificate, username, deviceInfo),
+            SamlProvider { Username: { Length: > 0 } username } => DistinguishedOnBoardingCookieKey(caCertificate, username, deviceInfo),
+            _ => null
+        };
     }
 
     public static string DistinguishedOnBoardingCookieKey(string caCertificate, string username, DeviceInfo deviceInfo)

@@ -18,3 +18,9 @@ public class Setup(ISecureStorage secureStorage)
         }
     }
 }
+
+public enum ProfileSwitching
+{
+    Switching,
+    Done
+}

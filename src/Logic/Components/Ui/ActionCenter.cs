@@ -10,6 +10,7 @@ public class ActionCenter : IActionCenter
 
     public event Func<Task> OnPendingConsumerActionsUpdatedAsync;
     public event Action<string, string> OnMessageOfTheDayConfirmed;
+    public event Action<string, Guid?> OnSendSamlLink;
 
     public Task RequestNewInputAsync(IAction action)
     {
@@ -52,6 +53,11 @@ public class ActionCenter : IActionCenter
     public void ConfirmMessageOfTheDay(string collective, string message)
     {
         OnMessageOfTheDayConfirmed?.Invoke(collective, message);
+    }
+
+    public void SendSamlLink(string url, Guid? liveAppInstance)
+    {
+        OnSendSamlLink?.Invoke(url, liveAppInstance);
     }
 
     public Task CleanUpAsync()

@@ -1,5 +1,8 @@
 using System;
 using System.Threading.Tasks;
+using Shared.Client.App;
+using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
@@ -25,6 +28,14 @@ namespace Shared.Client.Logic.Components.Login.Handler
         /// failed validation as final instead of starting another sign-in.
         /// </summary>
         private bool _tryProviderLogin;
+
+        public ConnectSamlLoginHandler(IActionCenter actionCenter, LoginData loginData, IControllerLoginApi controllerLoginApi, AppSettings appSettings,
+            ProviderHandlerFactory providerHandlerFactory)
+            : base(actionCenter, loginData, controllerLoginApi, appSettings)
+        {
+            _providerHandlerFactory = providerHandlerFactory;
+            _samlProvider = (SamlProvider)loginData.IdentityProvider;
+        }
 
         protected override async Task HandleCancelAsync(ExternalLoginAction action)
         {

@@ -22,11 +22,15 @@ public interface IActionCenter
     event Func<Task> OnPendingConsumerActionsUpdatedAsync;
     event Action<string, string> OnMessageOfTheDayConfirmed;
 
+    /// <summary>A sign-in link for the browser, for the UI instance that asked or for any.</summary>
+    event Action<string, Guid?> OnSendSamlLink;
+
     /// <summary>Adds the action, or tells that it changed.</summary>
     Task RequestNewInputAsync(IAction action);
     Task RemoveRequestAsync(IAction action, bool notify);
     List<IAction> GetPendingConsumerActions();
     IUserAction GetUserActionFromId(string id);
     void ConfirmMessageOfTheDay(string collective, string message);
+    void SendSamlLink(string url, Guid? liveAppInstance);
     Task CleanUpAsync();
 }

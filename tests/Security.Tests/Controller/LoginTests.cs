@@ -1,0 +1,164 @@
+using Collective;
+using Shared.Base.Types;
+using Shared.Client.App;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Resources;
+using Shared.Cryptography;
+
+namespace Security.Tests.Controller;
+
+/// <summary>Sign-in through the login logic and its handlers, answered through the action center, against the stand-in collective.</summary>
+public sealed class LoginTests : IAsyncDisposable
+{
+    private readonly string _directory = Directory.CreateTempSubdirectory().FullName;
+    private readonly ActionCenter _actions = new();
+    private CollectiveServer _server;
+    private TokenProvider _tokens;
+    private ControllerLoginApi _login;
+    private LoginData _loginData;
+    private LoginLogic _loginLogic;
+    private AppSettings _appSettings;
+    private bool _signedIn;
+
+    private async Task StartAsync(string providerName)
+    {
+        var config = CollectiveServer.LoadConfig(Path.Combine(AppContext.BaseDirectory, "collective.json"));
+        _server = await CollectiveServer.StartAsync(config, Path.Combine(_directory, "collective"));
+        var storage = new JsonSecureStorage(Path.Combine(_directory, "secure.json"));
+        _tokens = new TokenProvider();
+        var certificates = new CertificateProvider(storage, _tokens);
+        var systemInformation = new SystemInformationProvider();
+        var api = new ControllerApi(storage, systemInformation, certificates, _tokens, new Setup(storage),
+            new DeviceClaimsHandler(systemInformation), new OverrideSrcIpProvider(), 10);
+        _login = new ControllerLoginApi(api, certificates, storage, _tokens, false);
+        var url = new ControllerUrl(_server.ControllerUrl);
+        _login.InitializeController(url, _server.CaFingerprint, providerName, null, out var provider, out _, out _);
+        _loginData = new LoginData { ControllerUrl = url, IdentityProvider = provider };
+        _appSettings = new AppSettings(new Setup(storage));
+        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_loginLogic != null)
+        {
+            await _loginLogic.DisposeAsync();
+        }
+        _login?.Dispose();
+        if (_server != null)
+        {
+            await _server.DisposeAsync();
+        }
+        Directory.Delete(_directory, true);
+    }
+
+    private async Task RunUntilAsync(Func<bool> condition)
+    {
+        var end = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+            _signedIn |= await _loginLogic.ProcessAsync(null, false, Time.GetTimeInSecondsSinceStart());
+            await Task.Delay(20);
+        }
+    }
+
+    private async Task<T> ActionAsync<T>() where T : class
+    {
+        T action = null;
+        await RunUntilAsync(() => (action = _actions.GetPendingConsumerActions().OfType<T>().FirstOrDefault()) != null);
+        return action;
+    }
+
+    [Fact]
+    public async Task CredentialsSignInRetriesAfterAWrongPasswordAndIsRemembered()
+    {
+        await StartAsync("local");
+        var form = await ActionAsync<CredentialsLoginAction>();
+        form.Username = "alice";
+        form.Password = new SecureBytes("guess"u8.ToArray());
+        await form.SubmitWithLinksAsync();
+        await RunUntilAsync(() => form.ErrorMessage != null);
+        Assert.Equal(DisplayMessages.AuthenticationFailed, form.ErrorMessage.Message);
+        Assert.Null(_tokens.ClaimsToken);
+
+        await form.CancelAsync();
+        Assert.False(form.Authenticating);
+        form.Password = new SecureBytes("alice-password"u8.ToArray());
+        form.RememberMe = true;
+        await form.SubmitWithLinksAsync();
+        await RunUntilAsync(() => _signedIn);
+        Assert.Equal("alice", _tokens.ClaimsToken.Info.Username);
+        Assert.Empty(_actions.GetPendingConsumerActions());
+
+        _signedIn = false;
+        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true);
+        Assert.True(await _loginLogic.ProcessAsync(null, false, Time.GetTimeInSecondsSinceStart()));
+        Assert.Empty(_actions.GetPendingConsumerActions());
+    }
+
+    [Fact]
+    public async Task OnBoardingAsksForACodeAndForAPushApproval()
+    {
+        await StartAsync("local");
+        var form = await ActionAsync<CredentialsLoginAction>();
+        form.Username = "bob";
+        form.Password = new SecureBytes("bob-password"u8.ToArray());
+        await form.SubmitAsync();
+        var otp = await ActionAsync<OnBoardingOtpLoginAction>();
+        otp.Otp = "000000";
+        await otp.SubmitAsync();
+        await RunUntilAsync(() => otp.ErrorMessage != null);
+        otp.Otp = Totp.Code("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow);
+        await otp.SubmitAsync();
+        await RunUntilAsync(() => _signedIn);
+        Assert.Equal("bob", _tokens.ClaimsToken.Info.Username);
+
+        _signedIn = false;
+        _tokens.CleanUp();
+        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => false);
+        form = await ActionAsync<CredentialsLoginAction>();
+        form.Username = "dave";
+        form.Password = new SecureBytes("dave-password"u8.ToArray());
+        await form.SubmitAsync();
+        var push = await ActionAsync<OnBoardingOtpLoginAction>();
+        Assert.True(push.Push);
+        await push.SubmitAsync();
+        var ticking = Task.Run(() => RunUntilAsync(() => _signedIn));
+        _server.AnswerPush(await _server.WaitForPushAsync(), true);
+        await ticking;
+        Assert.Equal("dave", _tokens.ClaimsToken.Info.Username);
+    }
+
+    [Fact]
+    public async Task SamlSignInGoesThroughTheBrowser()
+    {
+        await StartAsync("sso");
+        string link = null;
+        _actions.OnSendSamlLink += (url, _) => link = url;
+        var form = await ActionAsync<ExternalLoginAction>();
+        await form.SubmitAsync();
+        await RunUntilAsync(() => link != null);
+        Assert.True(form.LoginInProgress);
+
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        var relayState = Uri.UnescapeDataString(link.Split("relayState=")[1]);
+        var signIn = await browser.PostAsync(link.Split('?')[0], new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["username"] = "alice", ["password"] = "alice-password", ["relayState"] = relayState
+        }));
+        Assert.Equal(System.Net.HttpStatusCode.Redirect, signIn.StatusCode);
+        await browser.GetAsync(signIn.Headers.Location);
+
+        await RunUntilAsync(() => _signedIn);
+        Assert.Equal("alice", _tokens.ClaimsToken.Info.Username);
+    }
+}
