@@ -194,6 +194,14 @@ internal sealed partial class ControllerApi(
                 return Error(401, "Invalid SAML response");
             }
         }
+        else if (body.ProviderId is null)
+        {
+            // A remedy of no identity provider asks for a reason: any text answers it.
+            if (string.IsNullOrWhiteSpace(body.Password))
+            {
+                return Error(400, "A reason is required");
+            }
+        }
         else if (body.Password is null || body.Password != caller.User.Password)
         {
             return Error(401, "Invalid password");

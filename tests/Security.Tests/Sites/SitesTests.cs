@@ -278,6 +278,29 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         Assert.Null(_actions.GetUserActionFromId("a2"));
         await RunUntilAsync(() => session.ClaimsTokenId != claimsTokenId);
 
+        await session.CallAsync("remedy-actions-one-of", new JsonObject
+        {
+            ["groupId"] = "g1", ["displayName"] = "Second factor",
+            ["actions"] = new JsonArray(
+                new JsonObject { ["type"] = "otp-authentication", ["message"] = "Code", ["providerId"] = "5d5b7a3c-1111-4c1e-9a53-0c7e0a000001", ["claimSuffix"] = "otp", ["actionIdentifier"] = "a3" },
+                new JsonObject { ["type"] = "reason", ["message"] = "Why?", ["claimSuffix"] = "why", ["actionIdentifier"] = "a4" })
+        });
+        var otp = (OtpAction)_actions.GetUserActionFromId("a3");
+        otp.Otp = "000000";
+        await otp.SubmitAsync();
+        Assert.NotNull(otp.ErrorMessage);
+        claimsTokenId = session.ClaimsTokenId;
+        otp.Otp = Collective.Totp.Code(otp.Secret, DateTimeOffset.UtcNow);
+        await otp.SubmitAsync();
+        Assert.Null(_actions.GetUserActionFromId("a4"));
+        await RunUntilAsync(() => session.ClaimsTokenId != claimsTokenId);
+
+        await session.CallAsync("reason", new JsonObject { ["message"] = "Why?", ["claimSuffix"] = "why", ["actionIdentifier"] = "a5" });
+        var reason = (ReasonAction)_actions.GetUserActionFromId("a5");
+        reason.Reason = "maintenance";
+        await reason.SubmitAsync();
+        Assert.Null(_actions.GetUserActionFromId("a5"));
+
         await _actions.GetUserActionFromId("message-of-the-day").SubmitAsync();
         Assert.Equal("127.0.0.1: welcome", confirmed);
         await _userActions.RemoveRequestsAsync(typeof(PasswordExpirationAction));

@@ -4,7 +4,9 @@ using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Components.UserAction.Types.Password;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Debug;
@@ -52,6 +54,13 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
             case RemedyEnterPassword remedy when ProviderOf(remedy.RemedyProperties) is CredentialProvider:
                 return RequestAsync(new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, remedy.GroupId),
                     action => Task.FromResult(ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy.RemedyProperties, Password = action.Password })));
+            case RemedyOtp remedy:
+                return RequestOtpAsync(remedy);
+            case RemedyReason remedy:
+                return RequestAsync(new ReasonAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, remedy.GroupId),
+                    action => Task.FromResult(ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy.RemedyProperties, Password = action.Reason })));
+            case RenewalMfaConsumable mfa:
+                return RequestRenewalMfaAsync(mfa);
             case TokenRenewalConsumable renewal:
                 return RenewTokenAsync(renewal);
             case PasswordWarningConsumable warning:
@@ -65,6 +74,72 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
             default:
                 Log.Warn($"'{consumable.GetType().Name}' is not supported.");
                 return Task.CompletedTask;
+        }
+    }
+
+    private Task RequestOtpAsync(RemedyOtp remedy)
+    {
+        var provider = ProviderOf(remedy.RemedyProperties);
+        if (!controllerApi.InitializeOtpSeed(provider, remedy.RemedyProperties.ProviderId, out var seed))
+        {
+            Log.Warn($"No one-time password can be asked for '{remedy.RemedyProperties}'.");
+            return Task.CompletedTask;
+        }
+        var action = new OtpAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, remedy.GroupId)
+        {
+            Secret = (seed as SecretOtp)?.Secret,
+            Push = seed is PushOtp
+        };
+        return RequestAsync(action, async answered =>
+        {
+            var information = new OtpRequestInformation
+            {
+                RemedyProperties = remedy.RemedyProperties, Otp = answered.Otp, State = (seed as RadiusChallenge)?.State, Push = seed is PushOtp,
+                SendPassword = (seed as PushOtp)?.SendPassword ?? false, FIDO2 = seed is FIDO2Otp, Timeout = (seed as OtpSeedWithTimeout)?.Timeout ?? 0
+            };
+            return await AnswerAsync(answered, () => controllerApi.ValidateOtpAsync(provider, information, () => false)).ConfigureAwait(false);
+        });
+    }
+
+    /// <summary>A renewed sign-in that asks for a second factor: the answer completes the sign-in.</summary>
+    private Task RequestRenewalMfaAsync(RenewalMfaConsumable mfa)
+    {
+        IOtpSeed seed;
+        try
+        {
+            seed = controllerApi.InitializeOnBoardingOtpSeed(identityProvider);
+        }
+        catch (ErrorMessageException e)
+        {
+            Log.Warn($"The second factor can't be asked for: {e.Message}");
+            mfa.OnAuthenticationExpired();
+            return Task.CompletedTask;
+        }
+        var action = new OtpAction(null, mfa.OtpMessage, null, null) { Secret = (seed as SecretOtp)?.Secret, Push = seed is PushOtp };
+        return RequestAsync(action, answered => AnswerAsync(answered, async () =>
+        {
+            var response = await controllerApi.ValidateOnBoardingOtpAsync(identityProvider, seed, answered.Otp, () => false).ConfigureAwait(false);
+            await mfa.OnNewClaimsToken(response).ConfigureAwait(false);
+        }));
+    }
+
+    /// <summary>A refused answer is shown on the action for another try.</summary>
+    private static async Task<bool> AnswerAsync(ProcessingAction action, Func<Task> answerAsync)
+    {
+        action.RemoveErrorMessage();
+        try
+        {
+            await answerAsync().ConfigureAwait(false);
+            return true;
+        }
+        catch (ErrorMessageException e)
+        {
+            action.ErrorMessage = e.ErrorMessage;
+            return false;
+        }
+        finally
+        {
+            action.Processing = false;
         }
     }
 

@@ -43,6 +43,15 @@ public abstract class UserAction : IUserAction
 /// <summary>An action that shows a busy state while its answer is processed, and an error when it fails.</summary>
 public abstract class ProcessingAction : UserAction
 {
+    protected ProcessingAction()
+    {
+    }
+
+    protected ProcessingAction(string id, string message, string provider, string groupId, bool isError)
+        : base(id, message, provider, groupId, isError)
+    {
+    }
+
     public bool Processing { get; set; }
     public ErrorMessage ErrorMessage { get; set; }
     public ErrorMessage LogoutErrorMessage { get; set; }
