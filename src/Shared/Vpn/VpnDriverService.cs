@@ -113,7 +113,18 @@ public sealed class VpnDriverService : ITextCommunicationFactory
         public void Deploy(SiteConfig siteConfig)
         {
             var deployment = SiteConfigToDeploy.ConvertToDeployment(siteConfig);
-            new Thread(() => service._device.Deploy(deployment, siteConfig.Certificate, siteConfig.CaCertificate)) { IsBackground = true }.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    service._device.Deploy(deployment, siteConfig.Certificate, siteConfig.CaCertificate);
+                }
+                catch (Exception e)
+                {
+                    Log.Error($"Deploy failed: {e}");
+                    service.Notify("error", VpnErrorCode.ConnectionFailed, e.Message);
+                }
+            }) { IsBackground = true }.Start();
         }
 
         [JsonRpcMethod("undeploy")]
