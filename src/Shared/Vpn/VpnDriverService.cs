@@ -21,6 +21,7 @@ public sealed class VpnDriverService : ITextCommunicationFactory
     private readonly ProxyVpnDevice _device;
     private readonly List<JsonRpc> _clients = new();
     private readonly HashSet<string> _rejectedSites = new();
+    private readonly object _undeployLock = new();
     private object[] _status;
 
     public VpnDriverService(IProxyAutoConfig proxyAutoConfig = null)
@@ -117,6 +118,10 @@ public sealed class VpnDriverService : ITextCommunicationFactory
             {
                 try
                 {
+                    // An undeploy still tearing the sites down finishes first.
+                    lock (service._undeployLock)
+                    {
+                    }
                     service._device.Deploy(deployment, siteConfig.Certificate, siteConfig.CaCertificate);
                 }
                 catch (Exception e)
@@ -128,7 +133,13 @@ public sealed class VpnDriverService : ITextCommunicationFactory
         }
 
         [JsonRpcMethod("undeploy")]
-        public void UnDeploy() => service._device.Logout();
+        public void UnDeploy()
+        {
+            lock (service._undeployLock)
+            {
+                service._device.Logout();
+            }
+        }
 
         [JsonRpcMethod("disconnect")]
         public void Disconnect(JsonElement disconnectedGateway)

@@ -149,14 +149,7 @@ public sealed class LoginTests : IAsyncDisposable
         await RunUntilAsync(() => link != null);
         Assert.True(form.LoginInProgress);
 
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
-        var relayState = Uri.UnescapeDataString(link.Split("relayState=")[1]);
-        var signIn = await browser.PostAsync(link.Split('?')[0], new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["username"] = "alice", ["password"] = "alice-password", ["relayState"] = relayState
-        }));
-        Assert.Equal(System.Net.HttpStatusCode.Redirect, signIn.StatusCode);
-        await browser.GetAsync(signIn.Headers.Location);
+        await Browser.SignInAsync(link, "alice", "alice-password");
 
         await RunUntilAsync(() => _signedIn);
         Assert.Equal("alice", _tokens.ClaimsToken.Info.Username);

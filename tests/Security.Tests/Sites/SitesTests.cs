@@ -301,6 +301,17 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         await reason.SubmitAsync();
         Assert.Null(_actions.GetUserActionFromId("a5"));
 
+        string link = null;
+        _actions.OnSendSamlLink += (url, _) => link = url;
+        await session.CallAsync("password-authentication", new JsonObject
+        {
+            ["message"] = "Sign in again", ["providerId"] = "5d5b7a3c-2222-4c1e-9a53-0c7e0a000002", ["claimSuffix"] = "sso", ["actionIdentifier"] = "a6"
+        });
+        await Assert.IsType<EnterPasswordExternalAction>(_actions.GetUserActionFromId("a6")).SubmitAsync();
+        claimsTokenId = session.ClaimsTokenId;
+        await Controller.Browser.SignInAsync(link, "alice", "alice-password");
+        await RunUntilAsync(() => _actions.GetUserActionFromId("a6") == null && session.ClaimsTokenId != claimsTokenId);
+
         await _actions.GetUserActionFromId("message-of-the-day").SubmitAsync();
         Assert.Equal("127.0.0.1: welcome", confirmed);
         await _userActions.RemoveRequestsAsync(typeof(PasswordExpirationAction));

@@ -51,6 +51,8 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
         {
             case RemedyDisplayMessage remedy:
                 return RequestAsync(new DisplayMessageAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId), _ => Task.FromResult(true));
+            case RemedyEnterPassword remedy when ProviderOf(remedy.RemedyProperties) is SamlProvider samlProvider:
+                return RequestExternalPasswordAsync(remedy, samlProvider);
             case RemedyEnterPassword remedy when ProviderOf(remedy.RemedyProperties) is CredentialProvider:
                 return RequestAsync(new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, remedy.GroupId),
                     action => Task.FromResult(ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy.RemedyProperties, Password = action.Password })));
@@ -63,8 +65,16 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
                 return RequestRenewalMfaAsync(mfa);
             case TokenRenewalConsumable renewal:
                 return RenewTokenAsync(renewal);
+            case ProfileConfigurationUpdateConsumable update:
+                return ReplaceAsync(new ProfileConfigurationUpdateAction(), async _ =>
+                {
+                    await update.ApplyProfileConfiguration().ConfigureAwait(false);
+                    return true;
+                });
+            case UnsupportedShortcutConsumable shortcut:
+                return RequestAsync(new UnsupportedShortcutAction(shortcut.Source), _ => Task.FromResult(true));
             case PasswordWarningConsumable warning:
-                return ReplaceAsync(new PasswordExpirationAction(warning.Message, warning.Expires));
+                return ReplaceAsync(new PasswordExpirationAction(warning.Message, warning.Expires), _ => Task.FromResult(true));
             case MotdConsumable motd:
                 return RequestAsync(new MessageOfTheDayAction(motd.Collective, motd.Message), action =>
                 {
@@ -169,10 +179,10 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
         await RemoveRequestsAsync(typeof(Ui.ProviderActions.UserAction)).ConfigureAwait(false);
     }
 
-    private async Task ReplaceAsync<T>(T action) where T : Ui.ProviderActions.UserAction
+    private async Task ReplaceAsync<T>(T action, Func<T, Task<bool>> answerAsync) where T : Ui.ProviderActions.UserAction
     {
         await RemoveRequestsAsync(typeof(T)).ConfigureAwait(false);
-        await RequestAsync(action, _ => Task.FromResult(true)).ConfigureAwait(false);
+        await RequestAsync(action, answerAsync).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -183,19 +193,43 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
     {
         action.OnUserInputAsync += async () =>
         {
-            if (!await answerAsync(action).ConfigureAwait(false))
+            if (await answerAsync(action).ConfigureAwait(false))
             {
-                return;
-            }
-            var answered = actionCenter.GetPendingConsumerActions().OfType<Ui.ProviderActions.UserAction>()
-                .Where(pending => pending == action || (action.GroupId != null && pending.GroupId == action.GroupId));
-            foreach (var pending in answered)
-            {
-                await actionCenter.RemoveRequestAsync(pending, true).ConfigureAwait(false);
+                await RemoveAnsweredAsync(action).ConfigureAwait(false);
             }
         };
         action.OnCancelAsync += () => actionCenter.RemoveRequestAsync(action, true);
         return actionCenter.RequestNewInputAsync(action);
+    }
+
+    private async Task RemoveAnsweredAsync(Ui.ProviderActions.UserAction action)
+    {
+        var answered = actionCenter.GetPendingConsumerActions().OfType<Ui.ProviderActions.UserAction>()
+            .Where(pending => pending == action || (action.GroupId != null && pending.GroupId == action.GroupId));
+        foreach (var pending in answered)
+        {
+            await actionCenter.RemoveRequestAsync(pending, true).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>The password of a browser sign-in: the action is answered when the identity provider's response comes back.</summary>
+    private Task RequestExternalPasswordAsync(RemedyEnterPassword remedy, SamlProvider provider)
+    {
+        var action = new EnterPasswordExternalAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, provider.Name, remedy.GroupId);
+        var handler = new ProviderHandlerFactory(actionCenter).CreateProviderHandler(provider);
+        return RequestAsync(action, async _ =>
+        {
+            await handler.RenewTokenAsync(async () =>
+            {
+                var information = new EnterPasswordInfo { RemedyProperties = remedy.RemedyProperties, SamlToken = provider.Token };
+                provider.DiscardToken();
+                if (ValidateEnterPassword(information))
+                {
+                    await RemoveAnsweredAsync(action).ConfigureAwait(false);
+                }
+            }, null, false, false).ConfigureAwait(false);
+            return false;
+        });
     }
 
     private bool ValidateEnterPassword(EnterPasswordInfo info)

@@ -67,3 +67,15 @@ public class RenewalMfaConsumable(string otpMessage, Func<PostAuthenticationResp
     public Action OnFailure { get; } = onFailure;
     public Func<Task> OnCollectiveFailover { get; } = onCollectiveFailover;
 }
+
+/// <summary>A profile configuration the controller pushed; it is applied once the user confirms it.</summary>
+public class ProfileConfigurationUpdateConsumable(Func<Task> applyProfileConfiguration) : Interfaces.IConsumable
+{
+    public Func<Task> ApplyProfileConfiguration { get; } = applyProfileConfiguration;
+}
+
+/// <summary>An application shortcut of the given source could not be launched.</summary>
+public class UnsupportedShortcutConsumable(string source) : Interfaces.IConsumable
+{
+    public string Source { get; } = source;
+}
