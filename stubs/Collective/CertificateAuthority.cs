@@ -61,6 +61,18 @@ internal sealed class CertificateAuthority
         return Sign(request, notBefore, notBefore.AddDays(30));
     }
 
+    // A PKCS#12 (exported with the password, none when null or empty) of a new RSA 2048 key and its client
+    // certificate for CN={commonName}.
+    public byte[] IssueClientPkcs12(string commonName, string password)
+    {
+        using var key = RSA.Create(2048);
+        var subject = new X500DistinguishedNameBuilder();
+        subject.AddCommonName(commonName);
+        using var certificate = IssueClientCertificate(key, subject.Build());
+        using var withKey = certificate.CopyWithPrivateKey(key);
+        return withKey.Export(X509ContentType.Pkcs12, string.IsNullOrEmpty(password) ? null : password);
+    }
+
     private void AddEndEntityExtensions(CertificateRequest request, string usage)
     {
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));

@@ -102,6 +102,13 @@ public sealed class CollectiveServer : IAsyncDisposable
         return server;
     }
 
+    // A PKCS#12 of a key and a client certificate of the collective CA for CN={username}, valid from a day ago
+    // for 30 days, exported with the password (none when null or empty): the user's certificate sign-in.
+    public byte[] IssueUserCertificate(string username, string password)
+    {
+        return authority.IssueClientPkcs12(username, password);
+    }
+
     // Rotates the CA: from now on the controller's TLS certificate is issued by the next CA.
     public void RotateCa()
     {

@@ -18,6 +18,15 @@ internal sealed class LoginContract
     public string Hostname { get; set; }
     public string OnBoardingCookie { get; set; }
     public OtpContract Otp { get; set; }
+    public SignedDataContract SignedData { get; set; }
+}
+
+// Data (text) signed with the key of a certificate: the signature and the certificate (DER) in base64.
+internal sealed class SignedDataContract
+{
+    public string Data { get; set; }
+    public string Signature { get; set; }
+    public string Certificate { get; set; }
 }
 
 internal sealed class OtpContract
@@ -45,7 +54,7 @@ internal sealed class EnterPasswordContract
     public string ClaimSuffix { get; set; }
     public string SamlResponse { get; set; }
     public string IdToken { get; set; }
-    public string SignedData { get; set; }
+    public SignedDataContract SignedData { get; set; }
     public string Password { get; set; }
     public string ProviderId { get; set; }
 }

@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -194,6 +195,13 @@ internal sealed partial class ControllerApi(
                 return Error(401, "Invalid SAML response");
             }
         }
+        else if (body.SignedData is not null && body.Password is null)
+        {
+            if (SignedDataUser(body.SignedData, null) != caller.User)
+            {
+                return Error(401, "Invalid certificate sign-in");
+            }
+        }
         else if (body.ProviderId is null)
         {
             // A remedy of no identity provider asks for a reason: any text answers it.
@@ -361,6 +369,11 @@ internal sealed partial class ControllerApi(
             user = ReadAssertion(login.SamlResponse, provider.Name);
             return user is null ? Error(401, "Invalid or used SAML response") : null;
         }
+        if (provider.Type == "Certificate")
+        {
+            user = SignedDataUser(login.SignedData, login.DeviceId ?? "");
+            return user is null ? Error(401, "Invalid certificate sign-in") : null;
+        }
         var candidate = config.FindUser(login.Username);
         if (candidate is null || login.Password is null || candidate.Password != login.Password)
         {
@@ -368,6 +381,42 @@ internal sealed partial class ControllerApi(
         }
         user = candidate;
         return null;
+    }
+
+    // The user named by the CN of a certificate of the collective CA (or the next CA) whose key signed
+    // (RSA PKCS#1 SHA-256) the data "{deviceId}:{unix seconds}" within 300 s of now; any device id when
+    // deviceId is null. Else null.
+    private UserConfig SignedDataUser(SignedDataContract signed, string deviceId)
+    {
+        var separator = signed?.Data?.LastIndexOf(':') ?? -1;
+        if (separator < 0 || signed.Signature is null || signed.Certificate is null
+            || (deviceId is not null && signed.Data[..separator] != deviceId)
+            || !long.TryParse(signed.Data[(separator + 1)..], out var seconds)
+            || Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - seconds) > 300)
+        {
+            return null;
+        }
+        try
+        {
+            using var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(signed.Certificate));
+            using var chain = new X509Chain();
+            chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            chain.ChainPolicy.CustomTrustStore.Add(ca.Certificate);
+            if (nextCa is not null)
+            {
+                chain.ChainPolicy.CustomTrustStore.Add(nextCa.Certificate);
+            }
+            using var key = certificate.GetRSAPublicKey();
+            return chain.Build(certificate) && key is not null && key.VerifyData(Encoding.UTF8.GetBytes(signed.Data),
+                    Convert.FromBase64String(signed.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                ? config.FindUser(certificate.GetNameInfo(X509NameType.SimpleName, false))
+                : null;
+        }
+        catch (Exception e) when (e is FormatException or CryptographicException)
+        {
+            return null;
+        }
     }
 
     private IResult Authenticate(HttpRequest request, out Caller caller)

@@ -5,6 +5,7 @@ public static class DisplayMessages
 {
     public const string ApiIncompatibleError = "This client is not compatible with the controller. Please update the client.";
     public const string CertificateFailed = "The certificate could not be verified.";
+    public const string CertificatePinError = "The PIN does not unlock the certificate.";
     public const string ControllerConnectionError = "The controller cannot be reached.";
     public const string InternalError = "An internal error occurred. Please try again.";
     public const string InvalidCertificateError = "The controller's certificate is not trusted.";

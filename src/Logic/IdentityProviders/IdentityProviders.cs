@@ -35,6 +35,7 @@ public abstract class IdentityProvider
     {
         "Credentials" => new CredentialProvider { Id = contract.Id, Name = contract.Name },
         "Saml" => new SamlProvider { Id = contract.Id, Name = contract.Name, RedirectUrl = contract.RedirectUrl },
+        "Certificate" => new CertificateProvider { Id = contract.Id, Name = contract.Name },
         _ => throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider)
     };
 
@@ -73,4 +74,16 @@ public class SamlProvider : IdentityProvider
     {
         Token = null;
     }
+}
+
+/// <summary>Signs in with a client certificate: it signs this device's id and the time.</summary>
+public class CertificateProvider : IdentityProvider
+{
+    public SecureCertificate SecureCertificate { get; set; }
+
+    /// <summary>A key whose PIN is not cached needs the user to sign again.</summary>
+    public override bool RequireUiAction => SecureCertificate is not { NeedsPin: false } && SecureCertificate?.Pin == null;
+
+    public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) =>
+        Fill(new CertificateLoginContract { SignedData = SecureCertificate?.Sign($"{deviceInfo?.DeviceId}:{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}") }, deviceInfo);
 }

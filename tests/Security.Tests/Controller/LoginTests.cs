@@ -1,3 +1,6 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Collective;
 using Shared.Base.Types;
 using Shared.Client.App;
@@ -11,7 +14,10 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
+using Shared.Client.Tokens;
 using Shared.Cryptography;
+
+using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
 
 namespace Security.Tests.Controller;
 
@@ -20,6 +26,7 @@ public sealed class LoginTests : IAsyncDisposable
 {
     private readonly string _directory = Directory.CreateTempSubdirectory().FullName;
     private readonly ActionCenter _actions = new();
+    private readonly string _certificates;
     private CollectiveServer _server;
     private TokenProvider _tokens;
     private ControllerLoginApi _login;
@@ -27,6 +34,11 @@ public sealed class LoginTests : IAsyncDisposable
     private LoginLogic _loginLogic;
     private AppSettings _appSettings;
     private bool _signedIn;
+
+    public LoginTests()
+    {
+        _certificates = Path.Combine(_directory, "certificates");
+    }
 
     private async Task StartAsync(string providerName)
     {
@@ -43,7 +55,7 @@ public sealed class LoginTests : IAsyncDisposable
         _login.InitializeController(url, _server.CaFingerprint, providerName, null, out var provider, out _, out _);
         _loginData = new LoginData { ControllerUrl = url, IdentityProvider = provider };
         _appSettings = new AppSettings(new Setup(storage));
-        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true);
+        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true, () => SecureCertificate.LoadDirectory(_certificates));
     }
 
     public async ValueTask DisposeAsync()
@@ -100,7 +112,7 @@ public sealed class LoginTests : IAsyncDisposable
         Assert.Empty(_actions.GetPendingConsumerActions());
 
         _signedIn = false;
-        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true);
+        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true, () => SecureCertificate.LoadDirectory(_certificates));
         Assert.True(await _loginLogic.ProcessAsync(null, false, Time.GetTimeInSecondsSinceStart()));
         Assert.Empty(_actions.GetPendingConsumerActions());
     }
@@ -124,7 +136,7 @@ public sealed class LoginTests : IAsyncDisposable
 
         _signedIn = false;
         _tokens.CleanUp();
-        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => false);
+        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => false, () => SecureCertificate.LoadDirectory(_certificates));
         form = await ActionAsync<CredentialsLoginAction>();
         form.Username = "dave";
         form.Password = new SecureBytes("dave-password"u8.ToArray());
@@ -153,5 +165,36 @@ public sealed class LoginTests : IAsyncDisposable
 
         await RunUntilAsync(() => _signedIn);
         Assert.Equal("alice", _tokens.ClaimsToken.Info.Username);
+    }
+
+    [Fact]
+    public async Task CertificateSignInAsksForThePinAndCachesIt()
+    {
+        await StartAsync("cert");
+        _appSettings.PinCaching = true;
+        Directory.CreateDirectory(_certificates);
+        using (var issued = X509CertificateLoader.LoadPkcs12(_server.IssueUserCertificate("alice", "1234"), "1234", X509KeyStorageFlags.Exportable))
+        {
+            using var key = issued.GetRSAPrivateKey();
+            var pbe = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 10000);
+            File.WriteAllText(Path.Combine(_certificates, "alice.pem"), issued.ExportCertificatePem() + "\n" + key.ExportEncryptedPkcs8PrivateKeyPem("1234", pbe));
+        }
+
+        var form = await ActionAsync<CertificateLoginAction>();
+        Assert.Single(form.Certificates);
+        await form.SubmitAsync();
+        await RunUntilAsync(() => form.ShowPinUi);
+        form.Pin = new NetworkCredential("", "0000").SecurePassword;
+        await form.SubmitAsync();
+        await RunUntilAsync(() => form.ErrorMessage != null);
+        Assert.Equal(DisplayMessages.CertificatePinError, form.ErrorMessage.Message);
+        form.Pin = new NetworkCredential("", "1234").SecurePassword;
+        await form.SubmitAsync();
+        await RunUntilAsync(() => _signedIn);
+        Assert.Equal("alice", _tokens.ClaimsToken.Info.Username);
+
+        _signedIn = false;
+        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true, () => SecureCertificate.LoadDirectory(_certificates));
+        Assert.True(await _loginLogic.ProcessAsync(null, false, Time.GetTimeInSecondsSinceStart()));
     }
 }

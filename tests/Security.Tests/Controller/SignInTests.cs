@@ -17,6 +17,8 @@ using Shared.Client.Tokens;
 using Shared.Cryptography;
 using Shared.Http.Exceptions;
 
+using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
+
 namespace Security.Tests.Controller;
 
 /// <summary>Sign-in through ControllerLoginApi and ControllerApi against the stand-in collective.</summary>

@@ -25,6 +25,8 @@ using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Vpn;
 
+using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
+
 namespace Security.Tests.Sites;
 
 /// <summary>

@@ -8,6 +8,7 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
+using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Components.Login;
 
@@ -17,7 +18,7 @@ namespace Shared.Client.Logic.Components.Login;
 /// A step that waits for the user does not hold up the loop.
 /// </summary>
 public class LoginLogic(LoginData loginData, IActionCenter actionCenter, IControllerLoginApi controllerLoginApi, AppSettings appSettings,
-    Func<bool> shouldAutoLogin) : IAsyncDisposable
+    Func<bool> shouldAutoLogin, Func<List<SecureCertificate>> certificates) : IAsyncDisposable
 {
     private ILoginHandler _handler;
     private Task<LoginHandlerResult> _pending;
@@ -75,6 +76,7 @@ public class LoginLogic(LoginData loginData, IActionCenter actionCenter, IContro
     private ILoginHandler CreateHandler() => loginData.IdentityProvider switch
     {
         CredentialProvider => new ConnectCredentialsLoginHandler(actionCenter, loginData, controllerLoginApi, appSettings),
+        CertificateProvider => new ConnectCertificateLoginHandler(actionCenter, loginData, controllerLoginApi, appSettings, certificates),
         SamlProvider => new ConnectSamlLoginHandler(actionCenter, loginData, controllerLoginApi, appSettings, new ProviderHandlerFactory(actionCenter)),
         _ => throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider)
     };

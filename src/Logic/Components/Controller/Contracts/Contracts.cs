@@ -30,6 +30,11 @@ public class CredentialsLoginContract : LoginContract
     public string Password { get; set; }
 }
 
+public class CertificateLoginContract : LoginContract
+{
+    public SignedData SignedData { get; set; }
+}
+
 public class SamlLoginContract : LoginContract
 {
     public string SamlResponse { get; set; }
