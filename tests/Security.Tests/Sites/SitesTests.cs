@@ -1,3 +1,7 @@
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography;
+using System.Security;
+using System.Net;
 using System.Text.Json.Nodes;
 using Collective;
 using Shared.Base.Stream.Interfaces;
@@ -51,10 +55,10 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
     private LogPackageHandler _logs;
     private ActionCenter _actions;
     private UserActionLifeCycleLogic _userActions;
-    private CredentialProvider _provider;
+    private IdentityProvider _provider;
     private ControllerLogic _controller;
 
-    private async Task SignInAsync(string foreignVpnCertificate = null, bool userActions = false)
+    private async Task SignInAsync(string foreignVpnCertificate = null, bool userActions = false, string providerName = "local")
     {
         var config = CollectiveServer.LoadConfig(Path.Combine(AppContext.BaseDirectory, "collective.json"));
         _server = await CollectiveServer.StartAsync(config, Path.Combine(_directory, "collective"));
@@ -70,9 +74,20 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         var deviceClaims = new DeviceClaimsHandler(systemInformation);
         _api = new ControllerApi(storage, systemInformation, _certificates, _tokens, new Setup(storage), deviceClaims, new OverrideSrcIpProvider(), 10);
         _login = new ControllerLoginApi(_api, _certificates, storage, _tokens, false);
-        _login.InitializeController(url, _server.CaFingerprint, "local", null, out var provider, out _, out _);
-        _provider = (CredentialProvider)provider;
-        _provider.Credentials = new Credentials("alice", "alice-password");
+        _login.InitializeController(url, _server.CaFingerprint, providerName, null, out var provider, out _, out _);
+        _provider = provider;
+        if (provider is CredentialProvider credentialProvider)
+        {
+            credentialProvider.Credentials = new Credentials("alice", "alice-password");
+        }
+        else
+        {
+            using var issued = X509CertificateLoader.LoadPkcs12(_server.IssueUserCertificate("alice", "1234"), "1234", X509KeyStorageFlags.Exportable);
+            using var key = issued.GetRSAPrivateKey();
+            var pbe = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 10000);
+            ((Shared.Client.Logic.IdentityProviders.CertificateProvider)provider).SecureCertificate =
+                new SecureCertificate(issued.ExportCertificatePem() + "\n" + key.ExportEncryptedPkcs8PrivateKeyPem("1234", pbe)) { Pin = Pin("1234") };
+        }
         await _login.LoginAsync(new LoginData { ControllerUrl = url, IdentityProvider = provider }, new AuthenticationDisplayMessages());
 
         _driver = new VpnDriverService();
@@ -86,6 +101,8 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         _controller = new ControllerLogic(url, provider, _api, _userActions, _tokens, _certificates, _siteStatus, 3600);
         _siteStatus.UpdateSiteConfig();
     }
+
+    private static SecureString Pin(string pin) => new NetworkCredential("", pin).SecurePassword;
 
     ITextMessageCommunication ITextCommunicationFactory.Create()
     {
@@ -332,7 +349,7 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         await session.CallAsync("token-revocation", new JsonObject { ["id"] = entitlement, ["reason"] = "policy" });
         await RunUntilAsync(() => session.EntitlementTokenId != entitlement);
 
-        _provider.Credentials = new Credentials("alice", "old-password");
+        ((CredentialProvider)_provider).Credentials = new Credentials("alice", "old-password");
         claims = session.ClaimsTokenId;
         await session.CallAsync("token-revocation", new JsonObject { ["id"] = claims, ["reason"] = "password changed" });
         CredentialsLoginAction login = null;
@@ -343,5 +360,38 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         // While the claims token is expired the driver is closed, so the sites come back on new tunnels.
         await SessionAsync("gwA1", s => s.ClaimsTokenId != claims);
         Assert.Empty(_actions.GetPendingConsumerActions());
+    }
+
+    [Fact]
+    public async Task CertificateRemediesAndRenewalsAskForThePin()
+    {
+        await SignInAsync(userActions: true, providerName: "cert");
+        var session = await SessionAsync("gwA1");
+        var certificate = ((Shared.Client.Logic.IdentityProviders.CertificateProvider)_provider).SecureCertificate;
+        certificate.RemoveCertificatePin();
+
+        await session.CallAsync("password-authentication", new JsonObject
+        {
+            ["message"] = "Sign with your certificate", ["providerId"] = "5d5b7a3c-3333-4c1e-9a53-0c7e0a000003", ["claimSuffix"] = "cert", ["actionIdentifier"] = "a7"
+        });
+        var pinAction = Assert.IsType<EnterPasswordCertificatePinAction>(_actions.GetUserActionFromId("a7"));
+        pinAction.Pin = "0000";
+        await pinAction.SubmitAsync();
+        Assert.Same(pinAction, _actions.GetUserActionFromId("a7"));
+        var claims = session.ClaimsTokenId;
+        pinAction.Pin = "1234";
+        await pinAction.SubmitAsync();
+        Assert.Null(_actions.GetUserActionFromId("a7"));
+        await RunUntilAsync(() => session.ClaimsTokenId != claims);
+
+        certificate.RemoveCertificatePin();
+        claims = session.ClaimsTokenId;
+        await session.CallAsync("token-revocation", new JsonObject { ["id"] = claims, ["reason"] = "sign again" });
+        CertificateLoginAction renewal = null;
+        await RunUntilAsync(() => (renewal = _actions.GetPendingConsumerActions().OfType<CertificateLoginAction>().FirstOrDefault()) != null);
+        Assert.True(renewal.ShowPinUi);
+        renewal.Pin = Pin("1234");
+        await renewal.SubmitAsync();
+        await SessionAsync("gwA1", s => s.ClaimsTokenId != claims);
     }
 }

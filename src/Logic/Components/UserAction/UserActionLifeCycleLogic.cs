@@ -1,4 +1,7 @@
+using System.Net;
+using System.Security.Cryptography;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -9,6 +12,7 @@ using Shared.Client.Logic.Components.UserAction.Types.Password;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Tokens;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.UserAction;
@@ -53,6 +57,8 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
                 return RequestAsync(new DisplayMessageAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId), _ => Task.FromResult(true));
             case RemedyEnterPassword remedy when ProviderOf(remedy.RemedyProperties) is SamlProvider samlProvider:
                 return RequestExternalPasswordAsync(remedy, samlProvider);
+            case RemedyEnterPassword remedy when ProviderOf(remedy.RemedyProperties) is CertificateProvider { SecureCertificate: { } certificate }:
+                return RequestCertificatePasswordAsync(remedy, certificate);
             case RemedyEnterPassword remedy when ProviderOf(remedy.RemedyProperties) is CredentialProvider:
                 return RequestAsync(new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, remedy.GroupId),
                     action => Task.FromResult(ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy.RemedyProperties, Password = action.Password })));
@@ -210,6 +216,34 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
         {
             await actionCenter.RemoveRequestAsync(pending, true).ConfigureAwait(false);
         }
+    }
+
+    /// <summary>The certificate signs the claim; a PIN that is not cached is asked for.</summary>
+    private Task RequestCertificatePasswordAsync(RemedyEnterPassword remedy, SecureCertificate certificate)
+    {
+        SignedData Sign() => certificate.Sign($"{remedy.RemedyProperties.ClaimSuffix}:{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}");
+        bool Validate(SignedData signedData) => ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy.RemedyProperties, SignedData = signedData });
+        if (certificate.NeedsPin && certificate.Pin == null)
+        {
+            return RequestAsync(new EnterPasswordCertificatePinAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, pin =>
+            {
+                certificate.Pin = new NetworkCredential("", pin).SecurePassword;
+                return Sign();
+            }, remedy.GroupId), action =>
+            {
+                try
+                {
+                    return Task.FromResult(Validate(action.CreateSignedDataFunction(action.Pin)));
+                }
+                catch (CryptographicException)
+                {
+                    certificate.RemoveCertificatePin();
+                    return Task.FromResult(false);
+                }
+            });
+        }
+        return RequestAsync(new EnterPasswordCertificateAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, Sign, remedy.GroupId),
+            action => Task.FromResult(Validate(action.CreateSignedDataFunction())));
     }
 
     /// <summary>The password of a browser sign-in: the action is answered when the identity provider's response comes back.</summary>

@@ -22,18 +22,23 @@ public abstract class ProviderHandler
     public abstract void CleanUp();
 }
 
-/// <summary>Asks the user for the username and password again.</summary>
-public class CredentialsHandler(CredentialProvider provider, IActionCenter actionCenter) : ProviderHandler
+/// <summary>A renewal that asks the user through a sign-in form.</summary>
+public abstract class FormHandler<T>(IActionCenter actionCenter) : ProviderHandler where T : UserAction
 {
-    private CredentialsLoginAction _action;
+    private T _action;
+
+    protected abstract T CreateAction();
+
+    /// <summary>Hands the answer to the provider.</summary>
+    protected abstract void Apply(T action);
 
     public override Task RenewTokenAsync(Func<Task> onTokenReceived, Guid? liveAppInstance, bool switchUser, bool autoLoginOngoing)
     {
         CleanUp();
-        var action = _action = new CredentialsLoginAction { Username = provider.Credentials?.Username };
+        var action = _action = CreateAction();
         action.OnUserInputAsync += async () =>
         {
-            provider.Credentials = new Credentials(action.Username, action.Password == null ? null : Encoding.UTF8.GetString(action.Password.ToArray()));
+            Apply(action);
             CleanUp();
             await onTokenReceived().ConfigureAwait(false);
         };
@@ -54,12 +59,33 @@ public class CredentialsHandler(CredentialProvider provider, IActionCenter actio
     }
 }
 
+/// <summary>Asks the user for the username and password again.</summary>
+public class CredentialsHandler(CredentialProvider provider, IActionCenter actionCenter) : FormHandler<CredentialsLoginAction>(actionCenter)
+{
+    protected override CredentialsLoginAction CreateAction() => new() { Username = provider.Credentials?.Username };
+
+    protected override void Apply(CredentialsLoginAction action) =>
+        provider.Credentials = new Credentials(action.Username, action.Password == null ? null : Encoding.UTF8.GetString(action.Password.ToArray()));
+}
+
+/// <summary>Asks the user for the PIN of the certificate signed in with.</summary>
+public class CertificateHandler(CertificateProvider provider, IActionCenter actionCenter) : FormHandler<CertificateLoginAction>(actionCenter)
+{
+    protected override CertificateLoginAction CreateAction() => new()
+    {
+        Certificates = [provider.SecureCertificate], SelectedCertificate = provider.SecureCertificate, ShowPinUi = provider.SecureCertificate.NeedsPin
+    };
+
+    protected override void Apply(CertificateLoginAction action) => provider.SecureCertificate.Pin = action.Pin;
+}
+
 public class ProviderHandlerFactory(IActionCenter actionCenter)
 {
     public ProviderHandler CreateProviderHandler(IdentityProvider provider) => provider switch
     {
         CredentialProvider credentialProvider => new CredentialsHandler(credentialProvider, actionCenter),
         SamlProvider samlProvider => new SamlHandler(samlProvider, actionCenter),
+        CertificateProvider certificateProvider => new CertificateHandler(certificateProvider, actionCenter),
         _ => throw new NotSupportedException($"{provider} has no interactive sign-in.")
     };
 }
