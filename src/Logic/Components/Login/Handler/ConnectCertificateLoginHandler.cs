@@ -78,18 +78,11 @@ public class ConnectCertificateLoginHandler(IActionCenter actionCenter, LoginDat
         Provider.SecureCertificate = certificate;
         try
         {
-            await LoginAsync().ConfigureAwait(false);
-            if (!action.UsePinCaching)
+            // The second factor of an on-boarding signs with the key again, so the PIN stays until then.
+            if (await LoginAndFinishAsync().ConfigureAwait(false) == LoginState.LoggingIn && !action.UsePinCaching)
             {
                 certificate.RemoveCertificatePin();
             }
-            await FinishAsync(LoginState.LoggingIn).ConfigureAwait(false);
-        }
-        catch (OnBoardingOtpException e)
-        {
-            LoginData.OnBoardingOtpMessage = e.OtpMessage;
-            LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-            await FinishAsync(LoginState.OnBoardingOtp).ConfigureAwait(false);
         }
         catch (ErrorMessageException e)
         {

@@ -37,14 +37,7 @@ public class ConnectCredentialsLoginHandler(IActionCenter actionCenter, LoginDat
         Provider.RememberMe = action.RememberMe;
         try
         {
-            await LoginAsync().ConfigureAwait(false);
-            await FinishAsync(LoginState.LoggingIn).ConfigureAwait(false);
-        }
-        catch (OnBoardingOtpException e)
-        {
-            LoginData.OnBoardingOtpMessage = e.OtpMessage;
-            LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-            await FinishAsync(LoginState.OnBoardingOtp).ConfigureAwait(false);
+            await LoginAndFinishAsync().ConfigureAwait(false);
         }
         catch (ErrorMessageException e)
         {

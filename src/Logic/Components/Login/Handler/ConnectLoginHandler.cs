@@ -4,6 +4,7 @@ using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
 
 namespace Shared.Client.Logic.Components.Login.Handler;
 
@@ -18,6 +19,24 @@ public abstract class ConnectLoginHandler<T>(IActionCenter actionCenter, LoginDa
 
     /// <summary>Claims token, entitlements and VPN certificate.</summary>
     protected Task LoginAsync() => controllerLoginApi.LoginAsync(LoginData, new AuthenticationDisplayMessages());
+
+    /// <summary>Signs in and finishes the step; a second factor the controller asks for leads to the on-boarding step.</summary>
+    protected async Task<LoginState> LoginAndFinishAsync()
+    {
+        var state = LoginState.LoggingIn;
+        try
+        {
+            await LoginAsync().ConfigureAwait(false);
+        }
+        catch (OnBoardingOtpException e)
+        {
+            LoginData.OnBoardingOtpMessage = e.OtpMessage;
+            LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
+            state = LoginState.OnBoardingOtp;
+        }
+        await FinishAsync(state).ConfigureAwait(false);
+        return state;
+    }
 
     protected IOtpSeed InitializeOnBoardingOtpSeed() => controllerLoginApi.InitializeOnBoardingOtpSeed();
 
