@@ -80,6 +80,10 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         {
             credentialProvider.Credentials = new Credentials("alice", "alice-password");
         }
+        else if (provider is SamlProvider samlProvider)
+        {
+            samlProvider.Token = await Controller.Browser.AssertionAsync(samlProvider.RedirectUrl, "alice", "alice-password");
+        }
         else
         {
             using var issued = X509CertificateLoader.LoadPkcs12(_server.IssueUserCertificate("alice", "1234"), "1234", X509KeyStorageFlags.Exportable);
@@ -392,6 +396,21 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         Assert.True(renewal.ShowPinUi);
         renewal.Pin = Pin("1234");
         await renewal.SubmitAsync();
+        await SessionAsync("gwA1", s => s.ClaimsTokenId != claims);
+    }
+
+    [Fact]
+    public async Task ARenewalThroughTheBrowserSignsInAgain()
+    {
+        await SignInAsync(userActions: true, providerName: "sso");
+        var session = await SessionAsync("gwA1");
+        string link = null;
+        _actions.OnSendSamlLink += (url, _) => link = url;
+
+        var claims = session.ClaimsTokenId;
+        await session.CallAsync("token-revocation", new JsonObject { ["id"] = claims, ["reason"] = "sign again" });
+        await RunUntilAsync(() => link != null);
+        await Controller.Browser.SignInAsync(link, "alice", "alice-password");
         await SessionAsync("gwA1", s => s.ClaimsTokenId != claims);
     }
 }
