@@ -22,6 +22,7 @@ using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.UserAction.Types.Password;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -55,14 +56,16 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
     private LogPackageHandler _logs;
     private ActionCenter _actions;
     private UserActionLifeCycleLogic _userActions;
+    private const string BobsSecret = "JBSWY3DPEHPK3PXP";
     private IdentityProvider _provider;
+    private JsonSecureStorage _storage;
     private ControllerLogic _controller;
 
-    private async Task SignInAsync(string foreignVpnCertificate = null, bool userActions = false, string providerName = "local")
+    private async Task SignInAsync(string foreignVpnCertificate = null, bool userActions = false, string providerName = "local", string user = "alice")
     {
         var config = CollectiveServer.LoadConfig(Path.Combine(AppContext.BaseDirectory, "collective.json"));
         _server = await CollectiveServer.StartAsync(config, Path.Combine(_directory, "collective"));
-        var storage = new JsonSecureStorage(Path.Combine(_directory, "secure.json"));
+        var storage = _storage = new JsonSecureStorage(Path.Combine(_directory, "secure.json"));
         var url = new ControllerUrl(_server.ControllerUrl);
         if (foreignVpnCertificate != null)
         {
@@ -78,7 +81,7 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         _provider = provider;
         if (provider is CredentialProvider credentialProvider)
         {
-            credentialProvider.Credentials = new Credentials("alice", "alice-password");
+            credentialProvider.Credentials = new Credentials(user, $"{user}-password");
         }
         else if (provider is SamlProvider samlProvider)
         {
@@ -92,7 +95,16 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
             ((Shared.Client.Logic.IdentityProviders.CertificateProvider)provider).SecureCertificate =
                 new SecureCertificate(issued.ExportCertificatePem() + "\n" + key.ExportEncryptedPkcs8PrivateKeyPem("1234", pbe)) { Pin = Pin("1234") };
         }
-        await _login.LoginAsync(new LoginData { ControllerUrl = url, IdentityProvider = provider }, new AuthenticationDisplayMessages());
+        var loginData = new LoginData { ControllerUrl = url, IdentityProvider = provider };
+        try
+        {
+            await _login.LoginAsync(loginData, new AuthenticationDisplayMessages());
+        }
+        catch (OnBoardingOtpException)
+        {
+            loginData.OnBoardingOtpSeed = _login.InitializeOnBoardingOtpSeed();
+            await _login.LoginWithOnBoardingOtpAsync(loginData, Collective.Totp.Code(BobsSecret, DateTimeOffset.UtcNow), () => false);
+        }
 
         _driver = new VpnDriverService();
         var driverClient = new VpnDriverClient(new VpnDriverCommunication(this), "vpnd");
@@ -411,6 +423,22 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         await session.CallAsync("token-revocation", new JsonObject { ["id"] = claims, ["reason"] = "sign again" });
         await RunUntilAsync(() => link != null);
         await Controller.Browser.SignInAsync(link, "alice", "alice-password");
+        await SessionAsync("gwA1", s => s.ClaimsTokenId != claims);
+    }
+
+    [Fact]
+    public async Task ARenewalThatAsksForASecondFactorCompletesWithTheCode()
+    {
+        await SignInAsync(userActions: true, user: "bob");
+        var session = await SessionAsync("gwA1");
+        _storage.StoreOnBoardingCookie(ControllerOnBoarding.DistinguishedOnBoardingCookieKey(_certificates.CaCertificate, "bob", new SystemInformationProvider().DeviceInfo), "");
+
+        var claims = session.ClaimsTokenId;
+        await session.CallAsync("token-revocation", new JsonObject { ["id"] = claims, ["reason"] = "sign again" });
+        OtpAction otp = null;
+        await RunUntilAsync(() => (otp = _actions.GetPendingConsumerActions().OfType<OtpAction>().FirstOrDefault()) != null);
+        otp.Otp = Collective.Totp.Code(BobsSecret, DateTimeOffset.UtcNow);
+        await otp.SubmitAsync();
         await SessionAsync("gwA1", s => s.ClaimsTokenId != claims);
     }
 }
