@@ -151,12 +151,19 @@ public sealed class LoginTests : IAsyncDisposable
     }
 
     [Fact]
-    public async Task SamlSignInGoesThroughTheBrowser()
+    public async Task SamlSignInGoesThroughTheBrowserAndItsAutoLoginCanBeCancelled()
     {
         await StartAsync("sso");
+        _appSettings.AutoSaml = true;
         string link = null;
         _actions.OnSendSamlLink += (url, _) => link = url;
         var form = await ActionAsync<ExternalLoginAction>();
+        Assert.NotNull(link);
+        Assert.True(form.LoginInProgress);
+        await form.CancelAsync();
+        Assert.False(form.LoginInProgress);
+
+        link = null;
         await form.SubmitAsync();
         await RunUntilAsync(() => link != null);
         Assert.True(form.LoginInProgress);
