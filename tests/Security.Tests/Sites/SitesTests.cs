@@ -7,6 +7,7 @@ using Collective;
 using Shared.Base.Stream.Interfaces;
 using Shared.Base.Types;
 using Shared.Client.App;
+using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Controller;
@@ -289,8 +290,9 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
     {
         await SignInAsync(userActions: true);
         var session = await SessionAsync("gwA1");
-        string confirmed = null;
-        _actions.OnMessageOfTheDayConfirmed += (collective, message) => confirmed = $"{collective}: {message}";
+        var settingsFile = Path.Combine(_directory, "settings.json");
+        ISettingsManager settings = new JsonSettingsManager(settingsFile);
+        _actions.OnMessageOfTheDayConfirmed += settings.AddOrUpdateConfirmedMessageOfTheDay;
 
         await session.CallAsync("display-message", new JsonObject { ["message"] = "hello", ["actionIdentifier"] = "a1" });
         await session.CallAsync("password-authentication", new JsonObject
@@ -348,7 +350,8 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         await RunUntilAsync(() => _actions.GetUserActionFromId("a6") == null && session.ClaimsTokenId != claimsTokenId);
 
         await _actions.GetUserActionFromId("message-of-the-day").SubmitAsync();
-        Assert.Equal("127.0.0.1: welcome", confirmed);
+        ISettingsManager restarted = new JsonSettingsManager(settingsFile);
+        Assert.True(restarted.IsConfirmedMessageOfTheDay("127.0.0.1", "welcome"));
         await _userActions.RemoveRequestsAsync(typeof(PasswordExpirationAction));
         Assert.Empty(_actions.GetPendingConsumerActions());
     }
