@@ -1,3 +1,4 @@
+using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Cryptography;
@@ -16,4 +17,13 @@ public class SystemInformationProvider : ISystemInformationProvider
         OsName = RuntimeInformation.OSDescription,
         OsVersion = Environment.OSVersion.Version.ToString()
     };
+
+    public IEnumerable<NetworkInterface> GetFilteredNetworkInterfaces() => NetworkInterface.GetAllNetworkInterfaces()
+        .Where(adapter => adapter.NetworkInterfaceType is not (NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel));
+
+    public IEnumerable<string> GetFilteredDnsSuffixes() => GetFilteredNetworkInterfaces()
+        .Where(adapter => adapter.OperationalStatus == OperationalStatus.Up)
+        .Select(adapter => adapter.GetIPProperties().DnsSuffix)
+        .Where(suffix => !string.IsNullOrEmpty(suffix))
+        .Distinct();
 }

@@ -1,3 +1,4 @@
+using System.Net.NetworkInformation;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Tokens;
 
@@ -15,6 +16,12 @@ public class DeviceInfo
 public interface ISystemInformationProvider
 {
     DeviceInfo DeviceInfo { get; }
+
+    /// <summary>This machine's network adapters, without loopback and tunnel adapters.</summary>
+    IEnumerable<NetworkInterface> GetFilteredNetworkInterfaces();
+
+    /// <summary>The DNS suffixes of the adapters that are up.</summary>
+    IEnumerable<string> GetFilteredDnsSuffixes();
 }
 
 /// <summary>Runs the device claims the controller asks for and holds the resulting token.</summary>
