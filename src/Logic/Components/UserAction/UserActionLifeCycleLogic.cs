@@ -55,13 +55,8 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
         {
             case RemedyDisplayMessage remedy:
                 return RequestAsync(new DisplayMessageAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId), _ => Task.FromResult(true));
-            case RemedyEnterPassword remedy when ProviderOf(remedy.RemedyProperties) is SamlProvider samlProvider:
-                return RequestExternalPasswordAsync(remedy, samlProvider);
-            case RemedyEnterPassword remedy when ProviderOf(remedy.RemedyProperties) is CertificateProvider { SecureCertificate: { } certificate }:
-                return RequestCertificatePasswordAsync(remedy, certificate);
-            case RemedyEnterPassword remedy when ProviderOf(remedy.RemedyProperties) is CredentialProvider:
-                return RequestAsync(new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, remedy.GroupId),
-                    action => Task.FromResult(ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy.RemedyProperties, Password = action.Password })));
+            case RemedyEnterPassword remedy:
+                return RequestEnterPasswordAsync(remedy);
             case RemedyOtp remedy:
                 return RequestOtpAsync(remedy);
             case RemedyReason remedy:
@@ -215,6 +210,24 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
         foreach (var pending in answered)
         {
             await actionCenter.RemoveRequestAsync(pending, true).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>The password as the remedy's identity provider takes it: typed, from the browser, or signed by the certificate.</summary>
+    private Task RequestEnterPasswordAsync(RemedyEnterPassword remedy)
+    {
+        switch (ProviderOf(remedy.RemedyProperties))
+        {
+            case SamlProvider samlProvider:
+                return RequestExternalPasswordAsync(remedy, samlProvider);
+            case CertificateProvider { SecureCertificate: { } certificate }:
+                return RequestCertificatePasswordAsync(remedy, certificate);
+            case CredentialProvider:
+                return RequestAsync(new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, remedy.GroupId),
+                    action => Task.FromResult(ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy.RemedyProperties, Password = action.Password })));
+            default:
+                Log.Warn($"No password can be asked for '{remedy.RemedyProperties}'.");
+                return Task.CompletedTask;
         }
     }
 
