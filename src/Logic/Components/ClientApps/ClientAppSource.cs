@@ -3,9 +3,8 @@ using Shared.Client.Logic.Components.ControlChannel.Contracts;
 namespace Shared.Client.Logic.Components.ClientApps;
 
 /// <summary>The applications the gateways of one site last published.</summary>
-public class ClientAppSource(string siteId)
+public class ClientAppSource
 {
-    public string SiteId { get; } = siteId;
     public Dictionary<string, AppContract> Apps { get; private set; } = new();
 
     public void Update(AppsContract apps)

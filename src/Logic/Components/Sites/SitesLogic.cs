@@ -98,7 +98,7 @@ public class SitesLogic(IGatewayLogicFactory gatewayLogicFactory)
             {
                 if (!_clientAppSources.TryGetValue(site, out var clientAppSource))
                 {
-                    _clientAppSources[site] = clientAppSource = new ClientAppSource(site);
+                    _clientAppSources[site] = clientAppSource = new ClientAppSource();
                 }
                 var created = gatewayLogicFactory.CreateGatewayLogic(site, status.GatewayId, $"{site}/{status.GatewayId}", clientAppSource);
                 if (created != null)
