@@ -28,7 +28,7 @@ public class AppSettings
 
     public UpdateClientData UpdateClientData { get; }
 
-    public SwitchingProfileInformation LastProfileSwitch { get; set; }
+    public SwitchingProfileInformation LastProfileSwitch { get; set; } = new();
 
     /// <summary>
     /// Only a small subset of the settings is printed, so the string is not a full dump.

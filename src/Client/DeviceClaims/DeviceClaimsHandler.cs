@@ -11,6 +11,9 @@ public class DeviceClaimsHandler(ISystemInformationProvider systemInformationPro
 {
     public event Action<DeviceClaimsToken> DeviceClaimsUpdated;
 
+    /// <summary>This device's claims changed since the token was made; the entitlements are to be renewed.</summary>
+    public event Action DeviceClaimsNeedUpdate;
+
     public DeviceClaimsToken DeviceClaimsToken { get; private set; }
 
     public Task StartDeviceClaimsUpdateAsync(List<OnDemandClaimContract> onDemandClaims, List<DeviceScriptChecksumContract> deviceScriptChecksums,

@@ -10,7 +10,7 @@ public class SystemInformationProvider : ISystemInformationProvider
 {
     private const string MachineIdFile = "/etc/machine-id";
 
-    public DeviceInfo DeviceInfo { get; } = new()
+    public DeviceInfo DeviceInfo { get; private set; } = new()
     {
         DeviceId = Crypto.ComputeSha256Hash(File.Exists(MachineIdFile) ? File.ReadAllText(MachineIdFile).Trim() : Environment.MachineName),
         Hostname = Environment.MachineName,
@@ -18,10 +18,15 @@ public class SystemInformationProvider : ISystemInformationProvider
         OsVersion = Environment.OSVersion.Version.ToString()
     };
 
-    public IEnumerable<NetworkInterface> GetFilteredNetworkInterfaces() => NetworkInterface.GetAllNetworkInterfaces()
+    public void SetWebInformation(string locale, string os, string deviceId, object browser)
+    {
+        DeviceInfo = new DeviceInfo { DeviceId = deviceId, Hostname = DeviceInfo.Hostname, OsName = os, OsVersion = DeviceInfo.OsVersion };
+    }
+
+    public virtual IEnumerable<NetworkInterface> GetFilteredNetworkInterfaces() => NetworkInterface.GetAllNetworkInterfaces()
         .Where(adapter => adapter.NetworkInterfaceType is not (NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel));
 
-    public IEnumerable<string> GetFilteredDnsSuffixes() => GetFilteredNetworkInterfaces()
+    public virtual IEnumerable<string> GetFilteredDnsSuffixes() => GetFilteredNetworkInterfaces()
         .Where(adapter => adapter.OperationalStatus == OperationalStatus.Up)
         .Select(adapter => adapter.GetIPProperties().DnsSuffix)
         .Where(suffix => !string.IsNullOrEmpty(suffix))

@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using Shared.Client.Logic.Components.ClientApps.Types;
+using Shared.Utility.Json;
 
 namespace Shared.Debug;
 
@@ -8,11 +10,18 @@ public class LogPackageHandler
     /// <summary>Uploads a package (id, hostname, zip path) for a gateway that asked for the logs.</summary>
     public event Func<string, string, string, Task> OnUploadLogsAsync;
 
+    /// <summary>Writes the session's files into the package folder and returns the app shortcuts to add.</summary>
+    public event Func<string, AppShortcutStore> OnSaveLogs;
+
     public async Task<string> SaveLogsAsync()
     {
         var folder = Directory.CreateTempSubdirectory("logs-");
         await File.WriteAllTextAsync(Path.Combine(folder.FullName, "client.txt"),
             $"{DateTimeOffset.Now:O} log level {Log.Level}, {Environment.OSVersion}, .NET {Environment.Version}\n");
+        if (OnSaveLogs?.Invoke(folder.FullName) is { } appShortcutStore)
+        {
+            await File.WriteAllTextAsync(Path.Combine(folder.FullName, "shortcuts.json"), appShortcutStore.Apps.ToJson(Serializer.IndentedJson));
+        }
         var zipPath = folder.FullName + ".zip";
         ZipFile.CreateFromDirectory(folder.FullName, zipPath);
         folder.Delete(true);

@@ -22,6 +22,9 @@ public interface ISystemInformationProvider
 
     /// <summary>The DNS suffixes of the adapters that are up.</summary>
     IEnumerable<string> GetFilteredDnsSuffixes();
+
+    /// <summary>A web client's device is the browser's: its locale, OS and device id.</summary>
+    void SetWebInformation(string locale, string os, string deviceId, object browser);
 }
 
 /// <summary>Runs the device claims the controller asks for and holds the resulting token.</summary>

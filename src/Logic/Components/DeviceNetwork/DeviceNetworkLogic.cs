@@ -76,7 +76,7 @@ namespace Shared.Client.Logic.Components.DeviceNetwork
             Log.Info($"Initial network: {string.Join(", ", _adapterIps)}");
             // The subscription only resets the timer; the actual comparison still happens on the
             // next ProcessAsync call.
-            _networkChangeSubscription = new NetworkChangeSubscription(ResetTimer);
+            _networkChangeSubscription = new NetworkChangeSubscription(() => ResetTimeout());
         }
 
         // Simplified getter of network interface information.
@@ -267,12 +267,12 @@ namespace Shared.Client.Logic.Components.DeviceNetwork
         /// Runs on the NetworkChange event thread, not the processing loop, so it only touches the
         /// timer.
         /// </summary>
-        private void ResetTimer()
+        public void ResetTimeout(int? addSeconds = null)
         {
             _checkDeviceNetworkRetryTimer.Reset();
             // The 3-second buffer delays the next check so adapters can settle after an address
             // change.
-            _checkDeviceNetworkRetryTimer.AddTimeoutBuffer(3); // Give some time for network interface to be ready before we try to access the network interface info.
+            _checkDeviceNetworkRetryTimer.AddTimeoutBuffer(addSeconds ?? 3); // Give some time for network interface to be ready before we try to access the network interface info.
         }
 
         /// <summary>

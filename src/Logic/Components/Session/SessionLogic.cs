@@ -551,7 +551,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         // Credentials are kept only when the identity provider supports remember-me and it is set;
         // otherwise the idle sign-out also removes them.
         bool rememberMe = (Profile.IdentityProvider as IRememberMe)?.RememberMe == true;
-        Logout(!rememberMe, new ErrorMessage(I18NHelper.Localize("Warning.SignOutAfterIdle"), ErrorType.Error));
+        Logout(!rememberMe, new ErrorMessage(I18NHelper.Localize("Warning.SignOutAfterIdle")));
 
         // When suspended the normal tick may not reach the disconnect, so the queued logout is
         // processed here directly.
@@ -816,7 +816,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         catch (VpnDriverMalfunctionException e)
         {
             Log.Error($"Error in TUN driver. Error: {e.Message}");
-            Logout(false, new ErrorMessage(e.Message, ErrorType.Error));
+            Logout(false, new ErrorMessage(e.Message));
         }
     }
 
@@ -986,7 +986,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
             ClearLoginSettings();
             _platformTools.ClearCookies();
             _statusProvider.AppSettings.Setup.ClearRememberMe();
-            (Profile.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+            (Profile.IdentityProvider as Logic.IdentityProviders.CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
         }
 
         Logout();

@@ -16,6 +16,7 @@ public class SitesLogic(IGatewayLogicFactory gatewayLogicFactory)
     private readonly Dictionary<string, ClientAppSource> _clientAppSources = new();
     private readonly Dictionary<string, DateTimeOffset> _downSince = new();
     private int _siteCount;
+    private Types.Sites _sites = new();
 
     public event Func<Task> OnAllSitesUnavailableAsync;
 
@@ -66,6 +67,19 @@ public class SitesLogic(IGatewayLogicFactory gatewayLogicFactory)
         }
     }
 
+    public Session.SessionLogic.ConnectedSitesStatus GetConnectedSites()
+    {
+        var up = _sites.Statuses.Values.Count(status => status.Status == "up");
+        return up == 0 ? Session.SessionLogic.ConnectedSitesStatus.None
+            : up == _sites.Statuses.Count ? Session.SessionLogic.ConnectedSitesStatus.All
+            : Session.SessionLogic.ConnectedSitesStatus.Partially;
+    }
+
+    public List<Types.SiteItem> GetSites() => _sites.Statuses
+        .Select(pair => new Types.SiteItem { Name = pair.Key, Status = pair.Value.Status })
+        .OrderBy(site => site.Name)
+        .ToList();
+
     public ValueTask DisposeAsync()
     {
         foreach (var site in _gatewayLogics.Keys.ToList())
@@ -77,6 +91,7 @@ public class SitesLogic(IGatewayLogicFactory gatewayLogicFactory)
 
     private void ApplySites(Types.Sites sites)
     {
+        _sites = sites;
         var now = DateTimeOffset.UtcNow;
         foreach (var (site, status) in sites.Statuses)
         {

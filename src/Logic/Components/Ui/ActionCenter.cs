@@ -1,3 +1,4 @@
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Debug;
 
@@ -11,6 +12,11 @@ public class ActionCenter : IActionCenter
     public event Func<Task> OnPendingConsumerActionsUpdatedAsync;
     public event Action<string, string> OnMessageOfTheDayConfirmed;
     public event Action<string, Guid?> OnSendSamlLink;
+    public event Func<string, string, bool, Task> OnAppShortcutLaunchedAsync;
+    public event Action<string> OnSendWeblink;
+    public event Action OnSendCurrentState;
+
+    public AppShortcutStore AppShortcutStore { get; } = new();
 
     public Task RequestNewInputAsync(IAction action)
     {

@@ -242,7 +242,7 @@ namespace Shared.Client.Logic.Components.Ui;
 	public void Logout(bool clearCredentials)
 	{
 		Log.Debug("Logging out");
-		_sessionCollectionLogic.Logout(clearCredentials);
+		_sessionCollectionLogic.Logout(clearCredentials, null);
 
 		if (_profilesNeedReload)
 		{

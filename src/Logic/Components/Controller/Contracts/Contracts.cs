@@ -173,6 +173,9 @@ public class ProfileSettingsContract
     public bool ControlledByAdmin { get; set; }
     public bool Force { get; set; }
 
+    /// <summary>The profile links the collective configures.</summary>
+    public List<string> Profiles { get; set; } = new();
+
     public override string ToString() => $"ControlledByAdmin: {ControlledByAdmin}, Force: {Force}";
 }
 

@@ -1,3 +1,6 @@
+using Shared.Client.Logic.Components.ClientApps.Types;
+using Shared.Client.Logic.Components.Ui.Types;
+
 namespace Shared.Client.Logic.Components.Ui.Interfaces;
 
 /// <summary>Something pending for the user.</summary>
@@ -25,6 +28,13 @@ public interface IActionCenter
     /// <summary>A sign-in link for the browser, for the UI instance that asked or for any.</summary>
     event Action<string, Guid?> OnSendSamlLink;
 
+    /// <summary>The UI tried to open an app shortcut (uri, source, whether it opened).</summary>
+    event Func<string, string, bool, Task> OnAppShortcutLaunchedAsync;
+    event Action<string> OnSendWeblink;
+    event Action OnSendCurrentState;
+
+    AppShortcutStore AppShortcutStore { get; }
+
     /// <summary>Adds the action, or tells that it changed.</summary>
     Task RequestNewInputAsync(IAction action);
     Task RemoveRequestAsync(IAction action, bool notify);
@@ -33,4 +43,14 @@ public interface IActionCenter
     void ConfirmMessageOfTheDay(string collective, string message);
     void SendSamlLink(string url, Guid? liveAppInstance);
     Task CleanUpAsync();
+}
+
+/// <summary>Who shows the pending actions of the current session to the user.</summary>
+public interface IActionCenterConsumer
+{
+    event Func<Task> OnPendingConsumerActionsUpdatedAsync;
+    event SamlLinkDelegate OnSendSamlLink;
+    event WeblinkActivatedDelegate OnSendWeblink;
+    List<IAction> GetPendingConsumerActions();
+    IUserAction GetUserActionFromId(string id);
 }
