@@ -1,4 +1,4 @@
-// Part of the stand-in for the collective's servers: the certificate authority, made at start, that
+// Part of the stand-in for the collective's servers: the certificate authority, kept in the data folder, that
 // issues the servers' TLS certificates and signs the clients' certificate requests.
 using System.Net;
 using System.Security.Cryptography;
@@ -33,6 +33,19 @@ internal sealed class CertificateAuthority
         request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
         var now = DateTimeOffset.UtcNow;
         return new CertificateAuthority(request.CreateSelfSigned(now.AddDays(-2), now.AddYears(10)));
+    }
+
+    // The CA kept in the file, made there on first use, so a restarted collective keeps its CA.
+    public static CertificateAuthority LoadOrCreate(string path, string commonName)
+    {
+        if (File.Exists(path))
+        {
+            return new CertificateAuthority(X509CertificateLoader.LoadPkcs12FromFile(path, null, X509KeyStorageFlags.Exportable));
+        }
+        var authority = Create(commonName);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, authority.Certificate.Export(X509ContentType.Pkcs12));
+        return authority;
     }
 
     // A TLS server certificate with its private key for localhost and 127.0.0.1.

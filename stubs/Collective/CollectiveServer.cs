@@ -23,7 +23,7 @@ public sealed class CollectiveServer : IAsyncDisposable
         Config = config;
         DataDirectory = dataDirectory;
         LogsDirectory = Path.Combine(dataDirectory, "logs");
-        authority = CertificateAuthority.Create("Collective Stand-in CA");
+        authority = CertificateAuthority.LoadOrCreate(Path.Combine(dataDirectory, "ca.pfx"), "Collective Stand-in CA");
         nextAuthority = config.NextCa ? CertificateAuthority.Create("Collective Stand-in Next CA") : null;
         SigningKey = RSA.Create(2048);
     }

@@ -38,7 +38,7 @@ public class SessionLogicFactory(
         {
             try
             {
-                apis.LoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.ProviderName, null, out _, out _, out _);
+                InitializeController(apis.LoginApi, profile);
             }
             catch (Exception e)
             {
@@ -71,9 +71,19 @@ public class SessionLogicFactory(
         var apis = CreateControllerApis();
         using (apis.LoginApi)
         {
-            apis.LoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.ProviderName, null, out var identityProvider, out _, out _);
-            return identityProvider;
+            return InitializeController(apis.LoginApi, profile);
         }
+    }
+
+    /// <summary>A CA the controller presents for the first time, checked against the profile's fingerprint, is stored for its host.</summary>
+    private IdentityProvider InitializeController(ControllerLoginApi loginApi, Profile profile)
+    {
+        loginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.ProviderName, null, out var identityProvider, out var newCertificate, out _);
+        if (!string.IsNullOrEmpty(newCertificate))
+        {
+            appConfiguration.SecureStorage.StoreCaCertificate(profile.ControllerUrl.Url.Host, newCertificate);
+        }
+        return identityProvider;
     }
 
     private ControllerApis CreateControllerApis()

@@ -2,6 +2,7 @@ using Collective;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic;
+using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -24,11 +25,12 @@ public sealed class SessionTests : IAsyncDisposable
 
     private StatusProvider Status { get; set; }
 
-    private async Task<CollectiveServer> StartCollectiveAsync(Action<CollectiveConfig> configure = null, int port = 0)
+    /// <summary>A collective whose data (its CA) is kept under the name, so it can be started again.</summary>
+    private async Task<CollectiveServer> StartCollectiveAsync(string name = "collective", int port = 0, Action<CollectiveConfig> configure = null)
     {
         var config = CollectiveServer.LoadConfig(Path.Combine(AppContext.BaseDirectory, "collective.json"));
         configure?.Invoke(config);
-        var server = await CollectiveServer.StartAsync(config, Path.Combine(_directory, $"collective{_servers.Count}"), port);
+        var server = await CollectiveServer.StartAsync(config, Path.Combine(_directory, name), port);
         _servers.Add(server);
         return server;
     }
@@ -110,5 +112,54 @@ public sealed class SessionTests : IAsyncDisposable
         Status.ClearProfiles();
         await UntilAsync(() => Status.ActionCenter == null);
         Assert.Empty(new Shared.Client.App.JsonSecureStorage(Path.Combine(_directory, "client", "secure.json")).FetchProfileIds());
+    }
+
+    [Fact]
+    public async Task SwitchingProfilesSuspendsTheOldSessionAndSwitchingBackResumesIt()
+    {
+        var first = await StartCollectiveAsync("first");
+        var second = await StartCollectiveAsync("second");
+        StartClient();
+        await Status.SetupLogic.AddProfileAsync(first.ProfileLink("local"));
+        await SignInAsync();
+
+        await Status.SetupLogic.AddProfileAsync(second.ProfileLink("local").Replace("127.0.0.1", "localhost"));
+        await UntilAsync(() => Status.CurrentCollective == second.CaFingerprint);
+        await SignInAsync();
+        await UntilAsync(() => first.Gateway("gwA1").Sessions.Count == 0);
+
+        Status.SwitchProfile(Profile.FromLink(first.ProfileLink("local")).ExtractedId);
+        await UntilAsync(() => Status.CurrentCollective == first.CaFingerprint && Status.ConnectionStatus == ConnectionStatus.Connected);
+        Assert.False(Status.Suspended);
+        Assert.Equal("alice", Status.SessionDetailsHandler.SessionDetails.Username);
+    }
+
+    [Fact]
+    public async Task AGroupFailsOverToItsFallbackWhileTheFirstControllerIsDownAndReconnectsLater()
+    {
+        var first = await StartCollectiveAsync("first");
+        var fallback = await StartCollectiveAsync("fallback");
+        StartClient();
+        var firstLink = first.ProfileLink("local") + "&group=office&weight=100";
+        await Status.SetupLogic.AddProfileAsync(firstLink);
+        // Another host name: the client keeps one CA for each controller host.
+        await Status.SetupLogic.AddProfileAsync(fallback.ProfileLink("local").Replace("127.0.0.1", "localhost") + "&group=office&weight=0", select: false);
+        await ActionAsync<CredentialsLoginAction>();
+        Assert.Equal(first.CaFingerprint, Status.CurrentCollective);
+
+        var port = first.Port;
+        await first.DisposeAsync();
+        Status.SwitchProfile(Profile.FromLink(firstLink).ExtractedId);
+        await UntilAsync(() => Status.CurrentCollective == fallback.CaFingerprint);
+        Assert.True(Status.IsSessionFallback());
+        Assert.True(Status.IsProfileGroup);
+        await SignInAsync();
+
+        await StartCollectiveAsync("first", port);
+        Status.SetupLogic.ResetAllUnavailableAtForCurrentProfileGroup();
+        Status.SetupLogic.RefreshSelectedProfile();
+        await UntilAsync(() => Status.CurrentCollective == first.CaFingerprint);
+        Assert.False(Status.IsSessionFallback());
+        await SignInAsync();
     }
 }

@@ -1,12 +1,16 @@
 using System.Diagnostics;
+using System.IO.Pipelines;
 using Shared.Debug;
 using StreamJsonRpc;
 
 namespace Shared.Communication.Rpc.Factory;
 
-/// <summary>Newline-delimited JSON-RPC messages on a pair of streams.</summary>
+/// <summary>
+/// Newline-delimited JSON-RPC messages on a pair of streams. A message is written to the stream before
+/// its send completes, so closing the link right after a notification does not lose it.
+/// </summary>
 public class NewLineDelimitedMessageHandlerWrapper(System.IO.Stream writer, System.IO.Stream reader, IJsonRpcMessageTextFormatter formatter)
-    : NewLineDelimitedMessageHandler(writer, reader, formatter);
+    : NewLineDelimitedMessageHandler(PipeWriter.Create(writer), PipeReader.Create(reader), formatter);
 
 public static class LogTraceSourceCreator
 {
