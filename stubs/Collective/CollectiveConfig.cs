@@ -15,6 +15,13 @@ public sealed class CollectiveConfig
     public int Port { get; set; }
     public bool NextCa { get; set; }
     public string MessageOfTheDay { get; set; }
+    // The client policy the controller hands out: idle sign-out, the trusted network's DNS suffix, a client update to offer,
+    // and the profile configuration it pushes ({ "controlledByAdmin", "force", "profiles": [links] }).
+    public int InactivityTimeoutMinutes { get; set; }
+    public bool NetworkInactivityTimeoutEnabled { get; set; }
+    public string TrustedNetworkCheckDnsSuffix { get; set; }
+    public string ClientUpdateUrl { get; set; }
+    public System.Text.Json.Nodes.JsonObject ProfileSettings { get; set; }
     public List<IdentityProviderConfig> IdentityProviders { get; set; } = [];
     public List<UserConfig> Users { get; set; } = [];
     public List<SiteConfig> Sites { get; set; } = [];

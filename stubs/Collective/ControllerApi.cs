@@ -170,12 +170,12 @@ internal sealed partial class ControllerApi(
             ringfenceRules = Array.Empty<object>(),
             proxyAutoConfigUrl = (string)null,
             proxyAutoConfigPersist = false,
-            trustedNetworkCheckDnsSuffix = (string)null,
+            trustedNetworkCheckDnsSuffix = config.TrustedNetworkCheckDnsSuffix,
             clientSettings = (object)null,
-            profileSettings = (object)null,
+            profileSettings = config.ProfileSettings,
             helpUrl = (string)null,
             messageOfTheDay = config.MessageOfTheDay,
-            clientUpdateUrl = (string)null,
+            clientUpdateUrl = config.ClientUpdateUrl,
             forceClientUpdate = false,
             claimsToken = (string)null,
         });
@@ -548,7 +548,7 @@ internal sealed partial class ControllerApi(
         return false;
     }
 
-    private static object AuthenticationResponse(UserConfig user, string claimsToken, string onBoardingCookie)
+    private object AuthenticationResponse(UserConfig user, string claimsToken, string onBoardingCookie)
     {
         object passwordWarning = null;
         if (user.PasswordExpiresInDays is int days)
@@ -571,8 +571,8 @@ internal sealed partial class ControllerApi(
             blockLocalDnsRequests = false,
             enforceWindowsNetworkProfileAsDomain = false,
             passwordWarning,
-            inactivityTimeoutMinutes = 0,
-            networkInactivityTimeoutEnabled = false,
+            inactivityTimeoutMinutes = config.InactivityTimeoutMinutes,
+            networkInactivityTimeoutEnabled = config.NetworkInactivityTimeoutEnabled,
         };
     }
 

@@ -35,9 +35,13 @@ public sealed class SessionTests : IAsyncDisposable
         return server;
     }
 
+    private readonly ThisMachine _machine = new();
+    private int _userSecondsIdle;
+
     private void StartClient(ClientType clientType = ClientType.Desktop)
     {
-        var factory = new LogicFactory(Path.Combine(_directory, "client"), clientType, new NullPlatformTools());
+        var factory = new LogicFactory(Path.Combine(_directory, "client"), clientType, new NullPlatformTools(),
+            systemInformationProvider: _machine, userSecondsIdle: () => _userSecondsIdle);
         Status = factory.StatusProvider;
         _logic = factory.CreateBusinessLogic(false);
         _loop = Task.Run(_logic.StartAsync);
@@ -161,5 +165,163 @@ public sealed class SessionTests : IAsyncDisposable
         await UntilAsync(() => Status.CurrentCollective == first.CaFingerprint);
         Assert.False(Status.IsSessionFallback());
         await SignInAsync();
+    }
+
+    [Fact]
+    public async Task AbortingAProfileSelectionKeepsThePreviousProfile()
+    {
+        var first = await StartCollectiveAsync("first");
+        var group = await StartCollectiveAsync("group");
+        StartClient();
+        var groupLink = group.ProfileLink("local").Replace("127.0.0.1", "localhost");
+        await Status.SetupLogic.AddProfileAsync(groupLink + "&group=office&weight=100", select: false);
+        await Status.SetupLogic.AddProfileAsync(group.ProfileLink("sso").Replace("127.0.0.1", "localhost") + "&group=office&weight=0", select: false);
+        await Status.SetupLogic.AddProfileAsync(first.ProfileLink("local"));
+        await UntilAsync(() => Status.CurrentCollective == first.CaFingerprint);
+        await SignInAsync();
+
+        // The group's controller takes connections and never answers, so choosing a member takes a while.
+        var port = group.Port;
+        await group.DisposeAsync();
+        using var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+        silent.Start();
+        Status.SwitchProfile(Profile.FromLink(groupLink).ExtractedId);
+        await UntilAsync(() => Status.ProfileSelectionOngoing && Status.Suspended);
+        Status.AbortProfileSelection();
+        await UntilAsync(() => !Status.ProfileSelectionOngoing);
+        Assert.Equal(first.CaFingerprint, Status.CurrentCollective);
+        await UntilAsync(() => !Status.Suspended && Status.ConnectionStatus == ConnectionStatus.Connected);
+    }
+
+    [Fact]
+    public async Task SuspendingDropsTheSitesAndResumingBringsThemBack()
+    {
+        var server = await StartCollectiveAsync();
+        StartClient();
+        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
+        await SignInAsync();
+
+        await Status.SuspendAsync();
+        Assert.True(Status.Suspended);
+        await UntilAsync(() => server.Gateway("gwA1").Sessions.Count == 0);
+
+        Status.Resume();
+        Assert.False(Status.Suspended);
+        await UntilAsync(() => Status.ConnectionStatus == ConnectionStatus.Connected && server.Gateway("gwA1").Sessions.Count == 1);
+    }
+
+    [Fact]
+    public async Task ATrustedNetworkSuspendsAndLeavingItResumes()
+    {
+        var server = await StartCollectiveAsync(configure: config => config.TrustedNetworkCheckDnsSuffix = "office.example");
+        StartClient();
+        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
+        await SignInAsync();
+
+        _machine.DnsSuffixes = ["office.example"];
+        await UntilAsync(() => Status.Suspended, 45);
+        Assert.True(Status.SessionDetailsHandler.SessionDetails.SuspendedByPolicy);
+
+        _machine.DnsSuffixes = [];
+        await UntilAsync(() => !Status.Suspended && Status.ConnectionStatus == ConnectionStatus.Connected, 45);
+    }
+
+    [Fact]
+    public async Task AnAddressChangeRenewsTheEntitlements()
+    {
+        var server = await StartCollectiveAsync();
+        StartClient();
+        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
+        await SignInAsync();
+        var session = await server.Gateway("gwA1").WaitForSessionAsync();
+
+        _machine.Moved = true;
+        await UntilAsync(() => session.TokenUpdates == 1, 45);
+    }
+
+    [Fact]
+    public async Task AUserIdlePastThePolicySignsOut()
+    {
+        var server = await StartCollectiveAsync(configure: config => config.InactivityTimeoutMinutes = 1);
+        StartClient();
+        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
+        await SignInAsync();
+
+        _userSecondsIdle = 59;
+        await Task.Delay(500);
+        Assert.Equal(ConnectionStatus.Connected, Status.ConnectionStatus);
+        _userSecondsIdle = 61;
+        var form = await ActionAsync<CredentialsLoginAction>();
+        await UntilAsync(() => form.ErrorMessage != null);
+        Assert.Equal(Shared.Client.Resources.I18NHelper.Localize("Warning.SignOutAfterIdle"), form.ErrorMessage.Message);
+    }
+
+    [Fact]
+    public async Task SettingsAreKeptAcrossRestarts()
+    {
+        StartClient();
+        Status.SetAutoStart(true);
+        Status.SetAutoSaml(true);
+        Status.SetPinCaching(true);
+        Status.SetNoIntroMessage(true);
+        await StopClientAsync();
+
+        StartClient();
+        Assert.True(Status.AppSettings.AutoStart);
+        Assert.True(Status.AppSettings.AutoSaml);
+        Assert.True(Status.AppSettings.PinCaching);
+        Assert.True(Status.AppSettings.NoIntroMessage);
+    }
+
+    [Fact]
+    public async Task SavedLogsHoldTheEntitlements()
+    {
+        var server = await StartCollectiveAsync();
+        StartClient();
+        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
+        await SignInAsync();
+
+        var package = await Status.SaveLogsAsync();
+        using var zip = System.IO.Compression.ZipFile.OpenRead(package);
+        using var entitlements = new StreamReader(zip.GetEntry("entitlements.json")!.Open());
+        Assert.Contains("siteA", await entitlements.ReadToEndAsync());
+        File.Delete(package);
+    }
+
+    [Fact]
+    public async Task AClientUpdateTheControllerNamesIsDownloadedAndOffered()
+    {
+        using var downloads = new Controller.ScriptedHttpServer();
+        downloads.Answer("/client-2.0.deb", 200, "package");
+        var server = await StartCollectiveAsync(configure: config => config.ClientUpdateUrl = new Uri(downloads.Url, "client-2.0.deb").ToString());
+        StartClient();
+        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
+        await SignInAsync();
+
+        await UntilAsync(() => Status.HasPendingVersionUpdate);
+        Assert.Equal("package", await File.ReadAllTextAsync(Status.AppSettings.UpdateClientData.UpdateLink));
+        Assert.False(Status.AppSettings.UpdateClientData.IsDownloading);
+    }
+
+    /// <summary>This machine's adapters and DNS suffixes, as the test moves it between networks.</summary>
+    private sealed class ThisMachine : SystemInformationProvider
+    {
+        public List<string> DnsSuffixes { get; set; } = [];
+
+        /// <summary>The adapters get other names, which the client takes for another network.</summary>
+        public bool Moved { get; set; }
+
+        public override IEnumerable<string> GetFilteredDnsSuffixes() => DnsSuffixes;
+
+        public override IEnumerable<System.Net.NetworkInformation.NetworkInterface> GetFilteredNetworkInterfaces() =>
+            base.GetFilteredNetworkInterfaces().Select(adapter => Moved ? new MovedAdapter(adapter) : adapter).ToList();
+    }
+
+    private sealed class MovedAdapter(System.Net.NetworkInformation.NetworkInterface adapter) : System.Net.NetworkInformation.NetworkInterface
+    {
+        public override string Name => adapter.Name;
+        public override string Description => "moved " + adapter.Description;
+        public override System.Net.NetworkInformation.OperationalStatus OperationalStatus => adapter.OperationalStatus;
+        public override System.Net.NetworkInformation.IPInterfaceProperties GetIPProperties() => adapter.GetIPProperties();
     }
 }
