@@ -24,11 +24,16 @@ public class DeviceClaimsHandler(ISystemInformationProvider systemInformationPro
             Log.Info($"On-demand claim '{claim}' is not supported on this device.");
         }
         var device = systemInformationProvider.DeviceInfo;
+        var previous = DeviceClaimsToken?.ToString();
         DeviceClaimsToken = new DeviceClaimsToken
         {
             Claims = new Dictionary<string, object> { ["deviceId"] = device.DeviceId, ["hostname"] = device.Hostname, ["os"] = device.OsName }
         };
         DeviceClaimsUpdated?.Invoke(DeviceClaimsToken);
+        if (previous != null && previous != DeviceClaimsToken.ToString())
+        {
+            DeviceClaimsNeedUpdate?.Invoke();
+        }
         return Task.CompletedTask;
     }
 

@@ -303,6 +303,25 @@ public sealed class SessionTests : IAsyncDisposable
         Assert.False(Status.AppSettings.UpdateClientData.IsDownloading);
     }
 
+    [Fact]
+    public async Task AProfileConfigurationTheControllerPushesIsAppliedOnceConfirmed()
+    {
+        var other = await StartCollectiveAsync("other");
+        var otherLink = other.ProfileLink("local").Replace("127.0.0.1", "localhost");
+        var server = await StartCollectiveAsync(configure: config => config.ProfileSettings =
+            new System.Text.Json.Nodes.JsonObject { ["controlledByAdmin"] = true, ["force"] = false, ["profiles"] = new System.Text.Json.Nodes.JsonArray(otherLink) });
+        StartClient();
+        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
+        await SignInAsync();
+
+        var confirmation = await ActionAsync<ProfileConfigurationUpdateAction>();
+        await confirmation.SubmitAsync();
+        var otherId = Profile.FromLink(otherLink).ExtractedId;
+        await UntilAsync(() => new Shared.Client.App.JsonSecureStorage(Path.Combine(_directory, "client", "secure.json")).FetchProfileIds().Contains(otherId));
+        Assert.Single(Status.ProfilesControlledByAdminCollectives);
+        Assert.Equal(server.CaFingerprint, Status.CurrentCollective);
+    }
+
     /// <summary>This machine's adapters and DNS suffixes, as the test moves it between networks.</summary>
     private sealed class ThisMachine : SystemInformationProvider
     {
