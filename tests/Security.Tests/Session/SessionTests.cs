@@ -78,10 +78,10 @@ public sealed class SessionTests : IAsyncDisposable
         }
     }
 
-    private async Task<T> ActionAsync<T>() where T : class
+    private async Task<T> ActionAsync<T>(int seconds = 30) where T : class
     {
         T action = null;
-        await UntilAsync(() => (action = Status.GetPendingConsumerActions().OfType<T>().FirstOrDefault()) != null);
+        await UntilAsync(() => (action = Status.GetPendingConsumerActions().OfType<T>().FirstOrDefault()) != null, seconds);
         return action;
     }
 
@@ -254,6 +254,23 @@ public sealed class SessionTests : IAsyncDisposable
         var form = await ActionAsync<CredentialsLoginAction>();
         await UntilAsync(() => form.ErrorMessage != null);
         Assert.Equal(Shared.Client.Resources.I18NHelper.Localize("Warning.SignOutAfterIdle"), form.ErrorMessage.Message);
+    }
+
+    [Fact]
+    public async Task NoTrafficPastThePolicySignsOutWhenTheNetworkTimeoutIsOn()
+    {
+        var server = await StartCollectiveAsync(configure: config =>
+        {
+            config.InactivityTimeoutMinutes = 1;
+            config.NetworkInactivityTimeoutEnabled = true;
+        });
+        StartClient();
+        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
+        await SignInAsync();
+
+        // The in-process driver reports no traffic, so the network counts as idle from the sign-in on.
+        var form = await ActionAsync<CredentialsLoginAction>(90);
+        Assert.Equal(Shared.Client.Resources.I18NHelper.Localize("Warning.SignOutAfterIdle"), form.ErrorMessage?.Message);
     }
 
     [Fact]
