@@ -8,7 +8,10 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Resources;
+using Shared.Cryptography;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Tokens;
 using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
@@ -38,7 +41,7 @@ public class SessionLogicFactory(
         {
             try
             {
-                InitializeController(apis.LoginApi, profile);
+                InitializeController(apis, profile);
             }
             catch (Exception e)
             {
@@ -71,14 +74,21 @@ public class SessionLogicFactory(
         var apis = CreateControllerApis();
         using (apis.LoginApi)
         {
-            return InitializeController(apis.LoginApi, profile);
+            return InitializeController(apis, profile);
         }
     }
 
-    /// <summary>A CA the controller presents for the first time, checked against the profile's fingerprint, is stored for its host.</summary>
-    private IdentityProvider InitializeController(ControllerLoginApi loginApi, Profile profile)
+    /// <summary>
+    /// A CA the controller presents for the first time, checked against the profile's fingerprint, is
+    /// stored for its host; a CA stored before must match the fingerprint too.
+    /// </summary>
+    private IdentityProvider InitializeController(ControllerApis apis, Profile profile)
     {
-        loginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.ProviderName, null, out var identityProvider, out var newCertificate, out _);
+        apis.LoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.ProviderName, null, out var identityProvider, out var newCertificate, out _);
+        if (!string.Equals(apis.Certificates.CaCertificate?.GetSha256ThumbprintLower(), profile.CaFingerprint, StringComparison.OrdinalIgnoreCase))
+        {
+            throw new ErrorMessageException(DisplayMessages.InvalidCertificateError);
+        }
         if (!string.IsNullOrEmpty(newCertificate))
         {
             appConfiguration.SecureStorage.StoreCaCertificate(profile.ControllerUrl.Url.Host, newCertificate);

@@ -2,6 +2,7 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Debug;
 using Shared.Utility.Json;
@@ -38,6 +39,10 @@ public class SetupLogic
 
     public event Action OnSetupUpdated;
 
+    public IEnumerable<Profile> Profiles => _sessionCollection.Profiles;
+
+    public Profile SelectedProfile => _sessionCollection.SelectedProfile;
+
     private Profile FindProfile(string id) => _sessionCollection.Profiles.FirstOrDefault(profile => profile.ExtractedId == id);
 
     /// <summary>Adds the profile of the link and selects it; a profile that is already there is selected.</summary>
@@ -55,6 +60,20 @@ public class SetupLogic
         if (select)
         {
             await SetProfileAsync(profile.ExtractedId).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>Null when the link names a controller whose CA matches it, else why not.</summary>
+    public async Task<string> ValidateProfileLinkAsync(string profileLink)
+    {
+        try
+        {
+            await Task.Run(() => _resolveIdentityProvider(Profile.FromLink(profileLink))).ConfigureAwait(false);
+            return null;
+        }
+        catch (Exception e) when (e is FormatException or ErrorMessageException)
+        {
+            return e.Message;
         }
     }
 

@@ -66,6 +66,14 @@ public class ActionCenter : IActionCenter
         OnSendSamlLink?.Invoke(url, liveAppInstance);
     }
 
+    public void SendWeblink(string url)
+    {
+        OnSendWeblink?.Invoke(url);
+    }
+
+    public Task AppShortcutLaunchedAsync(string uri, string source, bool succeeded) =>
+        OnAppShortcutLaunchedAsync?.Invoke(uri, source, succeeded) ?? Task.CompletedTask;
+
     public Task CleanUpAsync()
     {
         lock (_pendingActions)

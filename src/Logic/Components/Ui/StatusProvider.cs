@@ -308,6 +308,19 @@ namespace Shared.Client.Logic.Components.Ui;
 		}
 	}
 
+	public Task RemoveProfileAsync(string id)
+	{
+		var profile = SetupLogic.Profiles.FirstOrDefault(known => known.ExtractedId == id);
+		return profile == null ? Task.CompletedTask : SetupLogic.RemoveProfileAsync(profile);
+	}
+
+	/// <summary>The user approved the client; the approval is kept.</summary>
+	public bool VerifyUserApproval()
+	{
+		_settingsManager.HasUserApproval = true;
+		return _settingsManager.HasUserApproval;
+	}
+
 	public void WipeData()
 	{
 		Log.Debug("Wiping data");

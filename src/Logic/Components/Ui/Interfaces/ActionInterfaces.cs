@@ -42,6 +42,12 @@ public interface IActionCenter
     IUserAction GetUserActionFromId(string id);
     void ConfirmMessageOfTheDay(string collective, string message);
     void SendSamlLink(string url, Guid? liveAppInstance);
+
+    /// <summary>A link for the UI to open.</summary>
+    void SendWeblink(string url);
+
+    /// <summary>The UI opened an app shortcut, or could not.</summary>
+    Task AppShortcutLaunchedAsync(string uri, string source, bool succeeded);
     Task CleanUpAsync();
 }
 
