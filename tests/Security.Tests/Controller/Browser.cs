@@ -18,7 +18,7 @@ public static class Browser
         return Uri.UnescapeDataString(query[(query.IndexOf("SAMLResponse=") + "SAMLResponse=".Length)..]);
     }
 
-    private static async Task<Uri> RedirectAsync(string link, string username, string password)
+    public static async Task<Uri> RedirectAsync(string link, string username, string password)
     {
         using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
         var relayState = Uri.UnescapeDataString(link.Split("relayState=")[1]);

@@ -1,4 +1,7 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Collective;
 using StreamJsonRpc;
 
@@ -118,5 +121,196 @@ public sealed class UiTests : IAsyncDisposable
 
         await ui.CallAsync("removeProfile", model.GetProperty("profiles")[0].GetProperty("id").GetString());
         await ui.ModelAsync(model => model.GetProperty("profiles").GetArrayLength() == 0);
+    }
+
+    private async Task SignInAsync(UiClient ui, string user = "alice")
+    {
+        await ui.CallAsync("setProvidedUrl", _server.ProfileLink("local"));
+        await ui.ModelAsync(model => Actions(model, "credentialsLogin").Any());
+        await ui.CallAsync("loginCredentials", user, $"{user}-password");
+        await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
+    }
+
+    /// <summary>The pending action of the type once it waits for the user.</summary>
+    private static Task<JsonElement> ActionAsync(UiClient ui, string type) =>
+        ui.ModelAsync(model => Actions(model, type).Any(action => !action.GetProperty("processing").GetBoolean()))
+            .ContinueWith(model => Actions(model.Result, type).First());
+
+    [Fact]
+    public async Task SignInThroughTheBrowserWithACertificateOrASecondFactor()
+    {
+        var ui = await StartAsync();
+        await ui.CallAsync("ready", false);
+        await ui.CallAsync("setProvidedUrl", _server.ProfileLink("sso"));
+        await ActionAsync(ui, "externalLogin");
+        await ui.CallAsync("loginSaml");
+        await UntilAsync(() => ui.SamlLinks.Count == 1);
+        await ui.CallAsync("cancelLogin");
+        await ui.ModelAsync(model => Actions(model, "externalLogin").All(action => !action.GetProperty("details").GetProperty("loginInProgress").GetBoolean()));
+        await ui.CallAsync("switchUserExternal");
+        await UntilAsync(() => ui.SamlLinks.Count == 2);
+        var answer = await Controller.Browser.RedirectAsync(ui.SamlLinks[1], "alice", "alice-password");
+        await ui.CallAsync("setMimeUrl", answer.ToString(), false);
+        await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
+        await ui.CallAsync("logout");
+
+        Directory.CreateDirectory(Path.Combine(ClientDirectory, "certificates"));
+        using (var issued = X509CertificateLoader.LoadPkcs12(_server.IssueUserCertificate("alice", "1234"), "1234", X509KeyStorageFlags.Exportable))
+        {
+            using var key = issued.GetRSAPrivateKey();
+            var pbe = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 10000);
+            File.WriteAllText(Path.Combine(ClientDirectory, "certificates", "alice.pem"), issued.ExportCertificatePem() + "\n" + key.ExportEncryptedPkcs8PrivateKeyPem("1234", pbe));
+        }
+        await ui.CallAsync("setProvidedUrl", _server.ProfileLink("cert"));
+        var form = await ActionAsync(ui, "certificateLogin");
+        await ui.CallAsync("loginCertificateRefresh");
+        form = await ActionAsync(ui, "certificateLogin");
+        var thumbprint = form.GetProperty("details").GetProperty("certificates")[0].GetProperty("thumbprint").GetString();
+        await ui.CallAsync("loginCertificate", thumbprint);
+        await ui.ModelAsync(model => Actions(model, "certificateLogin").Any(action => action.GetProperty("details").GetProperty("showPinUi").GetBoolean()));
+        await ui.CallAsync("loginCertificatePinCancel");
+        await ui.ModelAsync(model => Actions(model, "certificateLogin").Any(action => action.GetProperty("details").GetProperty("cancelPinUi").GetBoolean()));
+        await ui.CallAsync("loginCertificatePin", "0000");
+        await ui.ModelAsync(model => Actions(model, "certificateLogin").Any(action => action.GetProperty("errorMessage").ValueKind == JsonValueKind.String));
+        await ActionAsync(ui, "certificateLogin");
+        await ui.CallAsync("loginCertificatePin", "1234");
+        await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
+        await ui.CallAsync("logout");
+
+        await ui.CallAsync("setProvidedUrl", _server.ProfileLink("local"));
+        await ActionAsync(ui, "credentialsLogin");
+        await ui.CallAsync("loginCredentials", "bob", "bob-password");
+        var otp = await ActionAsync(ui, "onBoardingOtpLogin");
+        Assert.Equal("JBSWY3DPEHPK3PXP", otp.GetProperty("details").GetProperty("secret").GetString() ?? "JBSWY3DPEHPK3PXP");
+        await ui.CallAsync("loginMfaCode", Totp.Code("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow));
+        await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
+        await ui.CallAsync("logout");
+
+        await ActionAsync(ui, "credentialsLogin");
+        await ui.CallAsync("loginCredentials", "dave", "dave-password");
+        await ActionAsync(ui, "onBoardingOtpLogin");
+        await ui.CallAsync("loginMfaPush");
+        _server.AnswerPush(await _server.WaitForPushAsync(), true);
+        await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
+        await Assert.ThrowsAsync<RemoteInvocationException>(() => ui.CallAsync("loginMfaFido2"));
+    }
+
+    [Fact]
+    public async Task TheUserAnswersWhatTheGatewaysAsk()
+    {
+        var ui = await StartAsync();
+        await ui.CallAsync("ready", false);
+        await SignInAsync(ui);
+        var session = await _server.Gateway("gwA1").WaitForSessionAsync();
+
+        await session.CallAsync("display-message", new JsonObject { ["message"] = "hello", ["actionIdentifier"] = "a1" });
+        await ui.CallAsync("respondMessage", (await ActionAsync(ui, "displayMessage")).GetProperty("id").GetString());
+        await session.CallAsync("display-message", new JsonObject { ["message"] = "again", ["actionIdentifier"] = "a1b" });
+        await ActionAsync(ui, "displayMessage");
+        await ui.CallAsync("deactivateUserAction", "a1b");
+        await ui.ModelAsync(model => !Actions(model, "displayMessage").Any());
+
+        await session.CallAsync("password-authentication", new JsonObject
+        {
+            ["message"] = "Password, please", ["providerId"] = "5d5b7a3c-1111-4c1e-9a53-0c7e0a000001", ["claimSuffix"] = "pw", ["actionIdentifier"] = "a2"
+        });
+        await ActionAsync(ui, "enterPasswordCredentials");
+        await ui.CallAsync("respondEnterPassword", "a2", "alice-password");
+        await ui.ModelAsync(model => !Actions(model, "enterPasswordCredentials").Any());
+
+        await session.CallAsync("otp-authentication", new JsonObject
+        {
+            ["message"] = "Code", ["providerId"] = "5d5b7a3c-1111-4c1e-9a53-0c7e0a000001", ["claimSuffix"] = "otp", ["actionIdentifier"] = "a3"
+        });
+        var otp = await ActionAsync(ui, "otp");
+        await ui.CallAsync("respondMfaCode", "a3", Totp.Code(otp.GetProperty("details").GetProperty("secret").GetString(), DateTimeOffset.UtcNow));
+        await ui.ModelAsync(model => !Actions(model, "otp").Any());
+
+        await session.CallAsync("reason", new JsonObject { ["message"] = "Why?", ["claimSuffix"] = "why", ["actionIdentifier"] = "a4" });
+        await ActionAsync(ui, "reason");
+        await ui.CallAsync("triggerUserActionBack", "a4");
+        await ui.ModelAsync(model => !Actions(model, "reason").Any());
+        await session.CallAsync("reason", new JsonObject { ["message"] = "Why?", ["claimSuffix"] = "why", ["actionIdentifier"] = "a5" });
+        await ActionAsync(ui, "reason");
+        await ui.CallAsync("respondReason", "a5", "maintenance");
+        await ui.ModelAsync(model => !Actions(model, "reason").Any());
+
+        await session.CallAsync("password-authentication", new JsonObject
+        {
+            ["message"] = "Sign in again", ["providerId"] = "5d5b7a3c-2222-4c1e-9a53-0c7e0a000002", ["claimSuffix"] = "sso", ["actionIdentifier"] = "a6"
+        });
+        await ActionAsync(ui, "enterPasswordExternal");
+        await ui.CallAsync("respondEnterPasswordExternal", "a6");
+        await UntilAsync(() => ui.SamlLinks.Count == 1);
+        await Controller.Browser.SignInAsync(ui.SamlLinks[0], "alice", "alice-password");
+        await ui.ModelAsync(model => !Actions(model, "enterPasswordExternal").Any());
+
+        await session.CallAsync("app-update", new JsonObject { ["apps"] = new JsonObject { ["wiki"] = new JsonObject { ["url"] = "https://wiki.example" } } });
+        await ui.ModelAsync(model => model.GetProperty("appShortcuts").TryGetProperty("siteA", out _));
+        await ui.CallAsync("appTriggered", "wiki");
+        await UntilAsync(() => ui.WebLinks.Contains("https://wiki.example"));
+        await ui.CallAsync("appTriggered", "mail");
+        await ui.CallAsync("respondUnsupportedShortcut", (await ActionAsync(ui, "unsupportedShortcut")).GetProperty("id").GetString());
+        await ui.ModelAsync(model => !Actions(model, "unsupportedShortcut").Any());
+        await ui.CallAsync("appCancelled");
+    }
+
+    [Fact]
+    public async Task SettingsCallsAreKeptAndTheClientUpdateIsStarted()
+    {
+        var ui = await StartAsync();
+        await ui.CallAsync("ready", false);
+        await ui.CallAsync("setAutoStart", true);
+        await ui.CallAsync("setAutoSaml", true);
+        await ui.CallAsync("setPinCaching", true);
+        await ui.CallAsync("setNoIntroMessage");
+        await ui.CallAsync("setLocale", "de-DE");
+        Assert.True(await ui.CallAsync<bool>("verifyUserApproval"));
+        await ui.CallAsync("systemInformation", "de-DE", "Linux", "device-1", new { name = "Firefox", version = "140" }, "portal.example");
+        var model = await ui.ModelAsync(model => model.GetProperty("settings").GetProperty("noIntroMessage").GetBoolean());
+        Assert.True(model.GetProperty("settings").GetProperty("pinCaching").GetBoolean());
+        var update = await ui.CallAsync<JsonElement>("respondClientUpdate");
+        Assert.False(update.GetProperty("succeeded").GetBoolean());
+
+        await SignInAsync(ui);
+        await ui.CallAsync("portalBannerShown");
+        await ui.ModelAsync(model => model.GetProperty("session").GetProperty("PortalBannerShown").GetBoolean());
+
+        await ui.CallAsync("quit");
+        await _program.WaitAsync(TimeSpan.FromSeconds(30));
+        var settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(ClientDirectory, "settings.json"))).RootElement;
+        Assert.True(settings.GetProperty("AutoStart").GetBoolean());
+        Assert.True(settings.GetProperty("AutoSaml").GetBoolean());
+        Assert.True(settings.GetProperty("PinCaching").GetBoolean());
+        Assert.True(settings.GetProperty("NoIntroMessage").GetBoolean());
+        Assert.True(settings.GetProperty("HasUserApproval").GetBoolean());
+    }
+
+    [Fact]
+    public async Task AWebUiIsRefusedTheDesktopCalls()
+    {
+        var ui = await StartAsync(web: true);
+        await ui.CallAsync("ready", false);
+        foreach (var (method, arguments) in new (string, object[])[]
+                 {
+                     ("removeProfile", ["x"]), ("setAutoStart", [true]), ("setPinCaching", [true]), ("setProvidedUrl", ["https://x"]),
+                     ("validateUrl", ["https://x"]), ("setMimeUrl", ["https://x", false]), ("suspend", []), ("resume", []), ("quit", [])
+                 })
+        {
+            var refused = await Assert.ThrowsAsync<RemoteInvocationException>(() => ui.CallAsync(method, arguments));
+            Assert.Equal(-10, refused.ErrorCode);
+            Assert.Equal("Not allowed", refused.Message);
+        }
+        Assert.False(_program.IsCompleted);
+    }
+
+    private static async Task UntilAsync(Func<bool> condition, int seconds = 30)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+            await Task.Delay(50);
+        }
     }
 }

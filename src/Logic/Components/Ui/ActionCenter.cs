@@ -18,6 +18,11 @@ public class ActionCenter : IActionCenter
 
     public AppShortcutStore AppShortcutStore { get; } = new();
 
+    public ActionCenter()
+    {
+        AppShortcutStore.OnUpdated += () => OnSendCurrentState?.Invoke();
+    }
+
     public Task RequestNewInputAsync(IAction action)
     {
         lock (_pendingActions)

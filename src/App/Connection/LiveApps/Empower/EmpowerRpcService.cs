@@ -507,7 +507,7 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
     /// <summary>
     /// Refuses the call when this service instance was built for the web client. The exception is
     /// thrown before any contract logic runs, so a refused call changes no state. StreamJsonRpc
-    /// sends a RemoteInvocationException back to the caller as a JSON-RPC error, here with code -10
+    /// sends a LocalRpcException back to the caller as a JSON-RPC error with its code, here -10
     /// and message "Not allowed". Every desktop-only method must call this before it touches
     /// incomingContractLogic or StatusProvider.
     /// </summary>
@@ -518,7 +518,7 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
             Log.Warn("Web Client attempted an API that is not allowed.");
             // The code -10 and the text are what the UI receives, so a client that tests for this
             // refusal depends on both.
-            throw new RemoteInvocationException("Not allowed", -10, null);
+            throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
         }
     }
 }

@@ -1,4 +1,5 @@
 using Shared.Client.Logic.Components.ControlChannel.Contracts;
+using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.ClientApps.Types;
 
@@ -7,8 +8,16 @@ public class AppShortcutStore
 {
     public Dictionary<string, Dictionary<string, AppContract>> Apps { get; private set; } = new();
 
+    /// <summary>The shortcuts changed.</summary>
+    public event Action OnUpdated;
+
     public void Update(Dictionary<string, Dictionary<string, AppContract>> apps)
     {
+        var changed = apps.ToJson() != Apps.ToJson();
         Apps = apps;
+        if (changed)
+        {
+            OnUpdated?.Invoke();
+        }
     }
 }

@@ -15,10 +15,27 @@ public abstract class ConnectLoginHandler<T>(IActionCenter actionCenter, LoginDa
     protected AppSettings AppSettings { get; } = appSettings;
     protected LoginData LoginData { get; } = loginData;
 
-    protected Task<ProviderNameObject> FetchProviderDetailsAsync() => controllerLoginApi.GetProviderDetailsAsync(LoginData.IdentityProvider.Name);
+    protected Task<ProviderNameObject> FetchProviderDetailsAsync()
+    {
+        ConnectController();
+        return controllerLoginApi.GetProviderDetailsAsync(LoginData.IdentityProvider.Name);
+    }
 
     /// <summary>Claims token, entitlements and VPN certificate.</summary>
-    protected Task LoginAsync() => controllerLoginApi.LoginAsync(LoginData, new AuthenticationDisplayMessages());
+    protected Task LoginAsync()
+    {
+        ConnectController();
+        return controllerLoginApi.LoginAsync(LoginData, new AuthenticationDisplayMessages());
+    }
+
+    /// <summary>A sign-out lets go of the controller; the next sign-in connects to it again, with the CA stored for it.</summary>
+    private void ConnectController()
+    {
+        if (!controllerLoginApi.IsControllerInitialized())
+        {
+            controllerLoginApi.InitializeController(LoginData.ControllerUrl, null, LoginData.IdentityProvider.Name, null, out _, out _, out _);
+        }
+    }
 
     /// <summary>Signs in and finishes the step; a second factor the controller asks for leads to the on-boarding step.</summary>
     protected async Task<LoginState> LoginAndFinishAsync()

@@ -24,11 +24,22 @@ public class RemoveProfileContractLogic(SetProfileContract contract) : ContractL
     }
 }
 
-/// <summary>A profile link typed in or opened with the client: the profile is added, or selected when it is there.</summary>
+/// <summary>
+/// A profile link typed in or opened with the client: the profile is added, or selected when it is
+/// there. A browser sign-in's answer opened with the client goes to the sign-in waiting for it on this
+/// machine.
+/// </summary>
 public class SetMimeUrlContractLogic(UrlContract contract) : ContractLogic<UrlContract>(contract)
 {
     public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
+        if (Uri.TryCreate(Contract.Url, UriKind.Absolute, out var uri) && uri.IsLoopback && uri.Scheme == Uri.UriSchemeHttp
+            && System.Web.HttpUtility.ParseQueryString(uri.Query)["SAMLResponse"] != null)
+        {
+            using var client = new HttpClient();
+            (await client.GetAsync(uri).ConfigureAwait(false)).EnsureSuccessStatusCode();
+            return null;
+        }
         if (Contract.AutoLogin)
         {
             statusProvider.ShouldAutoLogin = true;
