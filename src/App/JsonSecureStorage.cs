@@ -23,7 +23,10 @@ public class JsonSecureStorage : ISecureStorage
 
     public event Action OnReload;
 
-    private string Get(string section, string key)
+    /// <summary>The storage changed; its whole content is given, as a web UI keeps it.</summary>
+    public event Action<string> OnChanged;
+
+    internal string Get(string section, string key)
     {
         lock (_lock)
         {
@@ -31,7 +34,7 @@ public class JsonSecureStorage : ISecureStorage
         }
     }
 
-    private void Set(string section, string key, string value)
+    internal void Set(string section, string key, string value)
     {
         lock (_lock)
         {
@@ -53,7 +56,9 @@ public class JsonSecureStorage : ISecureStorage
 
     private void Save()
     {
-        File.WriteAllText(_path, JsonSerializer.Serialize(_sections));
+        var blob = JsonSerializer.Serialize(_sections);
+        File.WriteAllText(_path, blob);
+        OnChanged?.Invoke(blob);
         if (!OperatingSystem.IsWindows())
         {
             File.SetUnixFileMode(_path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
@@ -148,6 +153,17 @@ public class JsonSecureStorage : ISecureStorage
             Save();
             return configurations.Select(pair => (pair.Key, pair.Value)).ToList();
         }
+    }
+
+    /// <summary>The content a web UI kept takes the place of what is stored.</summary>
+    public void SaveFromBlob(string blob)
+    {
+        lock (_lock)
+        {
+            _sections = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(blob) ?? new();
+            Save();
+        }
+        OnReload?.Invoke();
     }
 
     public void Wipe()

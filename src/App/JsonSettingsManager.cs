@@ -11,11 +11,16 @@ public class JsonSettingsManager : ISettingsManager
 {
     private readonly string _path;
     private readonly object _lock = new();
+    private const string WebSection = "settings";
     private readonly Dictionary<string, JsonElement> _values;
 
-    public JsonSettingsManager(string path, bool isService = false, bool isWeb = false)
+    private readonly JsonSecureStorage _webStorage;
+
+    /// <summary>A web client keeps its settings in the secure storage, whose content its UI keeps.</summary>
+    public JsonSettingsManager(string path, bool isService = false, bool isWeb = false, JsonSecureStorage webStorage = null)
     {
         _path = path;
+        _webStorage = isWeb ? webStorage : null;
         IsService = isService;
         IsWeb = isWeb;
         _values = File.Exists(path) ? File.ReadAllText(path).ToObject<Dictionary<string, JsonElement>>() : new Dictionary<string, JsonElement>();
@@ -51,6 +56,10 @@ public class JsonSettingsManager : ISettingsManager
 
     private T Get<T>([CallerMemberName] string name = null)
     {
+        if (_webStorage != null)
+        {
+            return _webStorage.Get(WebSection, name) is { } stored ? stored.ToObject<T>() : default;
+        }
         lock (_lock)
         {
             return _values.TryGetValue(name!, out var value) ? value.Deserialize<T>() : default;
@@ -59,6 +68,11 @@ public class JsonSettingsManager : ISettingsManager
 
     private void Set<T>(T value, [CallerMemberName] string name = null)
     {
+        if (_webStorage != null)
+        {
+            _webStorage.Set(WebSection, name, value.ToJson());
+            return;
+        }
         lock (_lock)
         {
             _values[name!] = JsonSerializer.SerializeToElement(value);

@@ -31,8 +31,8 @@ public class LogicFactory
         ISystemInformationProvider systemInformationProvider = null, Func<int> userSecondsIdle = null)
     {
         Directory.CreateDirectory(workingDirectory);
-        var settingsManager = new JsonSettingsManager(Path.Combine(workingDirectory, "settings.json"), isService, isWeb);
         var secureStorage = new JsonSecureStorage(Path.Combine(workingDirectory, "secure.json"));
+        var settingsManager = new JsonSettingsManager(Path.Combine(workingDirectory, "settings.json"), isService, isWeb, secureStorage);
         AppConfiguration = new AppConfiguration { SettingsManager = settingsManager, SecureStorage = secureStorage, PlatformTools = platformTools };
         var setup = new Setup(secureStorage);
         var appSettings = new AppSettings(setup)
@@ -56,6 +56,10 @@ public class LogicFactory
             new VpnDriverService(), logPackageHandler, () => SecureCertificate.LoadDirectory(Path.Combine(workingDirectory, "certificates")));
         _sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic(userSecondsIdle ?? (() => 0)));
         StatusProvider.SessionCollectionLogic = _sessionCollectionLogic;
+        if (isWeb)
+        {
+            secureStorage.OnChanged += StatusProvider.SendStoredSettings;
+        }
         OsInformation = new Os { Name = RuntimeInformation.OSDescription, Version = Environment.OSVersion.VersionString };
     }
 

@@ -18,9 +18,10 @@ public sealed class UiTests : IAsyncDisposable
 
     private string ClientDirectory => Path.Combine(_directory, "client");
 
-    private async Task<UiClient> StartAsync(bool web = false)
+    private async Task<UiClient> StartAsync(bool web = false, Action<CollectiveConfig> configure = null)
     {
         var config = CollectiveServer.LoadConfig(Path.Combine(AppContext.BaseDirectory, "collective.json"));
+        configure?.Invoke(config);
         _server = await CollectiveServer.StartAsync(config, Path.Combine(_directory, "collective"));
         string[] args = web ? ["client", "--dir", ClientDirectory, "--web"] : ["client", "--dir", ClientDirectory];
         _program = Task.Run(() => Shared.Client.Program.Main(args));
@@ -84,6 +85,17 @@ public sealed class UiTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task TheProgramEndsOnSigterm()
+    {
+        var program = System.Diagnostics.Process.Start("dotnet", [typeof(Shared.Client.Program).Assembly.Location, "client", "--dir", ClientDirectory])!;
+        var ui = await ConnectAsync();
+        await ui.CallAsync("ready", false);
+        System.Diagnostics.Process.Start("kill", ["-TERM", program.Id.ToString()])!.WaitForExit();
+        await program.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(0, program.ExitCode);
+    }
+
+    [Fact]
     public async Task AProfileLinkSignsInWithCredentialsShowsTheSitesAndSignsOut()
     {
         var ui = await StartAsync();
@@ -135,6 +147,31 @@ public sealed class UiTests : IAsyncDisposable
     private static Task<JsonElement> ActionAsync(UiClient ui, string type) =>
         ui.ModelAsync(model => Actions(model, type).Any(action => !action.GetProperty("processing").GetBoolean()))
             .ContinueWith(model => Actions(model.Result, type).First());
+
+    [Fact]
+    public async Task ProfilesAreAddedConfiguredAndSelectedFromTheUi()
+    {
+        var config = CollectiveServer.LoadConfig(Path.Combine(AppContext.BaseDirectory, "collective.json"));
+        await using var other = await CollectiveServer.StartAsync(config, Path.Combine(_directory, "other"));
+        var otherLink = other.ProfileLink("local").Replace("127.0.0.1", "localhost");
+        var ui = await StartAsync(configure: config => config.ProfileSettings =
+            new JsonObject { ["controlledByAdmin"] = false, ["force"] = false, ["profiles"] = new JsonArray(otherLink) });
+        await ui.CallAsync("ready", false);
+        await ui.CallAsync("setMimeUrl", _server.ProfileLink("local"), true);
+        await ui.ModelAsync(model => model.GetProperty("shouldAutoLogin").GetBoolean());
+        await ActionAsync(ui, "credentialsLogin");
+        await ui.CallAsync("loginCredentials", "alice", "alice-password");
+
+        var confirmation = await ActionAsync(ui, "profileConfigurationUpdate");
+        await ui.CallAsync("respondProfileConfigurationUpdate", confirmation.GetProperty("id").GetString());
+        var model = await ui.ModelAsync(model => model.GetProperty("profiles").GetArrayLength() == 2);
+        await ui.CallAsync("setProfile", model.GetProperty("profiles").EnumerateArray().First(profile => !profile.GetProperty("selected").GetBoolean()).GetProperty("id").GetString());
+        await ui.ModelAsync(model => model.GetProperty("currentCollective").GetString() == other.CaFingerprint && Actions(model, "credentialsLogin").Any());
+        await ui.CallAsync("abortProfileSelection");
+        await ui.CallAsync("respondCancelReconnectFallbackProfile", "fallback");
+        await ui.CallAsync("respondReconnectFallbackProfile", "fallback");
+        await ui.ModelAsync(model => model.GetProperty("currentCollective").GetString() == other.CaFingerprint && !model.GetProperty("profileSelectionOngoing").GetBoolean());
+    }
 
     [Fact]
     public async Task SignInThroughTheBrowserWithACertificateOrASecondFactor()
@@ -302,6 +339,19 @@ public sealed class UiTests : IAsyncDisposable
             Assert.Equal("Not allowed", refused.Message);
         }
         Assert.False(_program.IsCompleted);
+    }
+
+    [Fact]
+    public async Task AWebUiKeepsTheStoredSettings()
+    {
+        var ui = await StartAsync(web: true);
+        var blob = new JsonObject { ["settings"] = new JsonObject { ["AutoSaml"] = "true", ["NoIntroMessage"] = "true" } }.ToJsonString();
+        await ui.CallAsync("ready", false, blob);
+        var model = await ui.ModelAsync(model => model.GetProperty("settings").GetProperty("autoSaml").GetBoolean());
+        Assert.True(model.GetProperty("settings").GetProperty("noIntroMessage").GetBoolean());
+
+        await ui.CallAsync("setAutoSaml", false);
+        await UntilAsync(() => ui.StoredSettings.Any(stored => JsonNode.Parse(stored)!["settings"]!["AutoSaml"]!.GetValue<string>() == "false"));
     }
 
     private static async Task UntilAsync(Func<bool> condition, int seconds = 30)
