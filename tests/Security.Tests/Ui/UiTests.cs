@@ -160,6 +160,8 @@ public sealed class UiTests : IAsyncDisposable
         await ui.CallAsync("setMimeUrl", _server.ProfileLink("local"), true);
         await ui.ModelAsync(model => model.GetProperty("shouldAutoLogin").GetBoolean());
         await ActionAsync(ui, "credentialsLogin");
+        await ui.CallAsync("cancelAutoLogin");
+        await ui.ModelAsync(model => !model.GetProperty("shouldAutoLogin").GetBoolean());
         await ui.CallAsync("loginCredentials", "alice", "alice-password");
 
         var confirmation = await ActionAsync(ui, "profileConfigurationUpdate");
@@ -212,6 +214,14 @@ public sealed class UiTests : IAsyncDisposable
         await ActionAsync(ui, "certificateLogin");
         await ui.CallAsync("loginCertificatePin", "1234");
         await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
+        var session = await _server.Gateway("gwA1").WaitForSessionAsync();
+        await session.CallAsync("password-authentication", new JsonObject
+        {
+            ["message"] = "Sign with your certificate", ["providerId"] = "5d5b7a3c-3333-4c1e-9a53-0c7e0a000003", ["claimSuffix"] = "cert", ["actionIdentifier"] = "a7"
+        });
+        await ActionAsync(ui, "enterPasswordCertificatePin");
+        await ui.CallAsync("respondEnterPasswordCertificate", "a7", "1234");
+        await ui.ModelAsync(model => !Actions(model, "enterPasswordCertificatePin").Any());
         await ui.CallAsync("logout");
 
         await ui.CallAsync("setProvidedUrl", _server.ProfileLink("local"));
@@ -233,15 +243,21 @@ public sealed class UiTests : IAsyncDisposable
     }
 
     [Fact]
-    public async Task TheUserAnswersWhatTheGatewaysAsk()
+    public async Task TheUserAnswersWhatTheGatewaysAndTheControllerAsk()
     {
-        var ui = await StartAsync();
+        var ui = await StartAsync(configure: config => config.MessageOfTheDay = "welcome");
         await ui.CallAsync("ready", false);
         await SignInAsync(ui);
+        await ui.CallAsync("respondMotd", (await ActionAsync(ui, "messageOfTheDay")).GetProperty("id").GetString());
+        await ui.ModelAsync(model => !Actions(model, "messageOfTheDay").Any());
         var session = await _server.Gateway("gwA1").WaitForSessionAsync();
 
         await session.CallAsync("display-message", new JsonObject { ["message"] = "hello", ["actionIdentifier"] = "a1" });
         await ui.CallAsync("respondMessage", (await ActionAsync(ui, "displayMessage")).GetProperty("id").GetString());
+        await session.CallAsync("display-message", new JsonObject { ["message"] = "once more", ["actionIdentifier"] = "a0" });
+        await ActionAsync(ui, "displayMessage");
+        await ui.CallAsync("activateUserAction", "a0");
+        await ui.ModelAsync(model => !Actions(model, "displayMessage").Any());
         await session.CallAsync("display-message", new JsonObject { ["message"] = "again", ["actionIdentifier"] = "a1b" });
         await ActionAsync(ui, "displayMessage");
         await ui.CallAsync("deactivateUserAction", "a1b");

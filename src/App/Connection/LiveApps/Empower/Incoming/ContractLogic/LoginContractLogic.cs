@@ -129,6 +129,7 @@ public class CancelAutoLoginContractLogic(EmptyContract contract) : ContractLogi
             action.AutoLoginOngoing = false;
             await action.CancelAsync().ConfigureAwait(false);
         }
+        statusProvider.SendCurrentState();
         return null;
     }
 }
