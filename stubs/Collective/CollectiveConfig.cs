@@ -62,7 +62,8 @@ public sealed class UserConfig
     public List<string> Sites { get; set; } = [];
     public bool Licensed { get; set; }
     public string OtpSecret { get; set; }
-    // "totp" (the default) or "push": a push user's one-time passwords are approvals given through the stand-in.
+    // "totp" (the default), "push" (one-time passwords are approvals given through the stand-in) or "fido2" (a security
+    // key's signature of the controller's challenge, the key registered at the first on-boarding).
     public string OtpType { get; set; }
     public int? PasswordExpiresInDays { get; set; }
 }

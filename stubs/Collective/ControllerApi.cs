@@ -23,6 +23,9 @@ internal sealed partial class ControllerApi(
     // Secrets handed out by an OTP initialisation: pending until a code checks against them, then the user's.
     private readonly ConcurrentDictionary<string, string> pendingSecrets = new();
     private readonly ConcurrentDictionary<string, string> confirmedSecrets = new();
+    // A security-key user's open challenge and registered public key.
+    private readonly ConcurrentDictionary<string, string> fido2Challenges = new();
+    private readonly ConcurrentDictionary<string, ECDsa> fido2Keys = new();
     // The jti of each SAML assertion that has been spent on a claims token.
     private readonly ConcurrentDictionary<string, byte> usedAssertions = new();
     // A push user's pending push, answered by AnswerPush.
@@ -70,13 +73,13 @@ internal sealed partial class ControllerApi(
         {
             return failure;
         }
-        if ((IsPush(user) || UserSecret(user) is not null)
+        if ((IsPush(user) || IsFido2(user) || UserSecret(user) is not null)
             && (login.OnBoardingCookie is null || onBoardingCookies.GetValueOrDefault((user.Username, login.DeviceId ?? "")) != login.OnBoardingCookie))
         {
             return Results.Json(new
             {
                 otpRequired = true,
-                otpMessage = IsPush(user) ? "Approve the push notification" : "Enter the code from your authenticator app",
+                otpMessage = IsPush(user) ? "Approve the push notification" : IsFido2(user) ? "Use your security key" : "Enter the code from your authenticator app",
                 username = user.Username,
                 message = "On-boarding requires a one-time password",
             }, statusCode: 412);
@@ -461,6 +464,12 @@ internal sealed partial class ControllerApi(
         {
             return Results.Json(new { type = "Push", sendPassword = false, timeout = 30 });
         }
+        if (IsFido2(user))
+        {
+            var challenge = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+            fido2Challenges[user.Username] = challenge;
+            return Results.Json(new { type = "Fido2", challenge, isRegistrationFlow = !fido2Keys.ContainsKey(user.Username) });
+        }
         if (UserSecret(user) is not null)
         {
             return Results.Json(new { type = "Existing", inputType = "numeric", responseMessage = "Enter your one-time password" });
@@ -487,9 +496,48 @@ internal sealed partial class ControllerApi(
         return string.Equals(user.OtpType, "push", StringComparison.OrdinalIgnoreCase);
     }
 
+    private static bool IsFido2(UserConfig user)
+    {
+        return string.Equals(user.OtpType, "fido2", StringComparison.OrdinalIgnoreCase);
+    }
+
+    // The security key's answer ({ credentialId, publicKey on registration, signature }) signs the open challenge with the
+    // registered key, or registers the key it brings when the user has none.
+    private bool Fido2Matches(UserConfig user, string answer)
+    {
+        if (!fido2Challenges.TryRemove(user.Username, out var challenge))
+        {
+            return false;
+        }
+        try
+        {
+            var response = JsonDocument.Parse(answer ?? "").RootElement;
+            var key = fido2Keys.GetValueOrDefault(user.Username);
+            if (key is null && response.TryGetProperty("publicKey", out var publicKey))
+            {
+                key = ECDsa.Create();
+                key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey.GetString()!), out _);
+            }
+            if (key is null || !key.VerifyData(Encoding.UTF8.GetBytes(challenge), Convert.FromBase64String(response.GetProperty("signature").GetString()!), HashAlgorithmName.SHA256))
+            {
+                return false;
+            }
+            fido2Keys.TryAdd(user.Username, key);
+            return true;
+        }
+        catch (Exception e) when (e is JsonException or FormatException or KeyNotFoundException or InvalidOperationException or CryptographicException)
+        {
+            return false;
+        }
+    }
+
     // For a push user (whatever the code) whether the push is approved within 30 s; else whether the code matches.
     private async Task<bool> OtpAccepted(UserConfig user, string code, HttpRequest request)
     {
+        if (IsFido2(user))
+        {
+            return Fido2Matches(user, code);
+        }
         if (!IsPush(user))
         {
             return OtpMatches(user, code);

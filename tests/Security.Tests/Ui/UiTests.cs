@@ -239,7 +239,22 @@ public sealed class UiTests : IAsyncDisposable
         await ui.CallAsync("loginMfaPush");
         _server.AnswerPush(await _server.WaitForPushAsync(), true);
         await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
-        await Assert.ThrowsAsync<RemoteInvocationException>(() => ui.CallAsync("loginMfaFido2"));
+        await ui.CallAsync("logout");
+
+        await ActionAsync(ui, "credentialsLogin");
+        await ui.CallAsync("loginCredentials", "erin", "erin-password");
+        var securityKey = await ActionAsync(ui, "onBoardingOtpLogin");
+        Assert.True(securityKey.GetProperty("details").GetProperty("fido2").GetBoolean());
+        await ui.CallAsync("loginMfaFido2Pin", "1234");
+        await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
+        session = await _server.Gateway("gwA1").WaitForSessionAsync(s => s.User == "erin");
+        await session.CallAsync("otp-authentication", new JsonObject
+        {
+            ["message"] = "Your key, please", ["providerId"] = "5d5b7a3c-1111-4c1e-9a53-0c7e0a000001", ["claimSuffix"] = "key", ["actionIdentifier"] = "a8"
+        });
+        Assert.True((await ActionAsync(ui, "otp")).GetProperty("details").GetProperty("fido2").GetBoolean());
+        await ui.CallAsync("respondMfaFido2", "a8");
+        await ui.ModelAsync(model => !Actions(model, "otp").Any());
     }
 
     [Fact]

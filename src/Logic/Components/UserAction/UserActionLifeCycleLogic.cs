@@ -99,17 +99,18 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
         var action = new OtpAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, remedy.GroupId)
         {
             Secret = (seed as SecretOtp)?.Secret,
-            Push = seed is PushOtp
+            Push = seed is PushOtp,
+            Fido2 = seed is FIDO2Otp
         };
-        return RequestAsync(action, async answered =>
+        return RequestAsync(action, answered => AnswerAsync(answered, () =>
         {
             var information = new OtpRequestInformation
             {
-                RemedyProperties = remedy.RemedyProperties, Otp = answered.Otp, State = (seed as RadiusChallenge)?.State, Push = seed is PushOtp,
+                RemedyProperties = remedy.RemedyProperties, Otp = (seed as FIDO2Otp)?.Respond(provider.Name, answered.Otp) ?? answered.Otp, State = (seed as RadiusChallenge)?.State, Push = seed is PushOtp,
                 SendPassword = (seed as PushOtp)?.SendPassword ?? false, FIDO2 = seed is FIDO2Otp, Timeout = (seed as OtpSeedWithTimeout)?.Timeout ?? 0
             };
-            return await AnswerAsync(answered, () => controllerApi.ValidateOtpAsync(provider, information, () => false)).ConfigureAwait(false);
-        });
+            return controllerApi.ValidateOtpAsync(provider, information, () => false);
+        }));
     }
 
     /// <summary>A renewed sign-in that asks for a second factor: the answer completes the sign-in.</summary>
@@ -126,10 +127,11 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
             mfa.OnAuthenticationExpired();
             return Task.CompletedTask;
         }
-        var action = new OtpAction(null, mfa.OtpMessage, null, null) { Secret = (seed as SecretOtp)?.Secret, Push = seed is PushOtp };
+        var action = new OtpAction(null, mfa.OtpMessage, null, null) { Secret = (seed as SecretOtp)?.Secret, Push = seed is PushOtp, Fido2 = seed is FIDO2Otp };
         return RequestAsync(action, answered => AnswerAsync(answered, async () =>
         {
-            var response = await controllerApi.ValidateOnBoardingOtpAsync(identityProvider, seed, answered.Otp, () => false).ConfigureAwait(false);
+            var otp = (seed as FIDO2Otp)?.Respond(identityProvider.Name, answered.Otp) ?? answered.Otp;
+            var response = await controllerApi.ValidateOnBoardingOtpAsync(identityProvider, seed, otp, () => false).ConfigureAwait(false);
             await mfa.OnNewClaimsToken(response).ConfigureAwait(false);
         }));
     }

@@ -21,6 +21,7 @@ public class OnBoardingOtpLoginHandler(IActionCenter actionCenter, LoginData log
         action.Push = LoginData.OnBoardingOtpSeed is PushOtp;
         action.Secret = (LoginData.OnBoardingOtpSeed as SecretOtp)?.Secret;
         action.Barcode = (LoginData.OnBoardingOtpSeed as SecretOtp)?.Barcode;
+        action.Fido2 = LoginData.OnBoardingOtpSeed is FIDO2Otp;
         return Task.CompletedTask;
     }
 
@@ -29,7 +30,9 @@ public class OnBoardingOtpLoginHandler(IActionCenter actionCenter, LoginData log
         _canceled = false;
         try
         {
-            await LoginWithOnBoardingOtpAsync(action.Otp, () => _canceled).ConfigureAwait(false);
+            // With a security key, what the user typed is the key's PIN and the key's answer is the one-time password.
+            var otp = LoginData.OnBoardingOtpSeed is FIDO2Otp fido2 ? fido2.Respond(LoginData.IdentityProvider.Name, action.Otp) : action.Otp;
+            await LoginWithOnBoardingOtpAsync(otp, () => _canceled).ConfigureAwait(false);
             await FinishAsync(_canceled ? LoginState.Login : LoginState.LoggingIn).ConfigureAwait(false);
         }
         catch (ErrorMessageException e)

@@ -10,5 +10,6 @@ public class OnBoardingOtpLoginAction : OnboardingLoginAction
     public string Secret { get; set; }
     public string Barcode { get; set; }
     public bool Push { get; set; }
+    public bool Fido2 { get; set; }
     public string Otp { get; set; }
 }

@@ -12,6 +12,7 @@ public class OtpAction(string id, string message, RemedyProperties remedyPropert
     public RemedyProperties RemedyProperties { get; } = remedyProperties;
     public string Secret { get; set; }
     public bool Push { get; set; }
+    public bool Fido2 { get; set; }
     public string Otp { get; set; }
 }
 

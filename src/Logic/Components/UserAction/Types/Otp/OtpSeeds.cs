@@ -1,3 +1,7 @@
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Resources;
+using Shared.FIDO2;
+
 namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
 
 /// <summary>What the controller answered when a one-time password was set up.</summary>
@@ -35,6 +39,11 @@ public class FIDO2Otp(string challenge, bool isRegistrationFlow) : IOtpSeed
 {
     public string Challenge { get; } = challenge;
     public bool IsRegistrationFlow { get; } = isRegistrationFlow;
+
+    /// <summary>The security key's answer to the challenge, which goes to the controller as the one-time password.</summary>
+    public string Respond(string relyingParty, string pin) =>
+        (IsRegistrationFlow ? Fido2Wrapper.shim_fido2_make_credential(relyingParty, Challenge, pin) : Fido2Wrapper.shim_fido2_get_assertion(relyingParty, Challenge, pin))
+        ?? throw new ErrorMessageException(DisplayMessages.Fido2Failed);
 }
 
 /// <summary>The user's one-time password is already set up.</summary>

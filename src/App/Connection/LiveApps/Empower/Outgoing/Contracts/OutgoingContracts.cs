@@ -98,8 +98,8 @@ public class ActionContract
                 selected = certificate.SelectedCertificate?.Id, showPinUi = certificate.ShowPinUi, cancelPinUi = certificate.CancelPinUi
             },
             ExternalLoginAction external => new { loginInProgress = external.LoginInProgress, username = external.Username, autoLoginOngoing = external.AutoLoginOngoing },
-            OnBoardingOtpLoginAction otp => new { otpMessage = otp.OtpMessage, secret = otp.Secret, barcode = otp.Barcode, push = otp.Push },
-            OtpAction otp => new { secret = otp.Secret, push = otp.Push },
+            OnBoardingOtpLoginAction otp => new { otpMessage = otp.OtpMessage, secret = otp.Secret, barcode = otp.Barcode, push = otp.Push, fido2 = otp.Fido2 },
+            OtpAction otp => new { secret = otp.Secret, push = otp.Push, fido2 = otp.Fido2 },
             EnterPasswordExternalAction external => new { name = external.Name },
             MessageOfTheDayAction motd => new { collective = motd.Collective },
             _ => null
