@@ -191,6 +191,12 @@ public sealed class UiTests : IAsyncDisposable
         var answer = await Controller.Browser.RedirectAsync(ui.SamlLinks[1], "alice", "alice-password");
         await ui.CallAsync("setMimeUrl", answer.ToString(), false);
         await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
+        var session = await _server.Gateway("gwA1").WaitForSessionAsync();
+        var claims = session.ClaimsTokenId;
+        await session.CallAsync("token-revocation", new JsonObject { ["id"] = claims, ["reason"] = "sign in again" });
+        await UntilAsync(() => ui.SamlLinks.Count == 3);
+        await Controller.Browser.SignInAsync(ui.SamlLinks[2], "alice", "alice-password");
+        await _server.Gateway("gwA1").WaitForSessionAsync(s => s.ClaimsTokenId != claims);
         await ui.CallAsync("logout");
 
         Directory.CreateDirectory(Path.Combine(ClientDirectory, "certificates"));
@@ -214,7 +220,7 @@ public sealed class UiTests : IAsyncDisposable
         await ActionAsync(ui, "certificateLogin");
         await ui.CallAsync("loginCertificatePin", "1234");
         await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
-        var session = await _server.Gateway("gwA1").WaitForSessionAsync();
+        session = await _server.Gateway("gwA1").WaitForSessionAsync();
         await session.CallAsync("password-authentication", new JsonObject
         {
             ["message"] = "Sign with your certificate", ["providerId"] = "5d5b7a3c-3333-4c1e-9a53-0c7e0a000003", ["claimSuffix"] = "cert", ["actionIdentifier"] = "a7"
@@ -239,6 +245,16 @@ public sealed class UiTests : IAsyncDisposable
         await ui.CallAsync("loginMfaPush");
         _server.AnswerPush(await _server.WaitForPushAsync(), true);
         await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
+        session = await _server.Gateway("gwA1").WaitForSessionAsync(s => s.User == "dave");
+        await session.CallAsync("otp-authentication", new JsonObject
+        {
+            ["message"] = "Approve", ["providerId"] = "5d5b7a3c-1111-4c1e-9a53-0c7e0a000001", ["claimSuffix"] = "push", ["actionIdentifier"] = "a9"
+        });
+        await ActionAsync(ui, "otp");
+        var pushed = ui.CallAsync("respondMfaPush", "a9");
+        _server.AnswerPush(await _server.WaitForPushAsync(), true);
+        await pushed;
+        await ui.ModelAsync(model => !Actions(model, "otp").Any());
         await ui.CallAsync("logout");
 
         await ActionAsync(ui, "credentialsLogin");
