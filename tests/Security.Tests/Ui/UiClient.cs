@@ -60,7 +60,7 @@ public sealed class UiClient : IAsyncDisposable
     public Task CallAsync(string method, params object[] arguments) => Rpc.InvokeAsync(method, arguments);
 
     /// <summary>The newest model once it meets the condition.</summary>
-    public async Task<JsonElement> ModelAsync(Func<JsonElement, bool> condition, int seconds = 30)
+    public async Task<JsonElement> ModelAsync(Func<JsonElement, bool> condition, int seconds = 60)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (true)

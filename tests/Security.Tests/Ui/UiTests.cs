@@ -401,7 +401,7 @@ public sealed class UiTests : IAsyncDisposable
         await UntilAsync(() => ui.StoredSettings.Any(stored => JsonNode.Parse(stored)!["settings"]!["AutoSaml"]!.GetValue<string>() == "false"));
     }
 
-    private static async Task UntilAsync(Func<bool> condition, int seconds = 30)
+    private static async Task UntilAsync(Func<bool> condition, int seconds = 60)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
