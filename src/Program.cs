@@ -7,6 +7,7 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Factory;
 using Shared.Debug;
+using Shared.Service;
 
 namespace Shared.Client;
 
@@ -23,6 +24,23 @@ public static class Program
                 await using (var app = new UiApp(logicFactory))
                 {
                     await app.RunAsync(Path.Combine(Path.GetFullPath(directory), "ui.sock"), isWeb);
+                }
+                return 0;
+            case "service" when directory != null:
+                var platformTools = new AlwaysOnHeadlessPlatformTools();
+                var serviceLogicFactory = new LogicFactory(Path.GetFullPath(directory), ClientType.Headless, platformTools, isService: true);
+                await using (var service = new ServiceApp(serviceLogicFactory.StatusProvider, new UnixSocketServerCommunicationFactory(),
+                                 serviceLogicFactory.ConfiguratorManager, platformTools, serviceLogicFactory, Path.GetFullPath(directory)))
+                {
+                    using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
+                    using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
+                    await service.StartService(blocking: true);
+
+                    void Stop(PosixSignalContext context)
+                    {
+                        context.Cancel = true;
+                        serviceLogicFactory.StatusProvider.Shutdown();
+                    }
                 }
                 return 0;
             default:

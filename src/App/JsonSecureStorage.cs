@@ -155,6 +155,19 @@ public class JsonSecureStorage : ISecureStorage
         }
     }
 
+    /// <summary>What is stored is read again from the file, as another writer may have changed it.</summary>
+    public void Reload()
+    {
+        lock (_lock)
+        {
+            if (File.Exists(_path))
+            {
+                _sections = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(_path)) ?? new();
+            }
+        }
+        OnReload?.Invoke();
+    }
+
     /// <summary>The content a web UI kept takes the place of what is stored.</summary>
     public void SaveFromBlob(string blob)
     {

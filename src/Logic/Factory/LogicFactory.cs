@@ -16,8 +16,9 @@ using Shared.Vpn;
 namespace Shared.Client.Logic.Factory;
 
 /// <summary>
-/// Builds the program's logic over one working directory: settings.json and secure.json, client
-/// certificates (PEM files) in certificates/, downloaded updates in updates/, and the in-process VPN driver.
+/// Builds the program's logic over one working directory: settings.json and secure.json (which also
+/// keeps what a configurator set), client certificates (PEM files) in certificates/, downloaded updates
+/// in updates/, and the in-process VPN driver.
 /// </summary>
 public class LogicFactory
 {
@@ -34,6 +35,7 @@ public class LogicFactory
         var secureStorage = new JsonSecureStorage(Path.Combine(workingDirectory, "secure.json"));
         var settingsManager = new JsonSettingsManager(Path.Combine(workingDirectory, "settings.json"), isService, isWeb, secureStorage);
         AppConfiguration = new AppConfiguration { SettingsManager = settingsManager, SecureStorage = secureStorage, PlatformTools = platformTools };
+        ConfiguratorManager = new JsonConfiguratorManager(secureStorage, settingsManager);
         var setup = new Setup(secureStorage);
         var appSettings = new AppSettings(setup)
         {
@@ -53,7 +55,8 @@ public class LogicFactory
         StatusProvider = new StatusProvider(setupLogic, logPackageHandler, settingsManager, secureStorage, systemInformationProvider,
             versionUpdateLogic, appSettings, sessionCollection);
         sessionLogicFactory = new SessionLogicFactory(StatusProvider, AppConfiguration, versionUpdateLogic, systemInformationProvider,
-            new VpnDriverService(), logPackageHandler, () => SecureCertificate.LoadDirectory(Path.Combine(workingDirectory, "certificates")));
+            new VpnDriverService(), logPackageHandler, () => SecureCertificate.LoadDirectory(Path.Combine(workingDirectory, "certificates"))
+                .Concat(ConfiguratorManager.GetAuthenticationCert() is { } configured ? [configured] : []).ToList());
         _sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic(userSecondsIdle ?? (() => 0)));
         StatusProvider.SessionCollectionLogic = _sessionCollectionLogic;
         if (isWeb)
@@ -65,6 +68,7 @@ public class LogicFactory
 
     public StatusProvider StatusProvider { get; }
     public AppConfiguration AppConfiguration { get; }
+    public IConfiguratorManager ConfiguratorManager { get; }
     public Os OsInformation { get; }
 
     public BusinessLogic CreateBusinessLogic(bool waitForReady) => new(_sessionCollectionLogic, StatusProvider, waitForReady);

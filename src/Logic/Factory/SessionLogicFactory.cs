@@ -41,7 +41,13 @@ public class SessionLogicFactory(
         {
             try
             {
-                InitializeController(apis, profile);
+                var identityProvider = InitializeController(apis, profile);
+                // A profile a configurator stored learns its provider's kind from its controller.
+                if (profile.IdentityProvider == null)
+                {
+                    profile.IdentityProvider = identityProvider;
+                    AppSettings.Setup.StoreProfile(profile);
+                }
             }
             catch (Exception e)
             {

@@ -22,7 +22,7 @@ using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
 namespace Security.Tests.Controller;
 
 /// <summary>Sign-in through the login logic and its handlers, answered through the action center, against the stand-in collective.</summary>
-public sealed class LoginTests : IAsyncDisposable
+public sealed class LoginTests : IAsyncLifetime
 {
     private readonly string _directory = Directory.CreateTempSubdirectory().FullName;
     private readonly ActionCenter _actions = new();
@@ -58,7 +58,9 @@ public sealed class LoginTests : IAsyncDisposable
         _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true, () => SecureCertificate.LoadDirectory(_certificates));
     }
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         if (_loginLogic != null)
         {

@@ -22,7 +22,7 @@ using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
 namespace Security.Tests.Controller;
 
 /// <summary>Sign-in through ControllerLoginApi and ControllerApi against the stand-in collective.</summary>
-public sealed class SignInTests : IAsyncDisposable
+public sealed class SignInTests : IAsyncLifetime
 {
     private readonly string _directory = Directory.CreateTempSubdirectory().FullName;
     private CollectiveServer _server;
@@ -46,7 +46,9 @@ public sealed class SignInTests : IAsyncDisposable
         _login = new ControllerLoginApi(_api, _certificates, _storage, _tokens, false);
     }
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         _login?.Dispose();
         if (_server != null)

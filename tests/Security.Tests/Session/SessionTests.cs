@@ -16,7 +16,7 @@ namespace Security.Tests.Session;
 /// status provider, against the stand-in collective.
 /// </summary>
 [Collection("Proxy device")]
-public sealed class SessionTests : IAsyncDisposable
+public sealed class SessionTests : IAsyncLifetime
 {
     private readonly string _directory = Directory.CreateTempSubdirectory().FullName;
     private readonly List<CollectiveServer> _servers = new();
@@ -55,7 +55,9 @@ public sealed class SessionTests : IAsyncDisposable
         _logic = null;
     }
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         if (_logic != null)
         {

@@ -40,7 +40,7 @@ namespace Security.Tests.Sites;
 /// as the session joins them: site status provider, VPN driver logic, gateway logic factory and sites logic.
 /// </summary>
 [Collection("Proxy device")]
-public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommunicationFactory
+public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunicationFactory
 {
     private readonly string _directory = Directory.CreateTempSubdirectory().FullName;
     private readonly List<IConsumable> _remedies = new();
@@ -137,7 +137,9 @@ public sealed class SitesTests : IAsyncDisposable, IRemedyConsumer, ITextCommuni
         return Task.CompletedTask;
     }
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         if (_sites != null)
         {

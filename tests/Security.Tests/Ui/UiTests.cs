@@ -9,7 +9,7 @@ namespace Security.Tests.Ui;
 
 /// <summary>The `client` start, driven by a UI of the test's own on its Unix socket, against the stand-in collective.</summary>
 [Collection("Proxy device")]
-public sealed class UiTests : IAsyncDisposable
+public sealed class UiTests : IAsyncLifetime
 {
     private readonly string _directory = Directory.CreateTempSubdirectory().FullName;
     private readonly List<UiClient> _uis = new();
@@ -35,7 +35,10 @@ public sealed class UiTests : IAsyncDisposable
         return ui;
     }
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    /// <summary>The program ends on quit, or for a web UI, which may not quit, 10 s after its UI is gone.</summary>
+    public async Task DisposeAsync()
     {
         if (_program is { IsCompleted: false })
         {
@@ -46,11 +49,14 @@ public sealed class UiTests : IAsyncDisposable
             catch (Exception e) when (e is RemoteInvocationException or ConnectionLostException or ObjectDisposedException)
             {
             }
-            await _program.WaitAsync(TimeSpan.FromSeconds(30));
         }
         foreach (var ui in _uis)
         {
             await ui.DisposeAsync();
+        }
+        if (_program != null)
+        {
+            await _program.WaitAsync(TimeSpan.FromSeconds(30));
         }
         if (_server != null)
         {
@@ -90,9 +96,16 @@ public sealed class UiTests : IAsyncDisposable
         var program = System.Diagnostics.Process.Start("dotnet", [typeof(Shared.Client.Program).Assembly.Location, "client", "--dir", ClientDirectory])!;
         var ui = await ConnectAsync();
         await ui.CallAsync("ready", false);
-        System.Diagnostics.Process.Start("kill", ["-TERM", program.Id.ToString()])!.WaitForExit();
-        await program.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
-        Assert.Equal(0, program.ExitCode);
+        try
+        {
+            System.Diagnostics.Process.Start("kill", ["-TERM", program.Id.ToString()])!.WaitForExit();
+            await program.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.Equal(0, program.ExitCode);
+        }
+        finally
+        {
+            program.Kill(true);
+        }
     }
 
     [Fact]
