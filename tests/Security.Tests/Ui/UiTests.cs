@@ -234,13 +234,18 @@ public sealed class UiTests : IAsyncLifetime
         await ui.CallAsync("loginCertificatePin", "1234");
         await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
         session = await _server.Gateway("gwA1").WaitForSessionAsync();
+        claims = session.ClaimsTokenId;
+        await session.CallAsync("token-revocation", new JsonObject { ["id"] = claims, ["reason"] = "sign in again" });
+        await ui.CallAsync("respondRenewCertificatePin", (await ActionAsync(ui, "certificateLogin")).GetProperty("id").GetString(), "1234");
+        session = await _server.Gateway("gwA1").WaitForSessionAsync(s => s.ClaimsTokenId != claims);
         await session.CallAsync("password-authentication", new JsonObject
         {
             ["message"] = "Sign with your certificate", ["providerId"] = "5d5b7a3c-3333-4c1e-9a53-0c7e0a000003", ["claimSuffix"] = "cert", ["actionIdentifier"] = "a7"
         });
-        await ActionAsync(ui, "enterPasswordCertificatePin");
-        await ui.CallAsync("respondEnterPasswordCertificate", "a7", "1234");
-        await ui.ModelAsync(model => !Actions(model, "enterPasswordCertificatePin").Any());
+        // The renewal cached the PIN, so the certificate signs without asking.
+        await ActionAsync(ui, "enterPasswordCertificate");
+        await ui.CallAsync("respondEnterPasswordCertificate", "a7");
+        await ui.ModelAsync(model => !Actions(model, "enterPasswordCertificate").Any());
         await ui.CallAsync("logout");
 
         await ui.CallAsync("setProvidedUrl", _server.ProfileLink("local"));
@@ -350,6 +355,15 @@ public sealed class UiTests : IAsyncLifetime
         await ui.CallAsync("respondUnsupportedShortcut", (await ActionAsync(ui, "unsupportedShortcut")).GetProperty("id").GetString());
         await ui.ModelAsync(model => !Actions(model, "unsupportedShortcut").Any());
         await ui.CallAsync("appCancelled");
+
+        _server.Config.FindUser("alice").Password = "new-password";
+        var claims = session.ClaimsTokenId;
+        await session.CallAsync("token-revocation", new JsonObject { ["id"] = claims, ["reason"] = "password changed" });
+        await ui.CallAsync("respondRenewCredentials", (await ActionAsync(ui, "credentialsLogin")).GetProperty("id").GetString(), "new-password");
+        // The code set up for the remedy above is now the user's second factor, which the renewed sign-in asks for.
+        var secondFactor = await ActionAsync(ui, "otp");
+        await ui.CallAsync("respondMfaCode", secondFactor.GetProperty("id").GetString(), Totp.Code(otp.GetProperty("details").GetProperty("secret").GetString(), DateTimeOffset.UtcNow));
+        await _server.Gateway("gwA1").WaitForSessionAsync(s => s.ClaimsTokenId != claims, TimeSpan.FromSeconds(60));
     }
 
     [Fact]
