@@ -208,7 +208,10 @@ public sealed class UiTests : IAsyncLifetime
         var claims = session.ClaimsTokenId;
         await session.CallAsync("token-revocation", new JsonObject { ["id"] = claims, ["reason"] = "sign in again" });
         await UntilAsync(() => ui.SamlLinks.Count == 3);
-        await Controller.Browser.SignInAsync(ui.SamlLinks[2], "alice", "alice-password");
+        await ui.CallAsync("respondRenewExternal", (await ActionAsync(ui, "externalLogin")).GetProperty("id").GetString());
+        await UntilAsync(() => ui.SamlLinks.Count == 4);
+        await Controller.Browser.SignInAsync(ui.SamlLinks[3], "alice", "alice-password");
+        await ui.ModelAsync(model => !Actions(model, "externalLogin").Any());
         await _server.Gateway("gwA1").WaitForSessionAsync(s => s.ClaimsTokenId != claims);
         await ui.CallAsync("logout");
 

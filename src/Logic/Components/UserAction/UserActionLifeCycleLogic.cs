@@ -156,15 +156,32 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
         }
     }
 
-    private Task RenewTokenAsync(TokenRenewalConsumable renewal)
+    /// <summary>
+    /// A renewal in the browser also shows the user an action that sends the sign-in link again; it goes
+    /// when the renewal is done.
+    /// </summary>
+    private async Task RenewTokenAsync(TokenRenewalConsumable renewal)
     {
         var tokenRenewal = _tokenRenewal = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        return _providerHandler.RenewTokenAsync(() =>
+        var browser = _providerHandler is SamlHandler && identityProvider is SamlProvider ? new ExternalLoginAction { LoginInProgress = true } : null;
+        await _providerHandler.RenewTokenAsync(async () =>
         {
             renewal.OnRenewed();
             tokenRenewal.TrySetResult();
-            return Task.CompletedTask;
-        }, null, false, false);
+            if (browser != null)
+            {
+                await actionCenter.RemoveRequestAsync(browser, true).ConfigureAwait(false);
+            }
+        }, null, false, false).ConfigureAwait(false);
+        if (browser != null)
+        {
+            browser.OnUserInputAsync += () =>
+            {
+                ((SamlHandler)_providerHandler).Retry((SamlProvider)identityProvider, browser.LiveAppInstance);
+                return Task.CompletedTask;
+            };
+            await actionCenter.RequestNewInputAsync(browser).ConfigureAwait(false);
+        }
     }
 
     public async Task RemoveRequestsAsync(Type actionType)
