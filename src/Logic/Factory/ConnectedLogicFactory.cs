@@ -54,7 +54,13 @@ public class ConnectedLogicFactory(
     public ClientAppLogic CreateClientAppLogic(ITokenProvider sessionTokenProvider, SitesLogic sitesLogic, UserActionLifeCycleLogic userActionLifeCycleLogic) =>
         new(sessionTokenProvider, sitesLogic, actionCenter.AppShortcutStore);
 
-    public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider) =>
-        new(loginData.ControllerUrl, loginData.IdentityProvider, controllerApi, userActionLifeCycleLogic, tokenProvider, certificateProvider,
+    /// <summary>While the session is signed in, a gateway's send-logs request uploads the log package to its controller.</summary>
+    public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)
+    {
+        logPackageHandler.OnUploadLogsAsync += controllerApi.UploadLogsAsync;
+        return new(loginData.ControllerUrl, loginData.IdentityProvider, controllerApi, userActionLifeCycleLogic, tokenProvider, certificateProvider,
             siteStatusProvider, UpdateDeviceClaimsFrequencySeconds);
+    }
+
+    public void DiscardControllerLogic() => logPackageHandler.OnUploadLogsAsync -= controllerApi.UploadLogsAsync;
 }

@@ -308,6 +308,19 @@ public sealed class SessionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AGatewaysSendLogsRequestUploadsThePackageToTheSignedInController()
+    {
+        var server = await StartCollectiveAsync();
+        StartClient();
+        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
+        await SignInAsync();
+
+        var session = await server.Gateway("gwA1").WaitForSessionAsync();
+        await session.CallAsync("send-logs", new System.Text.Json.Nodes.JsonObject { ["id"] = "case-42", ["hostname"] = "client-host" });
+        Assert.Single(Directory.GetFiles(server.LogsDirectory, "case-42-*"));
+    }
+
+    [Fact]
     public async Task AClientUpdateTheControllerNamesIsDownloadedAndOffered()
     {
         using var downloads = new Controller.ScriptedHttpServer();

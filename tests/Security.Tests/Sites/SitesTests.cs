@@ -232,9 +232,6 @@ public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunica
 
         var unsupported = await Assert.ThrowsAsync<GatewayCallException>(() => session.CallAsync("send-logs", new JsonObject { ["id"] = "l1", ["hostname"] = "h" }));
         Assert.Equal(-33000, unsupported.Code);
-        _logs.OnUploadLogsAsync += _api.UploadLogsAsync;
-        await session.CallAsync("send-logs", new JsonObject { ["id"] = "l1", ["hostname"] = "h" });
-        Assert.Single(Directory.GetFiles(_server.LogsDirectory, "l1-*"));
 
         await session.CallAsync("token-renewal-notification", new JsonObject { ["id"] = _tokens.ClaimsToken.Info.TokenId, ["timeLeft"] = 60 });
         Assert.Equal(TokenValidity.Expiring, _tokens.ClaimsTokenValidity);

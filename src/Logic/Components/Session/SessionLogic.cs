@@ -236,6 +236,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         _deviceClaimsHandler.DeviceClaimsNeedUpdate -= HandleDeviceClaimsNeedUpdate;
         _controllerApi.OnForceProfileSettingsAsync -= HandleForceProfileSettingsAsync;
         _controllerLoginApi.OnCollectiveFailoverTriggeredAsync -= HandleOnCollectiveFailoverTriggeredAsync;
+        _connectedLogicFactory.DiscardControllerLogic();
 
         _logoutErrorMessage = null;
 
@@ -903,6 +904,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
                 _controllerLogic.OnLogout -= Logout;
                 _controllerLogic.OnCollectiveFailoverTriggeredAsync -= HandleOnCollectiveFailoverTriggeredAsync;
                 _controllerLogic.OnRefreshSelectedProfile -= HandleRefreshSelectedProfile;
+                _connectedLogicFactory.DiscardControllerLogic();
                 if (_controllerLogic != null)
                 {
                     await _controllerLogic.DisposeAsync().ConfigureAwait(false);
