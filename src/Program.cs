@@ -5,6 +5,7 @@ using Shared.Client.App;
 using Shared.Client.App.Connection;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Factory;
 using Shared.Debug;
 using Shared.Service;
@@ -20,7 +21,8 @@ public static class Program
         {
             case "client" when directory != null:
                 var isWeb = args.Contains("--web");
-                var logicFactory = new LogicFactory(Path.GetFullPath(directory), isWeb ? ClientType.Web : ClientType.Desktop, new NullPlatformTools(), isWeb: isWeb);
+                var logicFactory = new LogicFactory(Path.GetFullPath(directory), isWeb ? ClientType.Web : ClientType.Desktop, new NullPlatformTools(), isWeb: isWeb,
+                    userSecondsIdle: X11UserIdle.SecondsIdle);
                 await using (var app = new UiApp(logicFactory))
                 {
                     await app.RunAsync(Path.Combine(Path.GetFullPath(directory), "ui.sock"), isWeb);
