@@ -1,5 +1,6 @@
 using Shared.Base.Stream.Interfaces;
 using Shared.Base.Types;
+using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
@@ -26,7 +27,8 @@ public class ConnectedLogicFactory(
     ControllerApi controllerApi,
     ISystemInformationProvider systemInformationProvider,
     ITextCommunicationFactory vpnDriverCommunicationFactory,
-    LogPackageHandler logPackageHandler)
+    LogPackageHandler logPackageHandler,
+    ISettingsManager settingsManager)
 {
     private const string VpnDriverName = "vpnd";
     private const int VpnDriverReconnectSeconds = 5;
@@ -45,7 +47,7 @@ public class ConnectedLogicFactory(
     }
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) =>
-        new(actionCenter, controllerApi, loginData.IdentityProvider);
+        new(actionCenter, controllerApi, loginData.IdentityProvider, settingsManager);
 
     /// <summary>After CreateVpnDriverLogic: the gateways' control channels go through its driver link.</summary>
     public SitesLogic CreateSitesLogic(ITokenProvider sessionTokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider) =>

@@ -1,4 +1,5 @@
 using Shared.Client.App;
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Ui.Interfaces;
@@ -8,9 +9,9 @@ namespace Shared.Client.Logic.Factory;
 
 /// <summary>Makes the login logic of one session.</summary>
 public class LoginLogicFactory(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi, AppSettings appSettings,
-    Func<List<SecureCertificate>> certificates)
+    Func<List<SecureCertificate>> certificates, ISecureStorage secureStorage, string profileId)
 {
     /// <summary>An SSO client signs in through the same handlers; its provider is the collective's SAML provider.</summary>
     public LoginLogic Create(LoginData loginData, Func<bool> shouldAutoLogin, bool isSso) =>
-        new(loginData, actionCenter, controllerLoginApi, appSettings, shouldAutoLogin, certificates);
+        new(loginData, actionCenter, controllerLoginApi, appSettings, shouldAutoLogin, certificates, secureStorage, profileId);
 }

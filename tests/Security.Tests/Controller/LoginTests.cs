@@ -33,6 +33,7 @@ public sealed class LoginTests : IAsyncLifetime
     private LoginData _loginData;
     private LoginLogic _loginLogic;
     private AppSettings _appSettings;
+    private JsonSecureStorage _storage;
     private bool _signedIn;
 
     public LoginTests()
@@ -44,7 +45,7 @@ public sealed class LoginTests : IAsyncLifetime
     {
         var config = CollectiveServer.LoadConfig(Path.Combine(AppContext.BaseDirectory, "collective.json"));
         _server = await CollectiveServer.StartAsync(config, Path.Combine(_directory, "collective"));
-        var storage = new JsonSecureStorage(Path.Combine(_directory, "secure.json"));
+        var storage = _storage = new JsonSecureStorage(Path.Combine(_directory, "secure.json"));
         _tokens = new TokenProvider();
         var certificates = new CertificateProvider(storage, _tokens);
         var systemInformation = new SystemInformationProvider();
@@ -55,7 +56,7 @@ public sealed class LoginTests : IAsyncLifetime
         _login.InitializeController(url, _server.CaFingerprint, providerName, null, out var provider, out _, out _);
         _loginData = new LoginData { ControllerUrl = url, IdentityProvider = provider };
         _appSettings = new AppSettings(new Setup(storage));
-        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true, () => SecureCertificate.LoadDirectory(_certificates));
+        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true, () => SecureCertificate.LoadDirectory(_certificates), _storage, "profile");
     }
 
     public Task InitializeAsync() => Task.CompletedTask;
@@ -92,6 +93,15 @@ public sealed class LoginTests : IAsyncLifetime
         return action;
     }
 
+    /// <summary>A new login logic whose provider knows no credentials, as after a restart.</summary>
+    private void Restart(bool autoLogin = true)
+    {
+        _signedIn = false;
+        _tokens.CleanUp();
+        ((CredentialProvider)_loginData.IdentityProvider).Credentials = null;
+        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => autoLogin, () => SecureCertificate.LoadDirectory(_certificates), _storage, "profile");
+    }
+
     [Fact]
     public async Task CredentialsSignInRetriesAfterAWrongPasswordAndIsRemembered()
     {
@@ -113,10 +123,20 @@ public sealed class LoginTests : IAsyncLifetime
         Assert.Equal("alice", _tokens.ClaimsToken.Info.Username);
         Assert.Empty(_actions.GetPendingConsumerActions());
 
-        _signedIn = false;
-        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true, () => SecureCertificate.LoadDirectory(_certificates));
+        Restart();
         Assert.True(await _loginLogic.ProcessAsync(null, false, Time.GetTimeInSecondsSinceStart()));
         Assert.Empty(_actions.GetPendingConsumerActions());
+
+        // A stored password the controller now refuses shows the form with its error; one without remember me is not kept.
+        _storage.StoreCredentials(new Credentials("alice", "old-password"), "profile");
+        Restart();
+        form = await ActionAsync<CredentialsLoginAction>();
+        Assert.Equal(DisplayMessages.AuthenticationFailed, form.ErrorMessage?.Message);
+        form.Password = new SecureBytes("alice-password"u8.ToArray());
+        form.RememberMe = false;
+        await form.SubmitWithLinksAsync();
+        await RunUntilAsync(() => _signedIn);
+        Assert.Null(_storage.FetchCredentials("profile"));
     }
 
     [Fact]
@@ -136,9 +156,7 @@ public sealed class LoginTests : IAsyncLifetime
         await RunUntilAsync(() => _signedIn);
         Assert.Equal("bob", _tokens.ClaimsToken.Info.Username);
 
-        _signedIn = false;
-        _tokens.CleanUp();
-        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => false, () => SecureCertificate.LoadDirectory(_certificates));
+        Restart(false);
         form = await ActionAsync<CredentialsLoginAction>();
         form.Username = "dave";
         form.Password = new SecureBytes("dave-password"u8.ToArray());
@@ -203,7 +221,7 @@ public sealed class LoginTests : IAsyncLifetime
         Assert.Equal("alice", _tokens.ClaimsToken.Info.Username);
 
         _signedIn = false;
-        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true, () => SecureCertificate.LoadDirectory(_certificates));
+        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true, () => SecureCertificate.LoadDirectory(_certificates), _storage, "profile");
         Assert.True(await _loginLogic.ProcessAsync(null, false, Time.GetTimeInSecondsSinceStart()));
     }
 }

@@ -113,7 +113,7 @@ public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunica
         _vpnDriverLogic = new VpnDriverLogic(driverClient, new RetryTimer(1), _siteStatus, _certificates);
         _logs = new LogPackageHandler();
         _actions = new ActionCenter();
-        _userActions = new UserActionLifeCycleLogic(_actions, _api, provider);
+        _userActions = new UserActionLifeCycleLogic(_actions, _api, provider, new JsonSettingsManager(Path.Combine(_directory, "settings.json")));
         _sites = new SitesLogic(new GatewayLogicFactory(driverClient, _tokens, deviceClaims, _siteStatus, userActions ? _userActions : this, _logs));
         _controller = new ControllerLogic(url, provider, _api, _userActions, _tokens, _certificates, _siteStatus, 3600);
         _siteStatus.UpdateSiteConfig();
@@ -367,9 +367,11 @@ public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunica
         await session.CallAsync("token-revocation", new JsonObject { ["id"] = entitlement, ["reason"] = "policy" });
         await RunUntilAsync(() => session.EntitlementTokenId != entitlement);
 
+        // The controller no longer takes the claims token, so its refresh is refused, and then the old password.
         ((CredentialProvider)_provider).Credentials = new Credentials("alice", "old-password");
         claims = session.ClaimsTokenId;
-        await session.CallAsync("token-revocation", new JsonObject { ["id"] = claims, ["reason"] = "password changed" });
+        _api.Logout();
+        await session.CallAsync("token-renewal-notification", new JsonObject { ["id"] = claims, ["timeLeft"] = 60 });
         CredentialsLoginAction login = null;
         await RunUntilAsync(() => (login = _actions.GetPendingConsumerActions().OfType<CredentialsLoginAction>().FirstOrDefault()) != null);
         Assert.Equal("alice", login.Username);
@@ -439,8 +441,24 @@ public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunica
         await session.CallAsync("token-revocation", new JsonObject { ["id"] = claims, ["reason"] = "sign again" });
         OtpAction otp = null;
         await RunUntilAsync(() => (otp = _actions.GetPendingConsumerActions().OfType<OtpAction>().FirstOrDefault()) != null);
+        otp.Otp = "000000";
+        await otp.SubmitAsync();
+        Assert.NotNull(otp.ErrorMessage);
         otp.Otp = Collective.Totp.Code(BobsSecret, DateTimeOffset.UtcNow);
         await otp.SubmitAsync();
-        await SessionAsync("gwA1", s => s.ClaimsTokenId != claims);
+        session = await SessionAsync("gwA1", s => s.ClaimsTokenId != claims);
+
+        // A controller that can't be reached for the second factor fails over.
+        _storage.StoreOnBoardingCookie(ControllerOnBoarding.DistinguishedOnBoardingCookieKey(_certificates.CaCertificate, "bob", new SystemInformationProvider().DeviceInfo), "");
+        var failedOver = false;
+        _controller.OnCollectiveFailoverTriggeredAsync += () => Task.FromResult(failedOver = true);
+        await session.CallAsync("token-revocation", new JsonObject { ["id"] = session.ClaimsTokenId, ["reason"] = "sign again" });
+        await RunUntilAsync(() => (otp = _actions.GetPendingConsumerActions().OfType<OtpAction>().FirstOrDefault()) != null);
+        await _server.DisposeAsync();
+        _server = null;
+        otp.Otp = Collective.Totp.Code(BobsSecret, DateTimeOffset.UtcNow);
+        await otp.SubmitAsync();
+        Assert.True(failedOver);
+        Assert.Empty(_actions.GetPendingConsumerActions());
     }
 }

@@ -299,7 +299,13 @@ public sealed class UiTests : IAsyncLifetime
     {
         var ui = await StartAsync(configure: config => config.MessageOfTheDay = "welcome");
         await ui.CallAsync("ready", false);
-        await SignInAsync(ui);
+        // Carol is refused after the controller warned of her password: the warning is not shown to alice.
+        await ui.CallAsync("setProvidedUrl", _server.ProfileLink("local"));
+        await ActionAsync(ui, "credentialsLogin");
+        await ui.CallAsync("loginCredentials", "carol", "carol-password");
+        await ui.ModelAsync(model => Actions(model, "credentialsLogin").Any(action => action.GetProperty("errorMessage").ValueKind == JsonValueKind.String));
+        await ui.CallAsync("loginCredentials", "alice", "alice-password");
+        Assert.Empty(Actions(await ui.ModelAsync(model => Actions(model, "messageOfTheDay").Any()), "passwordExpiration"));
         await ui.CallAsync("respondMotd", (await ActionAsync(ui, "messageOfTheDay")).GetProperty("id").GetString());
         await ui.ModelAsync(model => !Actions(model, "messageOfTheDay").Any());
         var session = await _server.Gateway("gwA1").WaitForSessionAsync();
@@ -328,6 +334,8 @@ public sealed class UiTests : IAsyncLifetime
             ["message"] = "Code", ["providerId"] = "5d5b7a3c-1111-4c1e-9a53-0c7e0a000001", ["claimSuffix"] = "otp", ["actionIdentifier"] = "a3"
         });
         var otp = await ActionAsync(ui, "otp");
+        await ui.CallAsync("respondMfaCode", "a3", "000000");
+        await ui.ModelAsync(model => Actions(model, "otp").Any(action => action.GetProperty("errorMessage").ValueKind == JsonValueKind.String));
         await ui.CallAsync("respondMfaCode", "a3", Totp.Code(otp.GetProperty("details").GetProperty("secret").GetString(), DateTimeOffset.UtcNow));
         await ui.ModelAsync(model => !Actions(model, "otp").Any());
 
@@ -337,6 +345,8 @@ public sealed class UiTests : IAsyncLifetime
         await ui.ModelAsync(model => !Actions(model, "reason").Any());
         await session.CallAsync("reason", new JsonObject { ["message"] = "Why?", ["claimSuffix"] = "why", ["actionIdentifier"] = "a5" });
         await ActionAsync(ui, "reason");
+        await ui.CallAsync("respondReason", "a5", "");
+        await ui.ModelAsync(model => Actions(model, "reason").Any(action => action.GetProperty("errorMessage").ValueKind == JsonValueKind.String));
         await ui.CallAsync("respondReason", "a5", "maintenance");
         await ui.ModelAsync(model => !Actions(model, "reason").Any());
 
@@ -367,6 +377,12 @@ public sealed class UiTests : IAsyncLifetime
         var secondFactor = await ActionAsync(ui, "otp");
         await ui.CallAsync("respondMfaCode", secondFactor.GetProperty("id").GetString(), Totp.Code(otp.GetProperty("details").GetProperty("secret").GetString(), DateTimeOffset.UtcNow));
         await _server.Gateway("gwA1").WaitForSessionAsync(s => s.ClaimsTokenId != claims, TimeSpan.FromSeconds(60));
+
+        // The message of the day confirmed above is not shown again.
+        await ui.CallAsync("logout");
+        await ActionAsync(ui, "credentialsLogin");
+        await ui.CallAsync("loginCredentials", "alice", "new-password");
+        Assert.Empty(Actions(await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected"), "messageOfTheDay"));
     }
 
     [Fact]

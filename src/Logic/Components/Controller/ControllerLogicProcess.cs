@@ -85,7 +85,7 @@ namespace Shared.Client.Logic.Components.Controller
                     UpdateOrRenewClaimsToken();
                 }
             }
-            else if (_tokenProvider.ClaimsTokenValidity is Expiring)
+            else if (_tokenProvider.ClaimsTokenValidity is Expiring && _tokenUpdateStatus is not (TokenUpdateStatus.UpdateClaimsToken or TokenUpdateStatus.StartTokenRenewal))
             {
                 _tokenUpdateStatus = TokenUpdateStatus.RefreshClaimsToken;
             }

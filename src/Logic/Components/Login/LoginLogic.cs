@@ -1,5 +1,6 @@
 using Shared.Base.Types;
 using Shared.Client.App;
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Ui.Interfaces;
@@ -18,7 +19,7 @@ namespace Shared.Client.Logic.Components.Login;
 /// A step that waits for the user does not hold up the loop.
 /// </summary>
 public class LoginLogic(LoginData loginData, IActionCenter actionCenter, IControllerLoginApi controllerLoginApi, AppSettings appSettings,
-    Func<bool> shouldAutoLogin, Func<List<SecureCertificate>> certificates) : IAsyncDisposable
+    Func<bool> shouldAutoLogin, Func<List<SecureCertificate>> certificates, ISecureStorage secureStorage, string profileId) : IAsyncDisposable
 {
     private ILoginHandler _handler;
     private Task<LoginHandlerResult> _pending;
@@ -75,7 +76,7 @@ public class LoginLogic(LoginData loginData, IActionCenter actionCenter, IContro
 
     private ILoginHandler CreateHandler() => loginData.IdentityProvider switch
     {
-        CredentialProvider => new ConnectCredentialsLoginHandler(actionCenter, loginData, controllerLoginApi, appSettings),
+        CredentialProvider => new ConnectCredentialsLoginHandler(actionCenter, loginData, controllerLoginApi, appSettings, secureStorage, profileId),
         CertificateProvider => new ConnectCertificateLoginHandler(actionCenter, loginData, controllerLoginApi, appSettings, certificates),
         SamlProvider => new ConnectSamlLoginHandler(actionCenter, loginData, controllerLoginApi, appSettings, new ProviderHandlerFactory(actionCenter)),
         _ => throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider)

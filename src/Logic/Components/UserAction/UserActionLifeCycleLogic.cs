@@ -1,5 +1,6 @@
 using System.Net;
 using System.Security.Cryptography;
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.ControlChannel.Types;
@@ -21,7 +22,7 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// Turns consumables (gateway remedies, password warnings, the message of the day) into actions in the
 /// session's action center, and hands each answer to the controller before the action is removed.
 /// </summary>
-public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi controllerApi, IdentityProvider identityProvider)
+public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi controllerApi, IdentityProvider identityProvider, ISettingsManager settingsManager)
     : IRemedyConsumer, IAsyncDisposable
 {
     private ProviderHandler _providerHandler;
@@ -61,7 +62,7 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
                 return RequestOtpAsync(remedy);
             case RemedyReason remedy:
                 return RequestAsync(new ReasonAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, remedy.GroupId),
-                    action => Task.FromResult(ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy.RemedyProperties, Password = action.Reason })));
+                    action => Task.FromResult(ValidateEnterPassword(new EnterPasswordInfo { RemedyProperties = remedy.RemedyProperties, Password = action.Reason }, action)));
             case RenewalMfaConsumable mfa:
                 return RequestRenewalMfaAsync(mfa);
             case TokenRenewalConsumable renewal:
@@ -76,6 +77,8 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
                 return RequestAsync(new UnsupportedShortcutAction(shortcut.Source), _ => Task.FromResult(true));
             case PasswordWarningConsumable warning:
                 return ReplaceAsync(new PasswordExpirationAction(warning.Message, warning.Expires), _ => Task.FromResult(true));
+            case MotdConsumable motd when settingsManager.IsConfirmedMessageOfTheDay(motd.Collective, motd.Message):
+                return Task.CompletedTask;
             case MotdConsumable motd:
                 return RequestAsync(new MessageOfTheDayAction(motd.Collective, motd.Message), action =>
                 {
@@ -113,7 +116,10 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
         }));
     }
 
-    /// <summary>A renewed sign-in that asks for a second factor: the answer completes the sign-in.</summary>
+    /// <summary>
+    /// A renewed sign-in that asks for a second factor: the answer completes the sign-in. A refused code is
+    /// shown again; as at sign-in, a controller that can't be reached fails over and any other failure ends it.
+    /// </summary>
     private Task RequestRenewalMfaAsync(RenewalMfaConsumable mfa)
     {
         IOtpSeed seed;
@@ -128,12 +134,33 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
             return Task.CompletedTask;
         }
         var action = new OtpAction(null, mfa.OtpMessage, null, null) { Secret = (seed as SecretOtp)?.Secret, Push = seed is PushOtp, Fido2 = seed is FIDO2Otp };
-        return RequestAsync(action, answered => AnswerAsync(answered, async () =>
+        return RequestAsync(action, async answered =>
         {
-            var otp = (seed as FIDO2Otp)?.Respond(identityProvider.Name, answered.Otp) ?? answered.Otp;
-            var response = await controllerApi.ValidateOnBoardingOtpAsync(identityProvider, seed, otp, () => false).ConfigureAwait(false);
-            await mfa.OnNewClaimsToken(response).ConfigureAwait(false);
-        }));
+            try
+            {
+                return await AnswerAsync(answered, async () =>
+                {
+                    var otp = (seed as FIDO2Otp)?.Respond(identityProvider.Name, answered.Otp) ?? answered.Otp;
+                    var response = await controllerApi.ValidateOnBoardingOtpAsync(identityProvider, seed, otp, () => false).ConfigureAwait(false);
+                    await mfa.OnNewClaimsToken(response).ConfigureAwait(false);
+                }).ConfigureAwait(false);
+            }
+            catch (IOException e)
+            {
+                Log.Error($"The second factor did not reach the controller: {e.Message}");
+                await mfa.OnCollectiveFailover().ConfigureAwait(false);
+            }
+            catch (OnBoardingLoginException)
+            {
+                mfa.OnAuthenticationExpired();
+            }
+            catch (Exception e)
+            {
+                Log.Error($"The second factor failed: {e.Message}");
+                mfa.OnFailure();
+            }
+            return true;
+        });
     }
 
     /// <summary>A refused answer is shown on the action for another try.</summary>
@@ -207,7 +234,7 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
 
     /// <summary>
     /// Shows the action until an answer is accepted; an accepted answer also removes the other actions of
-    /// its group, and cancelling removes the action.
+    /// its group, a refused one is shown again with its error, and cancelling removes the action.
     /// </summary>
     private Task RequestAsync<T>(T action, Func<T, Task<bool>> answerAsync) where T : Ui.ProviderActions.UserAction
     {
@@ -216,6 +243,10 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
             if (await answerAsync(action).ConfigureAwait(false))
             {
                 await RemoveAnsweredAsync(action).ConfigureAwait(false);
+            }
+            else
+            {
+                await actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
             }
         };
         action.OnCancelAsync += () => actionCenter.RemoveRequestAsync(action, true);
@@ -298,13 +329,15 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
         });
     }
 
-    private bool ValidateEnterPassword(EnterPasswordInfo info)
+    /// <summary>The refusal's error is shown on an action that has a field for it.</summary>
+    private bool ValidateEnterPassword(EnterPasswordInfo info, ProcessingAction action = null)
     {
         if (controllerApi.ValidateEnterPassword(info, out var errorMessage))
         {
             return true;
         }
         Log.Warn($"The answer to '{info.RemedyProperties}' was not accepted: {errorMessage}");
+        action?.ErrorMessage = errorMessage;
         return false;
     }
 

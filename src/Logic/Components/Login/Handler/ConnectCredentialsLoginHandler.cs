@@ -1,5 +1,6 @@
 using System.Text;
 using Shared.Client.App;
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -10,34 +11,45 @@ using Shared.Client.Tokens;
 namespace Shared.Client.Logic.Components.Login.Handler;
 
 /// <summary>
-/// Signs in with a username and password; remembered credentials sign in again without asking, and a wrong
-/// answer is shown on the form for another try.
+/// Signs in with a username and password; credentials remembered for the profile in the secure storage sign in
+/// again without asking, also after a restart, and a wrong answer is shown on the form for another try.
 /// </summary>
-public class ConnectCredentialsLoginHandler(IActionCenter actionCenter, LoginData loginData, IControllerLoginApi controllerLoginApi, AppSettings appSettings)
+public class ConnectCredentialsLoginHandler(IActionCenter actionCenter, LoginData loginData, IControllerLoginApi controllerLoginApi, AppSettings appSettings,
+    ISecureStorage secureStorage, string profileId)
     : ConnectLoginHandler<CredentialsLoginAction>(actionCenter, loginData, controllerLoginApi, appSettings)
 {
     private CredentialProvider Provider => (CredentialProvider)LoginData.IdentityProvider;
 
-    protected override bool CanAutoLogin(bool allowAutoLogin) => allowAutoLogin && Provider.RememberMe && Provider.Credentials?.SecurePassword != null;
+    private Credentials StoredCredentials => secureStorage.FetchCredentials(profileId);
+
+    protected override bool CanAutoLogin(bool allowAutoLogin) => allowAutoLogin && StoredCredentials?.SecurePassword != null;
 
     protected override Task DefaultActionDataAsync(CredentialsLoginAction action)
     {
-        action.Username = Provider.Credentials?.Username;
-        action.RememberMe = Provider.RememberMe;
-        action.UseStoredCredentials = Provider.RememberMe && Provider.Credentials?.SecurePassword != null;
+        var stored = StoredCredentials;
+        action.Username = stored?.Username ?? Provider.Credentials?.Username;
+        action.RememberMe = stored != null || Provider.RememberMe;
+        action.UseStoredCredentials = stored?.SecurePassword != null;
         return Task.CompletedTask;
     }
 
     protected override async Task HandleInputAsync(CredentialsLoginAction action)
     {
-        if (!action.UseStoredCredentials || action.Password != null)
-        {
-            Provider.Credentials = new Credentials(action.Username, action.Password == null ? null : Encoding.UTF8.GetString(action.Password.ToArray()));
-        }
+        Provider.Credentials = action.UseStoredCredentials && action.Password == null
+            ? StoredCredentials
+            : new Credentials(action.Username, action.Password == null ? null : Encoding.UTF8.GetString(action.Password.ToArray()));
         Provider.RememberMe = action.RememberMe;
         try
         {
             await LoginAndFinishAsync().ConfigureAwait(false);
+            if (action.RememberMe)
+            {
+                secureStorage.StoreCredentials(Provider.Credentials, profileId);
+            }
+            else
+            {
+                secureStorage.RemoveCredentials(profileId);
+            }
         }
         catch (ErrorMessageException e)
         {

@@ -21,11 +21,20 @@ public abstract class ConnectLoginHandler<T>(IActionCenter actionCenter, LoginDa
         return controllerLoginApi.GetProviderDetailsAsync(LoginData.IdentityProvider.Name);
     }
 
-    /// <summary>Claims token, entitlements and VPN certificate.</summary>
-    protected Task LoginAsync()
+    /// <summary>Claims token, entitlements and VPN certificate; a sign-in that fails leaves nothing it queued for the next.</summary>
+    protected async Task LoginAsync()
     {
         ConnectController();
-        return controllerLoginApi.LoginAsync(LoginData, new AuthenticationDisplayMessages());
+        var queued = LoginData.Consumables.Count;
+        try
+        {
+            await controllerLoginApi.LoginAsync(LoginData, new AuthenticationDisplayMessages()).ConfigureAwait(false);
+        }
+        catch (Exception e) when (e is not OnBoardingOtpException)
+        {
+            LoginData.Consumables.RemoveRange(queued, LoginData.Consumables.Count - queued);
+            throw;
+        }
     }
 
     /// <summary>A sign-out lets go of the controller; the next sign-in connects to it again, with the CA stored for it.</summary>
