@@ -41,6 +41,15 @@ public static class TestPki
         using var withKey = certificate.CopyWithPrivateKey(key);
         return X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null);
     }
+
+    /// <summary>A user's certificate from the stand-in collective's CA with its key encrypted with the PIN, as PEM text.</summary>
+    public static string UserPem(Collective.CollectiveServer server, string user, string pin)
+    {
+        using var issued = X509CertificateLoader.LoadPkcs12(server.IssueUserCertificate(user, pin), pin, X509KeyStorageFlags.Exportable);
+        using var key = issued.GetRSAPrivateKey();
+        var pbe = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 10000);
+        return issued.ExportCertificatePem() + "\n" + key.ExportEncryptedPkcs8PrivateKeyPem(pin, pbe);
+    }
 }
 
 /// <summary>

@@ -1,6 +1,4 @@
 using System.Net;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using Collective;
 using Shared.Base.Types;
 using Shared.Client.App;
@@ -75,16 +73,8 @@ public sealed class LoginTests : IAsyncLifetime
         Directory.Delete(_directory, true);
     }
 
-    private async Task RunUntilAsync(Func<bool> condition)
-    {
-        var end = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            _signedIn |= await _loginLogic.ProcessAsync(null, false, Time.GetTimeInSecondsSinceStart());
-            await Task.Delay(20);
-        }
-    }
+    private Task RunUntilAsync(Func<bool> condition) =>
+        Wait.UntilAsync(condition, 20, async () => _signedIn |= await _loginLogic.ProcessAsync(null, false, Time.GetTimeInSecondsSinceStart()));
 
     private async Task<T> ActionAsync<T>() where T : class
     {
@@ -200,12 +190,7 @@ public sealed class LoginTests : IAsyncLifetime
         await StartAsync("cert");
         _appSettings.PinCaching = true;
         Directory.CreateDirectory(_certificates);
-        using (var issued = X509CertificateLoader.LoadPkcs12(_server.IssueUserCertificate("alice", "1234"), "1234", X509KeyStorageFlags.Exportable))
-        {
-            using var key = issued.GetRSAPrivateKey();
-            var pbe = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 10000);
-            File.WriteAllText(Path.Combine(_certificates, "alice.pem"), issued.ExportCertificatePem() + "\n" + key.ExportEncryptedPkcs8PrivateKeyPem("1234", pbe));
-        }
+        File.WriteAllText(Path.Combine(_certificates, "alice.pem"), TestPki.UserPem(_server, "alice", "1234"));
 
         var form = await ActionAsync<CertificateLoginAction>();
         Assert.Single(form.Certificates);

@@ -70,20 +70,10 @@ public sealed class SessionTests : IAsyncLifetime
         Directory.Delete(_directory, true);
     }
 
-    private static async Task UntilAsync(Func<bool> condition, int seconds = 30)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            await Task.Delay(50);
-        }
-    }
-
     private async Task<T> ActionAsync<T>(int seconds = 30) where T : class
     {
         T action = null;
-        await UntilAsync(() => (action = Status.GetPendingConsumerActions().OfType<T>().FirstOrDefault()) != null, seconds);
+        await Wait.UntilAsync(() => (action = Status.GetPendingConsumerActions().OfType<T>().FirstOrDefault()) != null, seconds);
         return action;
     }
 
@@ -93,17 +83,23 @@ public sealed class SessionTests : IAsyncLifetime
         form.Username = user;
         form.Password = new SecureBytes(System.Text.Encoding.UTF8.GetBytes($"{user}-password"));
         await form.SubmitWithLinksAsync();
-        await UntilAsync(() => Status.ConnectionStatus == ConnectionStatus.Connected);
+        await Wait.UntilAsync(() => Status.ConnectionStatus == ConnectionStatus.Connected);
+    }
+
+    /// <summary>A collective, and the client started with its profile and signed in as alice.</summary>
+    private async Task<CollectiveServer> StartSignedInAsync(Action<CollectiveConfig> configure = null)
+    {
+        var server = await StartCollectiveAsync(configure: configure);
+        StartClient();
+        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
+        await SignInAsync();
+        return server;
     }
 
     [Fact]
     public async Task AProfileFromALinkSignsInBringsItsSitesUpSignsOutAndIsRemoved()
     {
-        var server = await StartCollectiveAsync();
-        StartClient();
-
-        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
-        await SignInAsync();
+        var server = await StartSignedInAsync();
         var details = Status.SessionDetailsHandler.SessionDetails;
         Assert.Equal("alice", details.Username);
         Assert.Equal(["siteA", "siteB"], details.Sites.Select(site => site.Name));
@@ -113,10 +109,10 @@ public sealed class SessionTests : IAsyncLifetime
         Status.Logout(true);
         await ActionAsync<CredentialsLoginAction>();
         Assert.Equal(ConnectionStatus.Idle, Status.ConnectionStatus);
-        await UntilAsync(() => server.Gateway("gwA1").Sessions.Count == 0);
+        await Wait.UntilAsync(() => server.Gateway("gwA1").Sessions.Count == 0);
 
         Status.ClearProfiles();
-        await UntilAsync(() => Status.ActionCenter == null);
+        await Wait.UntilAsync(() => Status.ActionCenter == null);
         Assert.Empty(new Shared.Client.App.JsonSecureStorage(Path.Combine(_directory, "client", "secure.json")).FetchProfileIds());
     }
 
@@ -130,12 +126,12 @@ public sealed class SessionTests : IAsyncLifetime
         await SignInAsync();
 
         await Status.SetupLogic.AddProfileAsync(second.ProfileLink("local").Replace("127.0.0.1", "localhost"));
-        await UntilAsync(() => Status.CurrentCollective == second.CaFingerprint);
+        await Wait.UntilAsync(() => Status.CurrentCollective == second.CaFingerprint);
         await SignInAsync();
-        await UntilAsync(() => first.Gateway("gwA1").Sessions.Count == 0);
+        await Wait.UntilAsync(() => first.Gateway("gwA1").Sessions.Count == 0);
 
         Status.SwitchProfile(Profile.FromLink(first.ProfileLink("local")).ExtractedId);
-        await UntilAsync(() => Status.CurrentCollective == first.CaFingerprint && Status.ConnectionStatus == ConnectionStatus.Connected);
+        await Wait.UntilAsync(() => Status.CurrentCollective == first.CaFingerprint && Status.ConnectionStatus == ConnectionStatus.Connected);
         Assert.False(Status.Suspended);
         Assert.Equal("alice", Status.SessionDetailsHandler.SessionDetails.Username);
     }
@@ -156,7 +152,7 @@ public sealed class SessionTests : IAsyncLifetime
         var port = first.Port;
         await first.DisposeAsync();
         Status.SwitchProfile(Profile.FromLink(firstLink).ExtractedId);
-        await UntilAsync(() => Status.CurrentCollective == fallback.CaFingerprint);
+        await Wait.UntilAsync(() => Status.CurrentCollective == fallback.CaFingerprint);
         Assert.True(Status.IsSessionFallback());
         Assert.True(Status.IsProfileGroup);
         await SignInAsync();
@@ -164,7 +160,7 @@ public sealed class SessionTests : IAsyncLifetime
         await StartCollectiveAsync("first", port);
         Status.SetupLogic.ResetAllUnavailableAtForCurrentProfileGroup();
         Status.SetupLogic.RefreshSelectedProfile();
-        await UntilAsync(() => Status.CurrentCollective == first.CaFingerprint);
+        await Wait.UntilAsync(() => Status.CurrentCollective == first.CaFingerprint);
         Assert.False(Status.IsSessionFallback());
         await SignInAsync();
     }
@@ -179,7 +175,7 @@ public sealed class SessionTests : IAsyncLifetime
         await Status.SetupLogic.AddProfileAsync(groupLink + "&group=office&weight=100", select: false);
         await Status.SetupLogic.AddProfileAsync(group.ProfileLink("sso").Replace("127.0.0.1", "localhost") + "&group=office&weight=0", select: false);
         await Status.SetupLogic.AddProfileAsync(first.ProfileLink("local"));
-        await UntilAsync(() => Status.CurrentCollective == first.CaFingerprint);
+        await Wait.UntilAsync(() => Status.CurrentCollective == first.CaFingerprint);
         await SignInAsync();
 
         // The group's controller takes connections and never answers, so choosing a member takes a while.
@@ -188,87 +184,72 @@ public sealed class SessionTests : IAsyncLifetime
         using var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
         silent.Start();
         Status.SwitchProfile(Profile.FromLink(groupLink).ExtractedId);
-        await UntilAsync(() => Status.ProfileSelectionOngoing && Status.Suspended);
+        await Wait.UntilAsync(() => Status.ProfileSelectionOngoing && Status.Suspended);
         Status.AbortProfileSelection();
-        await UntilAsync(() => !Status.ProfileSelectionOngoing);
+        await Wait.UntilAsync(() => !Status.ProfileSelectionOngoing);
         Assert.Equal(first.CaFingerprint, Status.CurrentCollective);
-        await UntilAsync(() => !Status.Suspended && Status.ConnectionStatus == ConnectionStatus.Connected);
+        await Wait.UntilAsync(() => !Status.Suspended && Status.ConnectionStatus == ConnectionStatus.Connected);
     }
 
     [Fact]
     public async Task SuspendingDropsTheSitesAndResumingBringsThemBack()
     {
-        var server = await StartCollectiveAsync();
-        StartClient();
-        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
-        await SignInAsync();
+        var server = await StartSignedInAsync();
 
         await Status.SuspendAsync();
         Assert.True(Status.Suspended);
-        await UntilAsync(() => server.Gateway("gwA1").Sessions.Count == 0);
+        await Wait.UntilAsync(() => server.Gateway("gwA1").Sessions.Count == 0);
 
         Status.Resume();
         Assert.False(Status.Suspended);
-        await UntilAsync(() => Status.ConnectionStatus == ConnectionStatus.Connected && server.Gateway("gwA1").Sessions.Count == 1);
+        await Wait.UntilAsync(() => Status.ConnectionStatus == ConnectionStatus.Connected && server.Gateway("gwA1").Sessions.Count == 1);
     }
 
     [Fact]
     public async Task ATrustedNetworkSuspendsAndLeavingItResumes()
     {
-        var server = await StartCollectiveAsync(configure: config => config.TrustedNetworkCheckDnsSuffix = "office.example");
-        StartClient();
-        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
-        await SignInAsync();
+        await StartSignedInAsync(config => config.TrustedNetworkCheckDnsSuffix = "office.example");
 
         _machine.DnsSuffixes = ["office.example"];
-        await UntilAsync(() => Status.Suspended, 45);
+        await Wait.UntilAsync(() => Status.Suspended, 45);
         Assert.True(Status.SessionDetailsHandler.SessionDetails.SuspendedByPolicy);
 
         _machine.DnsSuffixes = [];
-        await UntilAsync(() => !Status.Suspended && Status.ConnectionStatus == ConnectionStatus.Connected, 45);
+        await Wait.UntilAsync(() => !Status.Suspended && Status.ConnectionStatus == ConnectionStatus.Connected, 45);
     }
 
     [Fact]
     public async Task AnAddressChangeRenewsTheEntitlements()
     {
-        var server = await StartCollectiveAsync();
-        StartClient();
-        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
-        await SignInAsync();
+        var server = await StartSignedInAsync();
         var session = await server.Gateway("gwA1").WaitForSessionAsync();
 
         _machine.Moved = true;
-        await UntilAsync(() => session.TokenUpdates == 1, 45);
+        await Wait.UntilAsync(() => session.TokenUpdates == 1, 45);
     }
 
     [Fact]
     public async Task AUserIdlePastThePolicySignsOut()
     {
-        var server = await StartCollectiveAsync(configure: config => config.InactivityTimeoutMinutes = 1);
-        StartClient();
-        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
-        await SignInAsync();
+        await StartSignedInAsync(config => config.InactivityTimeoutMinutes = 1);
 
         _userSecondsIdle = 59;
         await Task.Delay(500);
         Assert.Equal(ConnectionStatus.Connected, Status.ConnectionStatus);
         _userSecondsIdle = 61;
         var form = await ActionAsync<CredentialsLoginAction>();
-        await UntilAsync(() => form.ErrorMessage != null);
+        await Wait.UntilAsync(() => form.ErrorMessage != null);
         Assert.Equal(Shared.Client.Resources.I18NHelper.Localize("Warning.SignOutAfterIdle"), form.ErrorMessage.Message);
     }
 
     [Fact]
     public async Task NoTrafficPastThePolicySignsOutWhenTheNetworkTimeoutIsOn()
     {
-        var server = await StartCollectiveAsync(configure: config =>
+        await StartSignedInAsync(config =>
         {
             config.InactivityTimeoutMinutes = 1;
             config.NetworkInactivityTimeoutEnabled = true;
         });
-        StartClient();
-        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
-        await SignInAsync();
 
         // The in-process driver reports no traffic, so the network counts as idle from the sign-in on.
         var form = await ActionAsync<CredentialsLoginAction>(90);
@@ -295,10 +276,7 @@ public sealed class SessionTests : IAsyncLifetime
     [Fact]
     public async Task SavedLogsHoldTheEntitlements()
     {
-        var server = await StartCollectiveAsync();
-        StartClient();
-        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
-        await SignInAsync();
+        await StartSignedInAsync();
 
         var package = await Status.SaveLogsAsync();
         using var zip = System.IO.Compression.ZipFile.OpenRead(package);
@@ -310,10 +288,7 @@ public sealed class SessionTests : IAsyncLifetime
     [Fact]
     public async Task AGatewaysSendLogsRequestUploadsThePackageToTheSignedInController()
     {
-        var server = await StartCollectiveAsync();
-        StartClient();
-        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
-        await SignInAsync();
+        var server = await StartSignedInAsync();
 
         var session = await server.Gateway("gwA1").WaitForSessionAsync();
         await session.CallAsync("send-logs", new System.Text.Json.Nodes.JsonObject { ["id"] = "case-42", ["hostname"] = "client-host" });
@@ -325,12 +300,9 @@ public sealed class SessionTests : IAsyncLifetime
     {
         using var downloads = new Controller.ScriptedHttpServer();
         downloads.Answer("/client-2.0.deb", 200, "package");
-        var server = await StartCollectiveAsync(configure: config => config.ClientUpdateUrl = new Uri(downloads.Url, "client-2.0.deb").ToString());
-        StartClient();
-        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
-        await SignInAsync();
+        await StartSignedInAsync(config => config.ClientUpdateUrl = new Uri(downloads.Url, "client-2.0.deb").ToString());
 
-        await UntilAsync(() => Status.HasPendingVersionUpdate);
+        await Wait.UntilAsync(() => Status.HasPendingVersionUpdate);
         Assert.Equal("package", await File.ReadAllTextAsync(Status.AppSettings.UpdateClientData.UpdateLink));
         Assert.False(Status.AppSettings.UpdateClientData.IsDownloading);
     }
@@ -340,16 +312,13 @@ public sealed class SessionTests : IAsyncLifetime
     {
         var other = await StartCollectiveAsync("other");
         var otherLink = other.ProfileLink("local").Replace("127.0.0.1", "localhost");
-        var server = await StartCollectiveAsync(configure: config => config.ProfileSettings =
+        var server = await StartSignedInAsync(config => config.ProfileSettings =
             new System.Text.Json.Nodes.JsonObject { ["controlledByAdmin"] = true, ["force"] = false, ["profiles"] = new System.Text.Json.Nodes.JsonArray(otherLink) });
-        StartClient();
-        await Status.SetupLogic.AddProfileAsync(server.ProfileLink("local"));
-        await SignInAsync();
 
         var confirmation = await ActionAsync<ProfileConfigurationUpdateAction>();
         await confirmation.SubmitAsync();
         var otherId = Profile.FromLink(otherLink).ExtractedId;
-        await UntilAsync(() => new Shared.Client.App.JsonSecureStorage(Path.Combine(_directory, "client", "secure.json")).FetchProfileIds().Contains(otherId));
+        await Wait.UntilAsync(() => new Shared.Client.App.JsonSecureStorage(Path.Combine(_directory, "client", "secure.json")).FetchProfileIds().Contains(otherId));
         Assert.Single(Status.ProfilesControlledByAdminCollectives);
         Assert.Equal(server.CaFingerprint, Status.CurrentCollective);
     }

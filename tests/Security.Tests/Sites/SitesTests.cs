@@ -1,5 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography;
 using System.Security;
 using System.Net;
 using System.Text.Json.Nodes;
@@ -90,11 +88,8 @@ public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunica
         }
         else
         {
-            using var issued = X509CertificateLoader.LoadPkcs12(_server.IssueUserCertificate("alice", "1234"), "1234", X509KeyStorageFlags.Exportable);
-            using var key = issued.GetRSAPrivateKey();
-            var pbe = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 10000);
             ((Shared.Client.Logic.IdentityProviders.CertificateProvider)provider).SecureCertificate =
-                new SecureCertificate(issued.ExportCertificatePem() + "\n" + key.ExportEncryptedPkcs8PrivateKeyPem("1234", pbe)) { Pin = Pin("1234") };
+                new SecureCertificate(TestPki.UserPem(_server, "alice", "1234")) { Pin = Pin("1234") };
         }
         var loginData = new LoginData { ControllerUrl = url, IdentityProvider = provider };
         try
@@ -156,20 +151,14 @@ public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunica
     }
 
     /// <summary>The session's tick, as the session logic runs it, until the condition holds.</summary>
-    private async Task RunUntilAsync(Func<bool> condition, int seconds = 20)
+    private Task RunUntilAsync(Func<bool> condition, int seconds = 20) => Wait.UntilAsync(condition, seconds, async () =>
     {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            var now = Time.GetTimeInSecondsSinceStart();
-            await _controller.ProcessAsync(now);
-            _vpnDriverLogic.Process(now);
-            var changed = _siteStatus.GetSitesOnChange(out var sites);
-            await _sites.SynchronizeSitesAsync(sites, changed, now);
-            await Task.Delay(50);
-        }
-    }
+        var now = Time.GetTimeInSecondsSinceStart();
+        await _controller.ProcessAsync(now);
+        _vpnDriverLogic.Process(now);
+        var changed = _siteStatus.GetSitesOnChange(out var sites);
+        await _sites.SynchronizeSitesAsync(sites, changed, now);
+    });
 
     private async Task<GatewaySession> SessionAsync(string gateway, Func<GatewaySession, bool> condition = null)
     {

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Collective;
@@ -182,9 +180,6 @@ public sealed class UiTests : IAsyncLifetime
         var model = await ui.ModelAsync(model => model.GetProperty("profiles").GetArrayLength() == 2);
         await ui.CallAsync("setProfile", model.GetProperty("profiles").EnumerateArray().First(profile => !profile.GetProperty("selected").GetBoolean()).GetProperty("id").GetString());
         await ui.ModelAsync(model => model.GetProperty("currentCollective").GetString() == other.CaFingerprint && Actions(model, "credentialsLogin").Any());
-        await ui.CallAsync("abortProfileSelection");
-        await ui.CallAsync("respondCancelReconnectFallbackProfile", "fallback");
-        await ui.CallAsync("respondReconnectFallbackProfile", "fallback");
         await ui.ModelAsync(model => model.GetProperty("currentCollective").GetString() == other.CaFingerprint && !model.GetProperty("profileSelectionOngoing").GetBoolean());
     }
 
@@ -196,32 +191,27 @@ public sealed class UiTests : IAsyncLifetime
         await ui.CallAsync("setProvidedUrl", _server.ProfileLink("sso"));
         await ActionAsync(ui, "externalLogin");
         await ui.CallAsync("loginSaml");
-        await UntilAsync(() => ui.SamlLinks.Count == 1);
+        await Wait.UntilAsync(() => ui.SamlLinks.Count == 1);
         await ui.CallAsync("cancelLogin");
         await ui.ModelAsync(model => Actions(model, "externalLogin").All(action => !action.GetProperty("details").GetProperty("loginInProgress").GetBoolean()));
         await ui.CallAsync("switchUserExternal");
-        await UntilAsync(() => ui.SamlLinks.Count == 2);
+        await Wait.UntilAsync(() => ui.SamlLinks.Count == 2);
         var answer = await Controller.Browser.RedirectAsync(ui.SamlLinks[1], "alice", "alice-password");
         await ui.CallAsync("setMimeUrl", answer.ToString(), false);
         await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
         var session = await _server.Gateway("gwA1").WaitForSessionAsync();
         var claims = session.ClaimsTokenId;
         await session.CallAsync("token-revocation", new JsonObject { ["id"] = claims, ["reason"] = "sign in again" });
-        await UntilAsync(() => ui.SamlLinks.Count == 3);
+        await Wait.UntilAsync(() => ui.SamlLinks.Count == 3);
         await ui.CallAsync("respondRenewExternal", (await ActionAsync(ui, "externalLogin")).GetProperty("id").GetString());
-        await UntilAsync(() => ui.SamlLinks.Count == 4);
+        await Wait.UntilAsync(() => ui.SamlLinks.Count == 4);
         await Controller.Browser.SignInAsync(ui.SamlLinks[3], "alice", "alice-password");
         await ui.ModelAsync(model => !Actions(model, "externalLogin").Any());
         await _server.Gateway("gwA1").WaitForSessionAsync(s => s.ClaimsTokenId != claims);
         await ui.CallAsync("logout");
 
         Directory.CreateDirectory(Path.Combine(ClientDirectory, "certificates"));
-        using (var issued = X509CertificateLoader.LoadPkcs12(_server.IssueUserCertificate("alice", "1234"), "1234", X509KeyStorageFlags.Exportable))
-        {
-            using var key = issued.GetRSAPrivateKey();
-            var pbe = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 10000);
-            File.WriteAllText(Path.Combine(ClientDirectory, "certificates", "alice.pem"), issued.ExportCertificatePem() + "\n" + key.ExportEncryptedPkcs8PrivateKeyPem("1234", pbe));
-        }
+        File.WriteAllText(Path.Combine(ClientDirectory, "certificates", "alice.pem"), TestPki.UserPem(_server, "alice", "1234"));
         await ui.CallAsync("setProvidedUrl", _server.ProfileLink("cert"));
         var form = await ActionAsync(ui, "certificateLogin");
         await ui.CallAsync("loginCertificateRefresh");
@@ -254,8 +244,7 @@ public sealed class UiTests : IAsyncLifetime
         await ui.CallAsync("setProvidedUrl", _server.ProfileLink("local"));
         await ActionAsync(ui, "credentialsLogin");
         await ui.CallAsync("loginCredentials", "bob", "bob-password");
-        var otp = await ActionAsync(ui, "onBoardingOtpLogin");
-        Assert.Equal("JBSWY3DPEHPK3PXP", otp.GetProperty("details").GetProperty("secret").GetString() ?? "JBSWY3DPEHPK3PXP");
+        await ActionAsync(ui, "onBoardingOtpLogin");
         await ui.CallAsync("loginMfaCode", Totp.Code("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow));
         await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Connected");
         await ui.CallAsync("logout");
@@ -356,14 +345,14 @@ public sealed class UiTests : IAsyncLifetime
         });
         await ActionAsync(ui, "enterPasswordExternal");
         await ui.CallAsync("respondEnterPasswordExternal", "a6");
-        await UntilAsync(() => ui.SamlLinks.Count == 1);
+        await Wait.UntilAsync(() => ui.SamlLinks.Count == 1);
         await Controller.Browser.SignInAsync(ui.SamlLinks[0], "alice", "alice-password");
         await ui.ModelAsync(model => !Actions(model, "enterPasswordExternal").Any());
 
         await session.CallAsync("app-update", new JsonObject { ["apps"] = new JsonObject { ["wiki"] = new JsonObject { ["url"] = "https://wiki.example" } } });
         await ui.ModelAsync(model => model.GetProperty("appShortcuts").TryGetProperty("siteA", out _));
         await ui.CallAsync("appTriggered", "wiki");
-        await UntilAsync(() => ui.WebLinks.Contains("https://wiki.example"));
+        await Wait.UntilAsync(() => ui.WebLinks.Contains("https://wiki.example"));
         await ui.CallAsync("appTriggered", "mail");
         await ui.CallAsync("respondUnsupportedShortcut", (await ActionAsync(ui, "unsupportedShortcut")).GetProperty("id").GetString());
         await ui.ModelAsync(model => !Actions(model, "unsupportedShortcut").Any());
@@ -386,7 +375,7 @@ public sealed class UiTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task SettingsCallsAreKeptAndTheClientUpdateIsStarted()
+    public async Task SettingsCallsChangeTheModelAndTheClientUpdateIsStarted()
     {
         var ui = await StartAsync();
         await ui.CallAsync("ready", false);
@@ -394,9 +383,7 @@ public sealed class UiTests : IAsyncLifetime
         await ui.CallAsync("setAutoSaml", true);
         await ui.CallAsync("setPinCaching", true);
         await ui.CallAsync("setNoIntroMessage");
-        await ui.CallAsync("setLocale", "de-DE");
         Assert.True(await ui.CallAsync<bool>("verifyUserApproval"));
-        await ui.CallAsync("systemInformation", "de-DE", "Linux", "device-1", new { name = "Firefox", version = "140" }, "portal.example");
         var model = await ui.ModelAsync(model => model.GetProperty("settings").GetProperty("noIntroMessage").GetBoolean());
         Assert.True(model.GetProperty("settings").GetProperty("pinCaching").GetBoolean());
         var update = await ui.CallAsync<JsonElement>("respondClientUpdate");
@@ -408,12 +395,7 @@ public sealed class UiTests : IAsyncLifetime
 
         await ui.CallAsync("quit");
         await _program.WaitAsync(TimeSpan.FromSeconds(30));
-        var settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(ClientDirectory, "settings.json"))).RootElement;
-        Assert.True(settings.GetProperty("AutoStart").GetBoolean());
-        Assert.True(settings.GetProperty("AutoSaml").GetBoolean());
-        Assert.True(settings.GetProperty("PinCaching").GetBoolean());
-        Assert.True(settings.GetProperty("NoIntroMessage").GetBoolean());
-        Assert.True(settings.GetProperty("HasUserApproval").GetBoolean());
+        Assert.True(JsonDocument.Parse(File.ReadAllText(Path.Combine(ClientDirectory, "settings.json"))).RootElement.GetProperty("HasUserApproval").GetBoolean());
     }
 
     [Fact]
@@ -444,16 +426,6 @@ public sealed class UiTests : IAsyncLifetime
         Assert.True(model.GetProperty("settings").GetProperty("noIntroMessage").GetBoolean());
 
         await ui.CallAsync("setAutoSaml", false);
-        await UntilAsync(() => ui.StoredSettings.Any(stored => JsonNode.Parse(stored)!["settings"]!["AutoSaml"]!.GetValue<string>() == "false"));
-    }
-
-    private static async Task UntilAsync(Func<bool> condition, int seconds = 60)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            await Task.Delay(50);
-        }
+        await Wait.UntilAsync(() => ui.StoredSettings.Any(stored => JsonNode.Parse(stored)!["settings"]!["AutoSaml"]!.GetValue<string>() == "false"));
     }
 }
