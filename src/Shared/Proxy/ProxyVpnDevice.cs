@@ -406,21 +406,6 @@ namespace Shared.Proxy
         {
             Log.Info($"Logout undeploy={undeploy}");
 
-            if (!undeploy)
-            {
-                // A restart keeps the deployment, credentials and status entries: each registered
-                // site leaves the proxy and its tunnel is closed, and Redeploy connects it again.
-                lock (_vpnProxySites)
-                {
-                    foreach (var proxySite in _vpnProxySites.Values)
-                    {
-                        SdpProxyWrapper.sdp_proxy_del_gateway(_proxyPtr, proxySite.ProxySiteId);
-                        proxySite.CloseTunnel(true);
-                    }
-                    _vpnProxySites.Clear();
-                }
-            }
-
             if (undeploy && _vpnDeployment != null)
             {
                 VpnDeployment deployment = _vpnDeployment;

@@ -80,7 +80,9 @@ public sealed class VpnDriverService : ITextCommunicationFactory
         }
         _status = [statuses, ip4, ip6];
         Notify("status", _status);
-        // A refused client certificate is reported once per site, as the error the client renews it on.
+        // A refused client certificate is reported once per site, as the error the client renews it on. A site
+        // that is not up has lost the tunnel its control channel ran on, so that channel ends: its gateway logs
+        // in again on the tunnel the site comes up on.
         foreach (var (site, status) in statuses)
         {
             bool firstTime;
@@ -91,6 +93,10 @@ public sealed class VpnDriverService : ITextCommunicationFactory
             if (firstTime)
             {
                 Notify("error", status.VpnErrorCode, $"Site '{site}' refused the client certificate.");
+            }
+            if (status.Status != "up")
+            {
+                Notify("send-to-error", "staticid", site);
             }
         }
     }

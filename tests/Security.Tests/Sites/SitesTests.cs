@@ -1,5 +1,6 @@
 using System.Security;
 using System.Net;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Collective;
 using Shared.Base.Stream.Interfaces;
@@ -260,6 +261,25 @@ public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunica
         await RunUntilAsync(() => SiteStatus("siteB") == "disconnected");
         await RunUntilAsync(() => SiteStatus("siteA") == "up" && SiteStatus("siteB") == "up");
         await SessionAsync("gwA1", s => s == second && s.Logins == 2);
+    }
+
+    [Fact]
+    public async Task ARelayedGatewayListWithAChangeReconnectsTheSiteWhichLogsInAgain()
+    {
+        await SignInAsync();
+        var first = await SessionAsync("gwA1");
+        var relay = new JsonObject { ["gateways"] = JsonSerializer.SerializeToNode(_siteStatus.SiteConfig.Sites.Single(site => site.Name == "siteA").Gateways) };
+
+        await first.CallAsync("gateway-config-relay", relay);
+        var until = DateTime.UtcNow.AddSeconds(1);
+        await RunUntilAsync(() => DateTime.UtcNow > until);
+        Assert.Same(first, Assert.Single(_server.Gateway("gwA1").Sessions));
+        relay["gateways"][0]["weight"] = 50;
+        await first.CallAsync("gateway-config-relay", relay);
+        var second = await SessionAsync("gwA1", s => s != first);
+        await RunUntilAsync(() => _server.Gateway("gwA1").Tunnels == 1 && SiteStatus("siteA") == "up");
+        await second.CallAsync("display-message", new JsonObject { ["message"] = "hello", ["actionIdentifier"] = "a1" });
+        Assert.Equal("hello", Assert.IsType<RemedyDisplayMessage>(Assert.Single(_remedies)).Message);
     }
 
     [Fact]
