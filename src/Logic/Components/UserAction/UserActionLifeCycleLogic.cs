@@ -150,10 +150,6 @@ public class UserActionLifeCycleLogic(IActionCenter actionCenter, ControllerApi 
                 Log.Error($"The second factor did not reach the controller: {e.Message}");
                 await mfa.OnCollectiveFailover().ConfigureAwait(false);
             }
-            catch (OnBoardingLoginException)
-            {
-                mfa.OnAuthenticationExpired();
-            }
             catch (Exception e)
             {
                 Log.Error($"The second factor failed: {e.Message}");
