@@ -46,6 +46,7 @@ public class LiveAppHandler(
 
     public IDisposable CreateLiveApp(ITextMessageCommunication communication)
     {
+        EmpowerLiveApp liveApp;
         lock (_lock)
         {
             // A second UI is refused with null while one is active.
@@ -55,12 +56,13 @@ public class LiveAppHandler(
                 return null;
             }
 
-            // A new connection cancels any pending shutdown timer.
+            // A new connection cancels any pending shutdown timer, and is stored before the lock is
+            // left, so a second UI arriving at the same time is refused.
             _delayTimer?.Dispose();
             _delayTimer = null;
+            _connection = liveApp = empowerLiveAppFactory.Create(communication);
         }
 
-        var liveApp = empowerLiveAppFactory.Create(communication);
         StartLiveAppConnection(liveApp);
         return liveApp;
     }
@@ -78,13 +80,13 @@ public class LiveAppHandler(
 
     private void StartConnectionWorker(EmpowerLiveApp liveApp)
     {
-        liveApp.Start();
-        // Subscribes after Start, so a disconnect raised during Start is not seen here.
+        // Subscribes before Start, so a disconnect raised during Start is seen here.
         liveApp.OnDisconnect += () =>
         {
             Log.Info("UI connection has disconnected.");
             TearDownLiveApp(liveApp);
         };
+        liveApp.Start();
     }
 
     private void TearDownLiveApp(EmpowerLiveApp liveApp)
@@ -148,6 +150,12 @@ public class LiveAppHandler(
 
         lock (_lock)
         {
+            // A UI that connected since the connection was cleared keeps the service running.
+            if (_connection != null)
+            {
+                return;
+            }
+
             _delayTimer = new System.Threading.Timer(_ =>
             {
                 Log.Info("Shutting down the service because the UI connection is lost.");
