@@ -154,12 +154,18 @@ public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunica
     /// <summary>The session's tick, as the session logic runs it, until the condition holds.</summary>
     private Task RunUntilAsync(Func<bool> condition, int seconds = 20) => Wait.UntilAsync(condition, seconds, async () =>
     {
+        await _controller.ProcessAsync(Time.GetTimeInSecondsSinceStart());
+        await SitesTickAsync();
+    });
+
+    /// <summary>The session's tick without the controller's, so no token is renewed.</summary>
+    private async Task SitesTickAsync()
+    {
         var now = Time.GetTimeInSecondsSinceStart();
-        await _controller.ProcessAsync(now);
         _vpnDriverLogic.Process(now);
         var changed = _siteStatus.GetSitesOnChange(out var sites);
         await _sites.SynchronizeSitesAsync(sites, changed, now);
-    });
+    }
 
     private async Task<GatewaySession> SessionAsync(string gateway, Func<GatewaySession, bool> condition = null)
     {
@@ -234,16 +240,30 @@ public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunica
     }
 
     [Fact]
-    public async Task ARevokedClaimsTokenIsReplaced()
+    public async Task ARevokedClaimsTokenIsReplacedAndAnInvalidOneRefreshedOnce()
     {
-        await SignInAsync();
+        await SignInAsync(user: "bob");
         var session = await SessionAsync("gwA1");
 
         var revoked = _tokens.ClaimsToken.Info.TokenId;
         _server.Gateway("gwA1").RevokeToken(revoked);
         _tokens.AuthorizationData = _tokens.AuthorizationData;
         await RunUntilAsync(() => session.ClaimsTokenId != revoked);
+
+        // A claims token that the gateway finds invalid is refreshed once; when the refreshed one is invalid too, it gives up.
+        _tokens.ClaimsToken = Forged(_tokens.ClaimsToken.Info.TokenId);
+        await Wait.UntilAsync(() => _tokens.ClaimsTokenValidity == TokenValidity.Expiring, 20, SitesTickAsync);
+        _tokens.ClaimsToken = Forged(Guid.NewGuid().ToString());
+        var until = DateTime.UtcNow.AddSeconds(3);
+        await Wait.UntilAsync(() => DateTime.UtcNow > until, 10, SitesTickAsync);
+        Assert.Equal(TokenValidity.Valid, _tokens.ClaimsTokenValidity);
     }
+
+    private ClaimsToken Forged(string tokenId) => new()
+    {
+        Token = _tokens.ClaimsToken.Token[..^4] + "AAAA",
+        Info = new ClaimsTokenInfo { TokenId = tokenId }
+    };
 
     [Fact]
     public async Task LosingATunnelOrTheDriverReconnects()

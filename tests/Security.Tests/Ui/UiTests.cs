@@ -141,6 +141,10 @@ public sealed class UiTests : IAsyncLifetime
 
         await ui.CallAsync("logout");
         await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Idle" && Actions(model, "credentialsLogin").Any());
+        // Signed out, a wake from sleep and a shortcut that cannot be opened are taken without error.
+        await ui.CallAsync("resume");
+        await ui.CallAsync("suspend");
+        await ui.CallAsync("appTriggered", "mail");
 
         await ui.CallAsync("removeProfile", model.GetProperty("profiles")[0].GetProperty("id").GetString());
         await ui.ModelAsync(model => model.GetProperty("profiles").GetArrayLength() == 0);

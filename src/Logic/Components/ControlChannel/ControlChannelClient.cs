@@ -132,11 +132,11 @@ public class ControlChannelClient : IControlChannelClient
         // Every outgoing contract carries the API version given to the constructor.
         data.Version = _apiVersion;
         var controlChannelRequestHandler = new ControlChannelRequestHandler(_debugName);
-        // Disposed when this method returns, while the call may still be pending; the token is
-        // only read when the call starts.
-        using var timeoutTokenSource = CommunicationHelper.GetTimeoutTokenSource();
+        // Disposed once the call has ended, so its timeout can cancel a call that gets no reply.
+        var timeoutTokenSource = CommunicationHelper.GetTimeoutTokenSource();
         _rpc.InvokeWithParameterObjectAsync<T>(method, data, timeoutTokenSource.Token).ContinueWith(task =>
         {
+            timeoutTokenSource.Dispose();
             Log.Debug(_debugName.CreateCallerLog($"Request '{method}' completed."));
             if (task.IsFaulted)
             {

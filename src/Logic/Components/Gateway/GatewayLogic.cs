@@ -215,9 +215,13 @@ namespace Shared.Client.Logic.Components.Gateway
                 // until the next attempt.
                 _reconnectRetryTimer.RestartTimer(currentTime, RetryTimer.Behavior.Normal);
                 Shared.Client.Logic.Components.Gateway.Types.ProcessResult processApiResult = this.ProcessInternal(currentTime);
-                // Cleared after any pass without an invalid-claims exception, so only back-to-back
-                // failures trigger the stop below.
-                _invalidClaimsTokenDetected = false;
+                // Cleared after a finished pass without an invalid-claims exception, so only
+                // back-to-back failures trigger the stop below; passes that wait for the refreshed
+                // token or for the login it sends keep it.
+                if (processApiResult != ProcessResult.Continue && !_waitingClaimsTokenUpdate)
+                {
+                    _invalidClaimsTokenDetected = false;
+                }
                 if (processApiResult != Shared.Client.Logic.Components.Gateway.Types.ProcessResult.Failed)
                 {
                     _reconnectRetryTimer.Reset();
@@ -357,8 +361,7 @@ namespace Shared.Client.Logic.Components.Gateway
             if (this._tokenAction == TokenActions.Login && !_waitingClaimsTokenUpdate)
             {
                 Shared.Client.Logic.Components.Gateway.Types.ProcessResult loginResult = HandleLoginRequest(_controlChannelClient);
-                // Aborted means the entitlement token expired and a renewal was requested. The
-                // flow below still runs so a token that arrived mid-request can be sent.
+                // Aborted means the entitlement token expired and a renewal was requested.
                 if (loginResult != ProcessResult.Aborted)
                 {
                     if (loginResult == ProcessResult.Failed)
@@ -372,6 +375,11 @@ namespace Shared.Client.Logic.Components.Gateway
                     }
 
                     Log.Info(_debugName.CreateCallerLog("Successfully logged in."));
+                }
+                else
+                {
+                    // The action stays Login, so the renewed token is sent with a login.
+                    return loginResult;
                 }
 
                 // No token changed while the login was in flight, so nothing more needs sending.

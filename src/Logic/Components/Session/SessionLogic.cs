@@ -255,6 +255,13 @@ public class SessionLogic : IStateLogic, ISessionLogic
             await _sitesLogic.DisposeAsync().ConfigureAwait(false);
         }
 
+        if (_userActionLifeCycleLogic != null)
+        {
+            await _userActionLifeCycleLogic.DisposeAsync().ConfigureAwait(false);
+        }
+
+        _deviceNetworkLogic?.Dispose();
+        _clientAppLogic?.Dispose();
         _siteStatusProvider?.Dispose();
         _vpnDriverLogic?.Dispose();
         _controllerLoginApi.Dispose();
@@ -296,13 +303,16 @@ public class SessionLogic : IStateLogic, ISessionLogic
     }
 
     /// <summary>
-    /// Sets Connecting even when no site status provider exists; the provider is only present after
-    /// LoggedInState was prepared.
+    /// Sets Connecting only while signed in, when the controller logic exists; the site status
+    /// provider is only present after LoggedInState was prepared.
     /// </summary>
     public void Resume()
     {
-        _internalState.ConnectionStatus = ConnectionStatus.Connecting;
-        _controllerLogic.ResetDeviceClaimUpdateTimer();
+        if (_controllerLogic != null)
+        {
+            _internalState.ConnectionStatus = ConnectionStatus.Connecting;
+            _controllerLogic.ResetDeviceClaimUpdateTimer();
+        }
         SessionDetailsHandler.Resume();
 
         if (_siteStatusProvider == null)
@@ -514,14 +524,14 @@ public class SessionLogic : IStateLogic, ISessionLogic
     }
 
     /// <summary>
-    /// Only failed launches are reported; this relies on user action logic existing, which holds
-    /// only while signed in.
+    /// Only failed launches are reported; while not signed in the report waits for the next
+    /// sign-in, like any other consumable.
     /// </summary>
     private async Task HandleAppShortcutLaunchedAsync(string uri, string source, bool succeeded)
     {
         if (!succeeded)
         {
-            await _userActionLifeCycleLogic.ConsumeAsync(new UnsupportedShortcutConsumable(source))
+            await AddConsumableAsync(new UnsupportedShortcutConsumable(source))
                 .ConfigureAwait(false);
         }
     }
@@ -896,6 +906,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         switch (internalState)
         {
             case LoggingInState:
+                await _loginLogic.DisposeAsync().ConfigureAwait(false);
                 _loginLogic = null;
                 break;
             case LoggedInState:
@@ -997,7 +1008,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         _loginData.ForceKeepMeSignedIn = ClientSettings?.KeepMeSignedIn;
         await ActionCenter.CleanUpAsync().ConfigureAwait(false);
         SessionDetailsHandler.CleanUp();
-        _statusProvider.SetupLogic.ApplyProfileConfigurationsFromDiskAsync();
+        await _statusProvider.SetupLogic.ApplyProfileConfigurationsFromDiskAsync().ConfigureAwait(false);
         await UpdateInternalStateAsync(new LoggingInState(this));
         // Auto login is turned off so a deliberate sign-out does not immediately sign the user
         // back in.

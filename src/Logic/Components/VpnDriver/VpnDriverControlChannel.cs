@@ -138,6 +138,9 @@ public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
 
     public void Dispose()
     {
+        _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+        _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+        _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
         try
         {
             _cancellationTokenSource.Cancel();

@@ -45,10 +45,16 @@ namespace Shared.Client.Logic.Components.Login.Handler
             _consumerLoginAction.SetAutoLoginOngoingIfApplicable(true);
             await RequestNewInputAsync(_consumerLoginAction, true).ConfigureAwait(false);
             // Not awaited with ConfigureAwait(false), so the flag reset below runs on the captured
-            // context.
-            await HandleInputAsync(_consumerLoginAction);
-            AutoLoginOngoing = false;
-            _consumerLoginAction.SetAutoLoginOngoingIfApplicable(false);
+            // context; it runs also when the input handling throws.
+            try
+            {
+                await HandleInputAsync(_consumerLoginAction);
+            }
+            finally
+            {
+                AutoLoginOngoing = false;
+                _consumerLoginAction.SetAutoLoginOngoingIfApplicable(false);
+            }
             // Check if login handler is completed e.g. devices did not need on-boarding otp
             if (!_taskSource.Task.IsCompleted)
             {
