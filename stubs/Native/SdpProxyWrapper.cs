@@ -1,8 +1,8 @@
 // Stand-in for the native SDP proxy engine (a device-level HTTP proxy that is not rebuilt here). It keeps
 // the settings, gateways, routes, excluded routes and DNS settings it is given, reads each added gateway's
 // tunnel and hands its 0xFA control packets to the control callback and the tunnel's loss to the close
-// callback, and closes the tunnel of each gateway it removes or resets; run blocks until stop and reports
-// a PAC URL. It proxies no user traffic and serves no PAC.
+// callback, and closes the tunnel of each gateway it removes; run blocks until stop and reports a PAC URL.
+// It proxies no user traffic and serves no PAC.
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using Shared.Debug;
@@ -115,7 +115,6 @@ public static class SdpProxyWrapper
         foreach (var gateway in p.Gateways.Values)
         {
             gateway.Removed = true;
-            SslWrapper.shim_disconnect(gateway.Tunnel);
         }
         p.Gateways.Clear();
         lock (p)

@@ -53,6 +53,10 @@ namespace Shared.Proxy
         private static readonly SdpProxyWrapper.ProxyPacCallback proxyPacCallback = ProxyPacUpdated;
         private bool _proxyRunning = false;
         private bool _keepConnecting = true;
+        // Each deploy or restart starts a new generation; connect threads of an older one stop.
+        private int _deployGeneration;
+        // Sites of the current deploy whose connection stopped for good.
+        private int _abortedSites;
 
         private const string _dnsPolicyFallbackServer = "169.254.254.169";
 
@@ -348,12 +352,17 @@ namespace Shared.Proxy
             var json = Regex.Replace(contract.ToJson(), "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
             var writeSucceded = false;
             // This shares the lock taken by Logout on the deployment's site list, so a send cannot
-            // overlap a site teardown.
-            lock (_vpnDeployment.Sites)
+            // overlap a site teardown. A site that is not registered, or a send after logout,
+            // reports the error like a failed write.
+            lock (_vpnDeployment?.Sites ?? new List<VpnSite>())
             {
-                var vpnProxySite = _vpnProxySites[contract.SiteId];
-                Log.Debug($"SendToServer / {vpnProxySite.Name} : {json}");
-                writeSucceded = vpnProxySite.SendTo(contract.Message.ToJson());
+                VpnProxySite vpnProxySite;
+                lock (_vpnProxySites)
+                {
+                    _vpnProxySites.TryGetValue(contract.SiteId, out vpnProxySite);
+                }
+                Log.Debug($"SendToServer / {vpnProxySite?.Name} : {json}");
+                writeSucceded = vpnProxySite?.SendTo(contract.Message.ToJson()) == true;
             }
             if (!writeSucceded)
             {
@@ -491,6 +500,7 @@ namespace Shared.Proxy
                 Log.Warn("Deploy nothing");
                 return;
             }
+            var deployment = _vpnDeployment;
             lock (_sites)
             {
                 if (newSites)
@@ -509,14 +519,20 @@ namespace Shared.Proxy
             string allocatedIp6 = null;
 
             _keepConnecting = true;
+            Interlocked.Increment(ref _deployGeneration);
+            _abortedSites = 0;
             // Native routes, DNS and gateways from the previous deployment are cleared so they do
-            // not mix with the new ones. Their close callbacks are ignored because a redeploy is
-            // running.
+            // not mix with the new ones, and their tunnels are closed. Their close callbacks are
+            // ignored because a redeploy is running.
             if (_vpnProxySites.Count > 0)
             {
                 // reset locals so that a new routes are not mixed with
                 // the old ones.
                 SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                foreach (var proxySite in _vpnProxySites.Values)
+                {
+                    proxySite.CloseTunnel(false);
+                }
                 _vpnProxySites.Clear();
             }
             foreach (var site in _vpnDeployment.Sites)
@@ -540,16 +556,20 @@ namespace Shared.Proxy
             // proxy before it can resolve names.
             _proxyPacUpdateDisabled = true;
             var wait = true;
-            // This loop returns only after at least one site has connected and registered itself
-            // in _vpnProxySites.
+            // This loop returns once a site has connected and registered itself in _vpnProxySites,
+            // or no site can connect any more; a logout or another deployment meanwhile ends it.
             do
             {
                 lock (_vpnProxySites)
                 {
-                    wait = _vpnProxySites.Count == 0;
+                    wait = _vpnProxySites.Count == 0 && _abortedSites < deployment.Sites.Count;
                 }
                 Thread.Sleep(500);
-            } while (wait);
+            } while (wait && deployment == _vpnDeployment);
+            if (deployment != _vpnDeployment)
+            {
+                return;
+            }
             #endregion
 
             #region Apply Dns Configurations
@@ -715,6 +735,7 @@ namespace Shared.Proxy
 
         private void ConnectSite(VpnProxySite site)
         {
+            var generation = _deployGeneration;
             var myDeployment = _vpnDeployment;
             if (myDeployment == null)
             {
@@ -722,7 +743,7 @@ namespace Shared.Proxy
                 return;
             }
 
-            while (_keepConnecting)
+            while (_keepConnecting && generation == _deployGeneration)
             {
                 // _p12 and _ca are read on each attempt, so a logout that clears them affects
                 // retries.
@@ -800,6 +821,7 @@ namespace Shared.Proxy
                     continue;
                 }
                 Log.Warn("Unrecoverable SSL Error while connecting with site. Aborting site connection");
+                Interlocked.Increment(ref _abortedSites);
                 break;
             }
         }
@@ -848,14 +870,13 @@ namespace Shared.Proxy
 
         private void SdpProxyLoop()
         {
-            // A non-zero result from the run loop throws on this background thread, and nothing
-            // here catches it.
+            // A non-zero result from the run loop is logged; the process goes on.
             _proxyRunning = true;
             if (_proxyPtr != IntPtr.Zero)
             {
                 if (SdpProxyWrapper.sdp_proxy_run(_proxyPtr) != 0)
                 {
-                    throw new ApplicationException("SdpProxy Aborted!");
+                    Log.Error("SdpProxy Aborted!");
                 }
             }
             _proxyRunning = false;

@@ -725,7 +725,7 @@ namespace Shared.Proxy
                     fragmentBuffer[2] = (byte)((len + CTRL_FRAGMENT_HDR_SIZE) / 256);
                     fragmentBuffer[3] = (byte)((len + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     fragmentBuffer[4] = VpnSubTypeJsonRpc;
-                    fragmentBuffer[5] = ZlibCompression;
+                    fragmentBuffer[5] = encBuf[4];
                     var x = clearTextLen - fragmentHdrPos - len;
                     fragmentBuffer[6] = (byte)((x >> 24) & 0xff);
                     fragmentBuffer[7] = (byte)((x >> 16) & 0xff);

@@ -155,17 +155,7 @@ public sealed class VpnDriverService : ITextCommunicationFactory
         }
 
         [JsonRpcMethod("send-to")]
-        public void SendTo(VpnDriverControlChannelMessageContract contract)
-        {
-            try
-            {
-                service._device.SendToServer(contract);
-            }
-            catch (Exception e) when (e is KeyNotFoundException or NullReferenceException)
-            {
-                service.Notify("send-to-error", contract.Id, contract.SiteId);
-            }
-        }
+        public void SendTo(VpnDriverControlChannelMessageContract contract) => service._device.SendToServer(contract);
 
         [JsonRpcMethod("setloglevel")]
         public int SetLogLevel(string logLevel)
