@@ -182,6 +182,14 @@ public sealed class LoginTests : IAsyncLifetime
 
         await RunUntilAsync(() => _signedIn);
         Assert.Equal("alice", _tokens.ClaimsToken.Info.Username);
+
+        // An auto-login that cannot reach the controller leaves the sign-in to the user, with the error.
+        await _server.DisposeAsync();
+        _server = null;
+        _loginData.IdentityProvider.DiscardToken();
+        _loginLogic = new LoginLogic(_loginData, _actions, _login, _appSettings, () => true, () => [], _storage, "profile");
+        form = await ActionAsync<ExternalLoginAction>();
+        await RunUntilAsync(() => form.ErrorMessage != null && !form.Authenticating && !form.AutoLoginOngoing);
     }
 
     [Fact]

@@ -30,7 +30,16 @@ public class LoginLogic(LoginData loginData, IActionCenter actionCenter, IContro
         if (_handler == null)
         {
             _handler = CreateHandler();
-            var (success, result) = await _handler.AutoLoginAsync(shouldAutoLogin() && !removeCredentials).ConfigureAwait(false);
+            var (success, result) = (false, (LoginHandlerResult)null);
+            try
+            {
+                (success, result) = await _handler.AutoLoginAsync(shouldAutoLogin() && !removeCredentials).ConfigureAwait(false);
+            }
+            catch (ErrorMessageException e)
+            {
+                // An auto-login that could not reach the controller shows the sign-in with the error.
+                result = new LoginHandlerResult(LoginState.Login, e.ErrorMessage);
+            }
             if (success && result.LoginState == LoginState.LoggingIn)
             {
                 return true;
