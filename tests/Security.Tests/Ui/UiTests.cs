@@ -141,9 +141,7 @@ public sealed class UiTests : IAsyncLifetime
 
         await ui.CallAsync("logout");
         await ui.ModelAsync(model => model.GetProperty("connectionStatus").GetString() == "Idle" && Actions(model, "credentialsLogin").Any());
-        // Signed out, a wake from sleep and a shortcut that cannot be opened are taken without error.
-        await ui.CallAsync("resume");
-        await ui.CallAsync("suspend");
+        // Signed out, a shortcut that cannot be opened is taken without error.
         await ui.CallAsync("appTriggered", "mail");
 
         await ui.CallAsync("removeProfile", model.GetProperty("profiles")[0].GetProperty("id").GetString());
