@@ -7,7 +7,7 @@ namespace Shared.Client.App;
 
 public class AppSettings
 {
-    public AppSettings(Logic.Components.Setup.Setup setup)
+    public AppSettings(Setup setup)
     {
         // Multi-user mode is decided once, when the object is built, by asking the native shim; it
         // never changes afterwards.

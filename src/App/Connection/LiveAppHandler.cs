@@ -17,7 +17,7 @@ public class LiveAppHandler(
     Action requestShutdown)
 {
     private bool _disposing;
-    private System.Threading.Timer _delayTimer;
+    private Timer _delayTimer;
 
     private EmpowerLiveApp _connection;
     private readonly object _lock = new();
@@ -156,12 +156,12 @@ public class LiveAppHandler(
                 return;
             }
 
-            _delayTimer = new System.Threading.Timer(_ =>
+            _delayTimer = new Timer(_ =>
             {
                 Log.Info("Shutting down the service because the UI connection is lost.");
                 // One-shot timer: fires once after 10 s and then never again.
                 requestShutdown();
-            }, null, TimeSpan.FromSeconds(10), System.Threading.Timeout.InfiniteTimeSpan);
+            }, null, TimeSpan.FromSeconds(10), Timeout.InfiniteTimeSpan);
         }
     }
 

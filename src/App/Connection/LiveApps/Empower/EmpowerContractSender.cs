@@ -43,7 +43,7 @@ public class EmpowerContractSender(JsonRpc jsonRpc)
             using var cancellationTokenSource = CommunicationHelper.GetTimeoutTokenSource();
             jsonRpc.NotifyWithParameterObjectAsync(method, contract).WithCancellation(cancellationTokenSource.Token);
         }
-        catch (Exception e) when (e is System.IO.IOException or TaskCanceledException or AggregateException)
+        catch (Exception e) when (e is IOException or TaskCanceledException or AggregateException)
         {
             Log.Error("Sending empower contract failed: " + e.Message);
         }
