@@ -182,8 +182,7 @@ public interface ISettingsManager
     /// </summary>
     public void AddOrUpdateConfirmedMessageOfTheDay(string collective, string message)
     {
-        var currentJson = ConfirmedMessageOfTheDay;
-        ConfirmedMessageOfTheDay = AddOrUpdateSetting(currentJson, collective, message);
+        ConfirmedMessageOfTheDay = AddOrUpdateSetting(ConfirmedMessageOfTheDay, collective, message);
     }
 
     public bool IsConfirmedMessageOfTheDay(string collective, string message)
