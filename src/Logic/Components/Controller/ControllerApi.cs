@@ -678,7 +678,7 @@ namespace Shared.Client.Logic.Components.Controller
             finally
             {
                 // The zip is deleted whether or not the upload succeeds.
-                System.IO.File.Delete(zipPath);
+                File.Delete(zipPath);
             }
         }
 

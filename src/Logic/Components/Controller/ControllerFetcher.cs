@@ -428,7 +428,7 @@ namespace Shared.Client.Logic.Components.Controller
                 var response = Request<ProviderNameObject, object>("GET:" + UriProviderNamesId + Uri.EscapeDataString(id.ToString()), null);
                 return response;
             }
-            catch (Exception cause) when (cause is HttpNotFoundException || cause is System.IO.IOException)
+            catch (Exception cause) when (cause is HttpNotFoundException || cause is IOException)
             {
                 return null;
             }

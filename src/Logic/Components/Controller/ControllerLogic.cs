@@ -27,7 +27,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// Holds the retry and certificate state for one controller and steps token updates through
         /// TokenUpdateStatus.
         /// </summary>
-        private readonly Types.ControllerUrl _controllerUrl;
+        private readonly ControllerUrl _controllerUrl;
         private readonly IdentityProvider _identityProvider;
         private ProviderHandler _providerHandler;
         private readonly UserActionLifeCycleLogic _userActionLifeCycleLogic;
@@ -47,7 +47,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         #region Constructor
 
-        public ControllerLogic(Types.ControllerUrl controllerUrl, IdentityProvider identityProvider, ControllerApi controllerApi, UserActionLifeCycleLogic userActionLifeCycleLogic,
+        public ControllerLogic(ControllerUrl controllerUrl, IdentityProvider identityProvider, ControllerApi controllerApi, UserActionLifeCycleLogic userActionLifeCycleLogic,
             ITokenProvider tokenProvider, ICertificateProvider certificateProvider, ISiteStatusProvider siteStatusProvider, int updateDeviceClaimsFrequencySeconds)
         {
             _controllerUrl = controllerUrl;

@@ -675,7 +675,7 @@ namespace Shared.Client.Logic.Components.Controller
             }
             try
             {
-                using (var cts = new System.Threading.CancellationTokenSource(_dnsResponseTimeout))
+                using (var cts = new CancellationTokenSource(_dnsResponseTimeout))
                 {
                     var addresses = await Dns
                         .GetHostAddressesAsync(host, cts.Token)

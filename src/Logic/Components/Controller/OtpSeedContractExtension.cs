@@ -30,7 +30,7 @@ namespace Shared.Client.Logic.Components.Controller
                     Log.Info("Radius Challenge received. Message: " + otpInitializationResponseContract.ResponseMessage);
                     // State and Timeout are passed on so the answer to the challenge can be sent
                     // back within the same RADIUS exchange.
-                    return new UserAction.Types.Otp.RadiusChallenge(
+                    return new RadiusChallenge(
                         otpInitializationResponseContract.ResponseMessage,
                         otpInitializationResponseContract.State,
                         otpInitializationResponseContract.Timeout,
