@@ -212,10 +212,9 @@ namespace Shared.Client.Logic.Components.Controller
             }
             else
             {
-                var profileSettings = data.ProfileSettings;
                 // With no tokens, only profile settings that are both admin-controlled and forced
                 // get raised through OnForceProfileSettingsAsync.
-                if (profileSettings is { ControlledByAdmin: true, Force: true })
+                if (data.ProfileSettings is { ControlledByAdmin: true, Force: true })
                 {
                     Log.Info($"Received profile configuration with authorization failure, usually triggered by a Stop Policy: {data.ProfileSettings}");
                     await AsyncEvent.InvokeAsync(OnForceProfileSettingsAsync, data.ProfileSettings).ConfigureAwait(false);

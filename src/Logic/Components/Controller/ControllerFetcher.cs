@@ -302,8 +302,7 @@ namespace Shared.Client.Logic.Components.Controller
                 header = CreateAuthorizationHeader(claimsToken);
             }
 
-            var response = RequestAuthenticationResponse(contract, header, UriAuthentication);
-            return response;
+            return RequestAuthenticationResponse(contract, header, UriAuthentication);
         }
 
         public ClaimsToken RefreshClaimsToken(ClaimsToken claimsToken)
@@ -412,8 +411,7 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 // The name is escaped so that it stays a single path segment. A 404 means "no such
                 // provider" and returns null instead of throwing.
-                var response = Request<ProviderNameObject, object>("GET:" + UriProviderNames + Uri.EscapeDataString(name), null);
-                return response;
+                return Request<ProviderNameObject, object>("GET:" + UriProviderNames + Uri.EscapeDataString(name), null);
             }
             catch (HttpNotFoundException)
             {
@@ -425,8 +423,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             try
             {
-                var response = Request<ProviderNameObject, object>("GET:" + UriProviderNamesId + Uri.EscapeDataString(id.ToString()), null);
-                return response;
+                return Request<ProviderNameObject, object>("GET:" + UriProviderNamesId + Uri.EscapeDataString(id.ToString()), null);
             }
             catch (Exception cause) when (cause is HttpNotFoundException || cause is IOException)
             {

@@ -595,9 +595,7 @@ namespace Shared.Client.Logic.Components.Controller
                 Log.Info("Updating vpn certificate.");
                 // A false result is a failed login, not a transient error, so no failover is
                 // triggered.
-                bool res = _controllerApi.UpdateVpnCertificate();
-
-                if (!res)
+                if (!_controllerApi.UpdateVpnCertificate())
                 {
                     Log.Info("Vpn certificate could not be retrieved during login.");
                     throw new ErrorMessageException(DisplayMessages.LoginFailed);
