@@ -104,7 +104,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             Log.Debug("Starting a scheduled device claim update");
             await this._deviceClaimsHandler.StartDeviceClaimsUpdateAsync(this._onDemandClaims,
-               this._deviceScriptChecksums, _ => this._coreApi.DownloadScripts(this._tokenProvider.ClaimsToken, _));
+               this._deviceScriptChecksums, names => this._coreApi.DownloadScripts(this._tokenProvider.ClaimsToken, names));
         }
 
         public async Task<PostAuthenticationResponse> UpdateClaimsTokenAsync(IdentityProvider provider)
@@ -298,8 +298,8 @@ namespace Shared.Client.Logic.Components.Controller
             this._tokenProvider.AuthenticationData = authenticationData;
 
             await RunDeviceClaimsUpdateAsync(authenticationData.OnDemandClaims, authenticationData.DeviceScriptChecksums,
-                downloadFunction: _ =>
-                    this._coreApi.DownloadScripts(authenticationData.ClaimsToken, _));
+                downloadFunction: names =>
+                    this._coreApi.DownloadScripts(authenticationData.ClaimsToken, names));
             return postAuthenticationResponse;
         }
 

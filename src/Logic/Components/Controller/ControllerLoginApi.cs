@@ -250,13 +250,13 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 // A null result means the controller has no provider with that name. This is
                 // distinct from an HTTP failure.
-                var identityProvider = _controllerApi.FetchIdentityProviderByName(identityProviderName);
-                if (identityProvider == null)
+                var providerContract = _controllerApi.FetchIdentityProviderByName(identityProviderName);
+                if (providerContract == null)
                 {
                     Log.Info("Identity Provider " + identityProviderName + " could not be found.");
                     throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
                 }
-                return IdentityProvider.CreateDefaultProviderFromContract(identityProvider);
+                return IdentityProvider.CreateDefaultProviderFromContract(providerContract);
             }
             catch (HttpException e)
             {
@@ -530,17 +530,17 @@ namespace Shared.Client.Logic.Components.Controller
             try
             {
                 Log.Info("Getting entitlement tokens for the first time.");
-                var tokens = await _controllerApi.UpdateEntitlementTokensAsync().ConfigureAwait(false);
+                var authorizationData = await _controllerApi.UpdateEntitlementTokensAsync().ConfigureAwait(false);
 
                 // An empty token list counts as no entitlement. LoginAsync turns this into a
                 // NoEntitlementToken message.
-                if (tokens.Tokens.Count <= 0)
+                if (authorizationData.Tokens.Count <= 0)
                 {
                     Log.Info("No entitlement token could be retrieved during login.");
                     throw new NoEntitlementException();
                 }
                 Log.Debug("Successfully retrieved entitlement token(s) during login.");
-                UpdateLoginData(loginData, tokens);
+                UpdateLoginData(loginData, authorizationData);
             }
             catch (IOException e)
             {
