@@ -80,8 +80,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
         public async Task<LoginHandlerResult> StartAsync()
         {
             await DefaultActionDataAsync(_consumerLoginAction).ConfigureAwait(false);
-            _consumerLoginAction.OnUserInputAsync += HandleInputAsyncLoginLoginActionAsync;
-            _consumerLoginAction.OnCancelAsync += HandleCancelAsyncLoginLoginActionAsync;
+            _consumerLoginAction.OnUserInputAsync += HandleUserInputAsync;
+            _consumerLoginAction.OnCancelAsync += HandleUserCancelAsync;
             await RequestNewInputAsync(_consumerLoginAction).ConfigureAwait(false);
             // The logout error is cleared after the first request so later requests no longer show
             // it.
@@ -109,7 +109,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         protected abstract bool CanAutoLogin(bool allowAutoLogin);
 
-        private async Task HandleInputAsyncLoginLoginActionAsync()
+        private async Task HandleUserInputAsync()
         {
             if (_consumerLoginAction.GoToLogin)
             {
@@ -129,7 +129,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             _taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing));
         }
 
-        private async Task HandleCancelAsyncLoginLoginActionAsync()
+        private async Task HandleUserCancelAsync()
         {
             Log.Debug("Process cancel for action");
             await RequestNewInputAsync(_consumerLoginAction, true).ConfigureAwait(false);
@@ -159,8 +159,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
             Log.Debug($"Finish handler with new state '{result.LoginState}'");
             // Handlers are removed before cleanup so UI events arriving afterwards do not reenter
             // a finished handler.
-            _consumerLoginAction.OnUserInputAsync -= HandleInputAsyncLoginLoginActionAsync;
-            _consumerLoginAction.OnCancelAsync -= HandleCancelAsyncLoginLoginActionAsync;
+            _consumerLoginAction.OnUserInputAsync -= HandleUserInputAsync;
+            _consumerLoginAction.OnCancelAsync -= HandleUserCancelAsync;
             await CleanUpAsync(_consumerLoginAction).ConfigureAwait(false);
             await ActionCenter.RemoveRequestAsync(_consumerLoginAction, true).ConfigureAwait(false);
             // Completed last, after the request is removed, so awaiters resume with UI state
