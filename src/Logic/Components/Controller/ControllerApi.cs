@@ -255,8 +255,8 @@ namespace Shared.Client.Logic.Components.Controller
         {
             // The storage alias combines the controller URL and the user, so each user on each
             // controller keeps a separate VPN certificate.
-            string username = this._tokenProvider.ClaimsToken.Info.DistinguishedName;
-            string vpnCertAlias = ControllerCertificate.CreateCertificateStorageName(this._coreApi.ControllerUrl, username);
+            string distinguishedName = this._tokenProvider.ClaimsToken.Info.DistinguishedName;
+            string vpnCertAlias = ControllerCertificate.CreateCertificateStorageName(this._coreApi.ControllerUrl, distinguishedName);
             return this._certificateProvider.RetrieveVpnCertificate(this, this._secureStorage, vpnCertAlias);
         }
 

@@ -46,7 +46,7 @@ namespace Shared.Client.Logic.Components.Controller
         private readonly bool _requireCaCertificateInSystemStorage;
         /// <summary>
         /// Set by InitializeController and cleared by CleanUp. Every login step checks it first
-        /// through IsOperationValid.
+        /// through EnsureOperationValid.
         /// </summary>
         private ControllerUrl _controllerUrl;
         /// <summary>
@@ -90,7 +90,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// also throws when the identity provider is missing. This is a precondition check; it
         /// returns nothing.
         /// </summary>
-        private void IsOperationValid(bool checkAll = false)
+        private void EnsureOperationValid(bool checkAll = false)
         {
             if (_controllerUrl == null)
             {
@@ -281,7 +281,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             // Only the URL is checked here because the identity provider is taken from loginData
             // on the next line.
-            IsOperationValid();
+            EnsureOperationValid();
 
             _identityProvider = loginData.IdentityProvider;
             Log.Info("Logging in using '" + _identityProvider.Name + "'.");
@@ -334,7 +334,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// </summary>
         public async Task LoginWithOnBoardingOtpAsync(LoginData loginData, string otp, Func<bool> isCanceled)
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
 
             try
             {
@@ -526,7 +526,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private async Task RetrieveEntitlementTokenAsync(LoginData loginData)
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
             try
             {
                 Log.Info("Getting entitlement tokens for the first time.");
@@ -589,7 +589,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private async Task UpdateVpnTokenAsync()
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
             try
             {
                 Log.Info("Updating vpn certificate.");
@@ -620,7 +620,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         public IOtpSeed InitializeOnBoardingOtpSeed()
         {
-            // Uses whatever provider is currently stored; IsOperationValid is not checked first.
+            // Uses whatever provider is currently stored; EnsureOperationValid is not called first.
             return _controllerApi.InitializeOnBoardingOtpSeed(_identityProvider);
         }
         
