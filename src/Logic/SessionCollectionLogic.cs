@@ -74,7 +74,7 @@ namespace Shared.Client.Logic
         /// Requires a current session. Returns MinValue when its group cannot be resolved,
         /// otherwise the earliest UnavailableAt among the sessions in that group.
         /// </summary>
-        public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+        public DateTimeOffset GetFirstUnavailableAtInGroup()
         {
             Profile? currentProfile = CurrentSessionLogic.Profile;
             

@@ -709,7 +709,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         }
 
         Log.Info("Collective failover triggered.");
-        var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtAtInGroup();
+        var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtInGroup();
         // For example, if the first profile failed 30 seconds ago, 0.5 is below the 1-minute delay
         // and the call returns without switching.
         double minutesSinceAllProfilesFailed = (DateTimeOffset.Now - firstUnavailableAt).TotalMinutes;
