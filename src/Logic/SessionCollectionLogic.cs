@@ -150,7 +150,7 @@ namespace Shared.Client.Logic
             if (CurrentSessionLogic?.ConnectionStatus.IsLoggedIn() ?? false)
             {
                 Log.Info("Suspending the previous " + CurrentSessionLogic.Profile.ToLogString());
-                await CurrentSessionLogic.SuspendAsync(force: false);
+                await CurrentSessionLogic.SuspendAsync(byPolicy: false);
                 await CurrentSessionLogic.ProcessAsync(currentTime);
             }
 
@@ -278,7 +278,7 @@ namespace Shared.Client.Logic
         {
             if (CurrentSessionLogic != null)
             {
-                await CurrentSessionLogic.SuspendAsync(force: false);
+                await CurrentSessionLogic.SuspendAsync(byPolicy: false);
             }
         }
 

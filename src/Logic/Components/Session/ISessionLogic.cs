@@ -18,7 +18,7 @@ public interface ISessionLogic : IAsyncDisposable
     string HelpUrl { get; }
     SessionDetailsHandler SessionDetailsHandler { get; }
 
-    Task SuspendAsync(bool force = false);
+    Task SuspendAsync(bool byPolicy = false);
     void Resume();
     Task ProcessAsync(Time currentTime);
     void Logout(bool removeCredentials, ErrorMessage errorMessage = null);
