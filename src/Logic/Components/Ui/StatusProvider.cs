@@ -116,7 +116,7 @@ namespace Shared.Client.Logic.Components.Ui;
 	/// <summary>
 	/// With no current session this falls back to the enum value 0.
 	/// </summary>
-	public ConnectionStatus ConnectionStatus => CurrentSessionLogic?.ConnectionStatus ?? 0;
+	public ConnectionStatus ConnectionStatus => CurrentSessionLogic?.ConnectionStatus ?? ConnectionStatus.Idle;
 
 	public bool Suspended => CurrentSessionLogic?.IsSuspended ?? false;
 
