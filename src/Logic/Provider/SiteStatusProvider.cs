@@ -17,7 +17,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
     private readonly ICertificateProvider _certificateProvider;
     private readonly Dictionary<string, List<Gateway>> _relayedGateways = new();
     private readonly List<DisconnectedGateway> _disconnectedGateways = new();
-    private Components.Sites.Types.Sites _sites = new();
+    private Sites _sites = new();
     private bool _sitesChanged;
 
     public SiteStatusProvider(ITokenProvider tokenProvider, ICertificateProvider certificateProvider)
@@ -33,7 +33,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
     public bool Suspended { get; set; }
     public SiteConfig SiteConfig { get; private set; }
 
-    public Components.Sites.Types.Sites Sites
+    public Sites Sites
     {
         get
         {
@@ -71,7 +71,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
     }
 
     /// <summary>The statuses, and whether they changed since the last call.</summary>
-    public bool GetSitesOnChange(out Components.Sites.Types.Sites sites)
+    public bool GetSitesOnChange(out Sites sites)
     {
         lock (this)
         {
@@ -96,7 +96,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
     {
         lock (this)
         {
-            _sites = new Components.Sites.Types.Sites(_sites.Statuses.ToDictionary(site => site.Key, site => new SiteStatus
+            _sites = new Sites(_sites.Statuses.ToDictionary(site => site.Key, site => new SiteStatus
             {
                 GatewayId = site.Value.GatewayId,
                 Host = site.Value.Host,

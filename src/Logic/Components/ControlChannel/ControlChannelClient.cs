@@ -35,14 +35,14 @@ public class ControlChannelClient : IControlChannelClient
     public ControlChannelClient(JsonRpc rpc, int apiVersion, string debugName)
     {
         // Starts as Connected; the only change is to Disconnected, in HandleDisconnect.
-        Connection = Interfaces.Connection.Connected;
+        Connection = Connection.Connected;
         _apiVersion = apiVersion;
         _debugName = debugName;
         _rpc = rpc;
         _rpc.Disconnected += HandleDisconnect;
     }
 
-    public Interfaces.Connection Connection { get; private set; }
+    public Connection Connection { get; private set; }
 
     /// <summary>
     /// Values must match the gateway's numeric error codes; a raw code is cast to this enum, so
@@ -225,6 +225,6 @@ public class ControlChannelClient : IControlChannelClient
                 Log.Warn(disconnectInfo);
             }
         }
-        Connection = Interfaces.Connection.Disconnected;
+        Connection = Connection.Disconnected;
     }
 }

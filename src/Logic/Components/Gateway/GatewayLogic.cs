@@ -24,18 +24,18 @@ namespace Shared.Client.Logic.Components.Gateway
     /// </summary>
     public class GatewayLogic : IGatewayLogic, IDisposable
     {
-        private Shared.Client.Logic.Components.ControlChannel.Interfaces.IControlChannelClient _controlChannelClient;
-        private Shared.Client.Logic.Components.ControlChannel.IControlChannelRequestHandler _loginRequestHandler;
-        private Shared.Client.Logic.Components.ControlChannel.IControlChannelRequestHandler _updateTokensRequestHandler;
+        private IControlChannelClient _controlChannelClient;
+        private IControlChannelRequestHandler _loginRequestHandler;
+        private IControlChannelRequestHandler _updateTokensRequestHandler;
         private bool _waitingClaimsTokenUpdate;
         private bool _hasIncomingTokenDuringRequest;
         private bool _invalidClaimsTokenDetected;
-        private System.Collections.Generic.IEnumerable<string> _pendingUnreachableSites;
-        private readonly Shared.Client.Logic.Provider.Interfaces.ITokenProvider _tokenProvider;
-        private readonly Shared.Client.Logic.Provider.Interfaces.IDeviceClaimsTokenConsumer _deviceTokenConsumer;
-        private readonly Shared.Client.Logic.Components.ControlChannel.Factory.Interfaces.IControlChannelFactory _controlChannelFactory;
-        private readonly Shared.Base.Types.RetryTimer _reconnectRetryTimer;
-        private readonly Shared.Base.Types.RetryTimer _unreachableSiteTimer;
+        private IEnumerable<string> _pendingUnreachableSites;
+        private readonly ITokenProvider _tokenProvider;
+        private readonly IDeviceClaimsTokenConsumer _deviceTokenConsumer;
+        private readonly IControlChannelFactory _controlChannelFactory;
+        private readonly RetryTimer _reconnectRetryTimer;
+        private readonly RetryTimer _unreachableSiteTimer;
         private readonly string _siteId;
         private readonly string _debugName;
 
@@ -214,7 +214,7 @@ namespace Shared.Client.Logic.Components.Gateway
                 // Restarted before the work, so a thrown exception leaves the backoff running
                 // until the next attempt.
                 _reconnectRetryTimer.RestartTimer(currentTime, RetryTimer.Behavior.Normal);
-                Shared.Client.Logic.Components.Gateway.Types.ProcessResult processApiResult = this.ProcessInternal(currentTime);
+                ProcessResult processApiResult = this.ProcessInternal(currentTime);
                 // Cleared after a finished pass without an invalid-claims exception, so only
                 // back-to-back failures trigger the stop below; passes that wait for the refreshed
                 // token or for the login it sends keep it.
@@ -222,10 +222,10 @@ namespace Shared.Client.Logic.Components.Gateway
                 {
                     _invalidClaimsTokenDetected = false;
                 }
-                if (processApiResult != Shared.Client.Logic.Components.Gateway.Types.ProcessResult.Failed)
+                if (processApiResult != ProcessResult.Failed)
                 {
                     _reconnectRetryTimer.Reset();
-                    if (processApiResult == Shared.Client.Logic.Components.Gateway.Types.ProcessResult.Success && _controlChannelClient?.Connection == Shared.Client.Logic.Components.ControlChannel.Interfaces.Connection.Connected)
+                    if (processApiResult == ProcessResult.Success && _controlChannelClient?.Connection == Connection.Connected)
                     {
                         IsConnected = true;
                     }
@@ -323,7 +323,7 @@ namespace Shared.Client.Logic.Components.Gateway
             }
 
             Log.Info(_debugName.CreateCallerLog($"Creating a new connection."));
-            Shared.Client.Logic.Components.ControlChannel.Interfaces.IControlChannelClient controlChannelClient;
+            IControlChannelClient controlChannelClient;
             try
             {
                 controlChannelClient = _controlChannelFactory.CreateControlChannelClient(this);
@@ -360,7 +360,7 @@ namespace Shared.Client.Logic.Components.Gateway
             // with the old token.
             if (this._tokenAction == TokenActions.Login && !_waitingClaimsTokenUpdate)
             {
-                Shared.Client.Logic.Components.Gateway.Types.ProcessResult loginResult = HandleLoginRequest(_controlChannelClient);
+                ProcessResult loginResult = HandleLoginRequest(_controlChannelClient);
                 // Aborted means the entitlement token expired and a renewal was requested.
                 if (loginResult != ProcessResult.Aborted)
                 {
@@ -397,7 +397,7 @@ namespace Shared.Client.Logic.Components.Gateway
             // action.
             if (this._tokenAction == TokenActions.Update)
             {
-                Shared.Client.Logic.Components.Gateway.Types.ProcessResult updateTokensResult = HandleUpdateTokensRequest(_controlChannelClient);
+                ProcessResult updateTokensResult = HandleUpdateTokensRequest(_controlChannelClient);
                 if (updateTokensResult != ProcessResult.Aborted)
                 {
                     if (updateTokensResult == ProcessResult.Failed)

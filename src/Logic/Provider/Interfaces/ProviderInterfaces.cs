@@ -50,7 +50,7 @@ public interface ISiteStatusProvider
 
     /// <summary>Null until there are entitlement tokens.</summary>
     SiteConfig SiteConfig { get; }
-    Components.Sites.Types.Sites Sites { get; set; }
+    Sites Sites { get; set; }
 
     /// <summary>Signed in, holding a VPN certificate and not suspended.</summary>
     bool ArePrerequisitesFulfilled();
