@@ -174,7 +174,7 @@ public class ControlChannelClientRpcService(IControlChannelRemedyEvents receiver
         {
             Log.Error($"Failed to collect logs. {e}");
             // Any other failure goes back to the gateway as -32000 with the message.
-            throw new LocalRpcException($"Failed to collect logs. {e.Message}") { ErrorCode = -32000 };
+            throw new LocalRpcException($"Failed to collect logs. {e.Message}") { ErrorCode = (int)JsonRpcErrorCode.InvocationError };
         }
     }
 
