@@ -155,9 +155,9 @@ namespace Shared.Client.Logic.Provider
             }
 
             // Generate new VPN certificate
-            var formKeyPair = _sslProvider.GenerateKeyPair();
+            var keyPair = _sslProvider.GenerateKeyPair();
             Log.Info("A new key pair for VPN certificate was generated. Asking controller to create a certificate out of it.");
-            if (!SignVpnCertificate(formKeyPair.PublicKey, out var newVpnCertificate, fetcher))
+            if (!SignVpnCertificate(keyPair.PublicKey, out var newVpnCertificate, fetcher))
             {
                 Log.Error($"VPN certificate signing for '{authenticatedUser}' has failed.");
                 // On signing failure the stored certificate, which may be null, is restored. The
@@ -170,7 +170,7 @@ namespace Shared.Client.Logic.Provider
             // The force flag is cleared only after a successful signing.
             CertificationForceUpdate = CertificationForceUpdate.NoUpdate;
             Log.Info($"VPN certificate retrieved for {authenticatedUser}.");
-            VpnCertificate = _sslProvider.CreateCertificate(formKeyPair, newVpnCertificate);
+            VpnCertificate = _sslProvider.CreateCertificate(keyPair, newVpnCertificate);
             storage.StoreClientCertificate(storageName, VpnCertificate);
             return true;
         }

@@ -13,11 +13,11 @@ namespace Shared.Client.Logic.Provider
             get => _overrideSrcIp;
             set
             {
-                var tempOverrideSrcIp = _overrideSrcIp;
+                var previousOverrideSrcIp = _overrideSrcIp;
                 _overrideSrcIp = value;
                 // Listeners are notified only on a real change, so setting the same value twice
                 // raises no event.
-                if (_overrideSrcIp != tempOverrideSrcIp)
+                if (_overrideSrcIp != previousOverrideSrcIp)
                 {
                     OnOverrideSrcUpdated?.Invoke();
                 }

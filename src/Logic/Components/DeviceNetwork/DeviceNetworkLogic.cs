@@ -240,11 +240,11 @@ namespace Shared.Client.Logic.Components.DeviceNetwork
         {
             try
             {
-                var listOfNameSpaces = _systemInformationProvider.GetFilteredDnsSuffixes();
+                var dnsSuffixes = _systemInformationProvider.GetFilteredDnsSuffixes();
 
                 // Any exception is treated as an untrusted network, so a failed lookup resumes a
                 // suspended client.
-                return listOfNameSpaces.ContainsMatchingDnsSuffix(trustedDnsSuffix, logWhatYouFind);
+                return dnsSuffixes.ContainsMatchingDnsSuffix(trustedDnsSuffix, logWhatYouFind);
             }
             catch (Exception exception)
             {

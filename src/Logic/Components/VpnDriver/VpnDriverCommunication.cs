@@ -34,17 +34,17 @@ public class VpnDriverCommunication
 
         // Shim, hack for Multi-user filtering driver, allows both old and new drivers in the same binary. MUM driver
         // will intercept and hold handles
-        var multimResult = SslWrapper.shim_mum_enable();
+        var mumResult = SslWrapper.shim_mum_enable();
         // Multi-user mapping calls only run when the filter loaded here; NO_DLL means no
         // multi-user install and is not logged.
-        if (multimResult == SslWrapper.ShimMumResult.OK)
+        if (mumResult == SslWrapper.ShimMumResult.OK)
         {
             _isMultiClient = true;
             Log.Info("Multi-user mode enabled");
         }
-        else if (multimResult != SslWrapper.ShimMumResult.NO_DLL)
+        else if (mumResult != SslWrapper.ShimMumResult.NO_DLL)
         {
-            Log.Warn($"Multi-user install found, but filter failed to load, error={multimResult}");
+            Log.Warn($"Multi-user install found, but filter failed to load, error={mumResult}");
         }
     }
 

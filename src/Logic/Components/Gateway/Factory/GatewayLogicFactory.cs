@@ -53,12 +53,12 @@ namespace Shared.Client.Logic.Components.Gateway.Factory
 
             // Both timers start inactive; the first spaces reconnect attempts with a delay growing
             // from 1 up to 30, the second grows from 3 up to 10.
-            var connectionRetryTime = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
-            var connectionDurationRetryTime = new RetryTimerIncreasing(3, 10, RetryTimer.Behavior.Inactive);
+            var reconnectRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
+            var unreachableSiteTimer = new RetryTimerIncreasing(3, 10, RetryTimer.Behavior.Inactive);
 
             Log.Info(debugName.CreateCallerLog($"Connected to '{gatewayName}'"));
 
-            return new GatewayLogic(siteId, gatewayName, debugName, controlChannelFactory, _tokenProvider, _deviceTokenConsumer, connectionRetryTime, connectionDurationRetryTime);
+            return new GatewayLogic(siteId, gatewayName, debugName, controlChannelFactory, _tokenProvider, _deviceTokenConsumer, reconnectRetryTimer, unreachableSiteTimer);
         }
 
         /// <summary>
