@@ -28,8 +28,7 @@ public class VpnDriverCommunication
 
     public VpnDriverCommunication(ITextCommunicationFactory vpnDriverCommunicationFactory)
     {
-        var vpnDriverRpcService = new VpnDriverRpcService(this);
-        _rpc = new VpnRpc(vpnDriverRpcService, vpnDriverCommunicationFactory);
+        _rpc = new VpnRpc(new VpnDriverRpcService(this), vpnDriverCommunicationFactory);
         _rpc.OnDisconnected += HandleDisconnect;
 
         // Shim, hack for Multi-user filtering driver, allows both old and new drivers in the same binary. MUM driver
@@ -133,8 +132,7 @@ public class VpnDriverCommunication
     public void SetLogLevel(LogLevel logLevel)
     {
         Log.Trace("setloglevel");
-        var logLevelString = logLevel.ToString();
-        var result = SendRequest<int>("setloglevel", logLevelString);
+        var result = SendRequest<int>("setloglevel", logLevel.ToString());
 
         // The driver answers zero on success; a remote error is turned into default (zero) by
         // SendRequest<T>, so it does not reach this throw and is reported through OnError instead.
