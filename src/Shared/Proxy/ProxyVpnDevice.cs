@@ -20,7 +20,7 @@ namespace Shared.Proxy
     /// </summary>
     public class ProxyVpnDevice : IVpnDevice
     {
-        private readonly Client.Logic.Components.Sites.Types.Sites _sites = new();
+        private readonly Sites _sites = new();
         private readonly Dictionary<string, VpnProxySite> _vpnProxySites = new();
         private VpnDeployment _vpnDeployment;
         private readonly object _redeployLock = new();
@@ -317,7 +317,7 @@ namespace Shared.Proxy
                 // No changed.
                 return;
             }
-            var vpnDeployment = Utility.Json.Serializer.ToObject<VpnDeployment>(deploymentJson);
+            var vpnDeployment = Serializer.ToObject<VpnDeployment>(deploymentJson);
             if (vpnDeployment.Equals(_vpnDeployment) && p12 == _p12 && ca == _ca)
             {
                 return;
@@ -373,7 +373,7 @@ namespace Shared.Proxy
         public void SendTo(string site, string msg)
         {
             Log.Debug($"SendTo reply {msg}");
-            var contract = Utility.Json.Serializer.ToObject<JsonNode>(msg);
+            var contract = Serializer.ToObject<JsonNode>(msg);
             OnControlChannelMessageReceived?.Invoke(site, contract);
         }
 

@@ -61,7 +61,7 @@ namespace Shared.Proxy
         private List<string> _dynamicRoutes;
         private List<string> _dynamicExcludedRoutes;
 
-        public VpnProxySite(Shared.Vpn.VpnSite site, ProxyVpnDevice vpn)
+        public VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
         {
             _vpnDevice = vpn;
             _tunnel = 0;
@@ -127,14 +127,14 @@ namespace Shared.Proxy
             }
             try
             {
-                System.Net.IPHostEntry entry;
+                IPHostEntry entry;
                 Shared.Utility.Url.DNSLookup.Resolve(host, 10, out entry);
                 Random rnd = new Random();
                 return entry.AddressList[rnd.Next(0, entry.AddressList.Length)].ToString();
             }
             catch (SocketException e)
             {
-                Ssl.SslWrapper.shim_log_device("lookup of " + host + " failed: " + e.Message);
+                SslWrapper.shim_log_device("lookup of " + host + " failed: " + e.Message);
             }
             catch (AggregateException ae)
             {
@@ -142,15 +142,15 @@ namespace Shared.Proxy
                 {
                     if (e is SocketException)
                     {
-                        Ssl.SslWrapper.shim_log_device("lookup of " + host + " failed: " + e.Message);
+                        SslWrapper.shim_log_device("lookup of " + host + " failed: " + e.Message);
                         return true;
                     }
                     return false;
                 });
             }
-            catch (System.IO.IOException e)
+            catch (IOException e)
             {
-                Ssl.SslWrapper.shim_log_device("lookup of " + host + " failed: " + e.Message);
+                SslWrapper.shim_log_device("lookup of " + host + " failed: " + e.Message);
             }
             return "";
         }
@@ -685,7 +685,7 @@ namespace Shared.Proxy
             encBuf[4] = Uncompressed;
 
             var clearTextLen = originalClearText.Length;
-            System.Buffer.BlockCopy(originalClearText, 0, encBuf, 5, clearTextLen);
+            Buffer.BlockCopy(originalClearText, 0, encBuf, 5, clearTextLen);
 
             // Attempt to compress unless the message is short. This is to avoid adding measurable overhead on the typical short status messages.
             if (clearTextLen > 100)

@@ -9,7 +9,7 @@ namespace Shared.Communication.Rpc.Factory;
 /// Newline-delimited JSON-RPC messages on a pair of streams. A message is written to the stream before
 /// its send completes, so closing the link right after a notification does not lose it.
 /// </summary>
-public class NewLineDelimitedMessageHandlerWrapper(System.IO.Stream writer, System.IO.Stream reader, IJsonRpcMessageTextFormatter formatter)
+public class NewLineDelimitedMessageHandlerWrapper(Stream writer, Stream reader, IJsonRpcMessageTextFormatter formatter)
     : NewLineDelimitedMessageHandler(PipeWriter.Create(writer), PipeReader.Create(reader), formatter);
 
 public static class LogTraceSourceCreator
