@@ -109,8 +109,7 @@ namespace Shared.Proxy
             {
                 // Typical regexps: *.bypass.example;127.*;169.254.*;172.16.*;192.168.*;10.*
                 // we only care about patterns other than <local>
-                string[] patterns = _currentOsProxyConfig.ProxyOverride.Split(';');
-                foreach (var pattern in patterns)
+                foreach (var pattern in _currentOsProxyConfig.ProxyOverride.Split(';'))
                 {
                     // "<local>" is a keyword for plain hostnames, not a pattern. It is not
                     // forwarded, and every other entry becomes a no-proxy pattern.
@@ -169,8 +168,7 @@ namespace Shared.Proxy
         {
             // param is the GCHandle of the VpnProxySite allocated when the gateway was registered.
             // The buffer belongs to native code, so it is copied before the site uses it.
-            var b = GCHandle.FromIntPtr(param);
-            var site = (VpnProxySite)b.Target;
+            var site = (VpnProxySite)GCHandle.FromIntPtr(param).Target;
             Log.Debug($"Vpn Control Packet Received on site: '{site.Name}' ControlPacketLen: {len}");
             var pkt = new byte[len];
             Marshal.Copy(buf, pkt, 0, len);
@@ -183,8 +181,7 @@ namespace Shared.Proxy
             // there is no device to resolve.
             if (param != IntPtr.Zero)
             {
-                var b = GCHandle.FromIntPtr(param);
-                var dev = (ProxyVpnDevice)b.Target;
+                var dev = (ProxyVpnDevice)GCHandle.FromIntPtr(param).Target;
                 var site = dev.GetProxySiteByVpnId(id);
                 // Closes caused by a redeploy are expected and are not reconnected. Redeploy
                 // builds fresh sites itself.
@@ -204,8 +201,7 @@ namespace Shared.Proxy
 
         protected static void ProxyLog(string message, int level)
         {
-            var l = (LogLevel)level;
-            switch (l)
+            switch ((LogLevel)level)
             {
                 case LogLevel.Debug:
                     Log.Debug(_debugName.CreateCallerLog(message ?? ""));
@@ -294,9 +290,7 @@ namespace Shared.Proxy
                 var statuses = SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, vpnErrorCode, natMode);
                 foreach (var site_status in statuses)
                 {
-                    string a = site_status.Key;
-                    SiteStatus v = site_status.Value;
-                    _sites.Statuses[a] = v;
+                    _sites.Statuses[site_status.Key] = site_status.Value;
                 }
                 OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
             }
@@ -736,8 +730,7 @@ namespace Shared.Proxy
         private void ConnectSite(VpnProxySite site)
         {
             var generation = _deployGeneration;
-            var myDeployment = _vpnDeployment;
-            if (myDeployment == null)
+            if (_vpnDeployment == null)
             {
                 Log.Info($"Deployment had been aborted. Aborting connection to site {site.Name}");
                 return;

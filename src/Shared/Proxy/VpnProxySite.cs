@@ -120,8 +120,7 @@ namespace Shared.Proxy
         private string? Lookup(string host)
         {
 
-            IPAddress ip;
-            if (IPAddress.TryParse(host, out ip))
+            if (IPAddress.TryParse(host, out _))
             {
                 return host;
             }
@@ -129,8 +128,7 @@ namespace Shared.Proxy
             {
                 IPHostEntry entry;
                 Shared.Utility.Url.DNSLookup.Resolve(host, 10, out entry);
-                Random rnd = new Random();
-                return entry.AddressList[rnd.Next(0, entry.AddressList.Length)].ToString();
+                return entry.AddressList[new Random().Next(0, entry.AddressList.Length)].ToString();
             }
             catch (SocketException e)
             {
@@ -476,8 +474,7 @@ namespace Shared.Proxy
                                 Array.Copy(buf, bufPos, a4, 0, 4);
                                 if (Ip4 != null && prefixlen > 0 && IsIP4Routeable(a4))
                                 {
-                                    var ip = new IPAddress(a4);
-                                    newroute = ip.ToString() + "/" + prefixlen;
+                                    newroute = new IPAddress(a4).ToString() + "/" + prefixlen;
                                 }
                                 bufPos += 4;
                             }
@@ -492,8 +489,7 @@ namespace Shared.Proxy
                                 Array.Copy(buf, bufPos, a6, 0, 16);
                                 if (Ip6 != null && prefixlen > 0 && IsIP6Routeable(a6))
                                 {
-                                    var ip = new IPAddress(a6);
-                                    newroute = ip.ToString() + "/" + prefixlen;
+                                    newroute = new IPAddress(a6).ToString() + "/" + prefixlen;
                                 }
                                 bufPos += 16;
                             }
@@ -627,8 +623,7 @@ namespace Shared.Proxy
         }
         private uint GetUInt32(byte[] x, int pos)
         {
-            var value = (uint)((x[pos] << 24) | (x[pos + 1] << 16) | (x[pos + 2] << 8) | x[pos + 3]);
-            return value;
+            return (uint)((x[pos] << 24) | (x[pos + 1] << 16) | (x[pos + 2] << 8) | x[pos + 3]);
         }
 
         private void UpdateDynamicRoutes(List<string> routes, bool excluded)
