@@ -557,7 +557,7 @@ namespace Shared.Proxy
                         fragmentPacketPos += fragmentHdrLength;
                         if (fragmentPacketPos == fragmentTotalLength)
                         {
-                            fragmentPacket![0] = 0xfa;
+                            fragmentPacket![0] = VpnTypeCtrl;
                             fragmentPacket[1] = fragmentSubtype;
                             fragmentPacket[2] = fragmentPacket[3] = 0;
                             fragmentPacket[4] = fragmentCompression;
