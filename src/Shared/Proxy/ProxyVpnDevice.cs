@@ -367,8 +367,8 @@ namespace Shared.Proxy
         public void SendTo(string site, string msg)
         {
             Log.Debug($"SendTo reply {msg}");
-            var contract = Serializer.ToObject<JsonNode>(msg);
-            OnControlChannelMessageReceived?.Invoke(site, contract);
+            var message = Serializer.ToObject<JsonNode>(msg);
+            OnControlChannelMessageReceived?.Invoke(site, message);
         }
 
         public void Restart()
@@ -568,8 +568,8 @@ namespace Shared.Proxy
 
             #region Apply Dns Configurations
             bool hasDnsRewrites = false, hasSearchDomains = false;
-            var _dnsServers = new List<string>();
-            var _dnsRewrites = new List<string>();
+            var dnsServers = new List<string>();
+            var dnsRewrites = new List<string>();
             foreach (var ip in _vpnDeployment.DnsServers ?? [])
             {
                 // A value containing ':' is taken as IPv6 and skipped. IPv4 servers are only used
@@ -578,7 +578,7 @@ namespace Shared.Proxy
                 {
                     // IPv4 DNS
                     SdpProxyWrapper.sdp_proxy_add_dns_server(_proxyPtr, ip);
-                    _dnsServers.Add(ip);
+                    dnsServers.Add(ip);
                     Log.Info($"Default DNS Server: {ip}");
                 }
             }
@@ -603,7 +603,7 @@ namespace Shared.Proxy
                         }
                         domain = dns.Substring(off + 1);
                         srv = dns.Substring(begin, off - begin);
-                        _dnsRewrites.Add(dns);
+                        dnsRewrites.Add(dns);
                     }
                     else // IPv6
                     {
@@ -615,7 +615,7 @@ namespace Shared.Proxy
                         {
                             domain = dns.Substring(end + 1);
                             srv = dns.Substring(begin, end - begin);
-                            _dnsRewrites.Add(dns);
+                            dnsRewrites.Add(dns);
                         }
                         else
                         {
@@ -633,7 +633,7 @@ namespace Shared.Proxy
                         Log.Info($"Found special DNS domain .default");
                         Log.Info($"Default DNS Server: {srv}");
                         SdpProxyWrapper.sdp_proxy_add_dns_server(_proxyPtr, srv);
-                        _dnsServers.Add(srv);
+                        dnsServers.Add(srv);
                     }
                     else if (domain == "nxdomain" && srv != string.Empty)
                     {
@@ -657,15 +657,15 @@ namespace Shared.Proxy
 
             // The fallback server is added only when search domains exist but no general server
             // was given, and only for IPv4.
-            if (_dnsServers.Count == 0 & hasSearchDomains && _ip4 != null)
+            if (dnsServers.Count == 0 & hasSearchDomains && _ip4 != null)
             {
                 Log.Info($"No default DNS Server configured. Using fallback DNS Server: {_dnsPolicyFallbackServer}");
                 SdpProxyWrapper.sdp_proxy_add_dns_server(_proxyPtr, _dnsPolicyFallbackServer);
-                _dnsServers.Add(_dnsPolicyFallbackServer);
+                dnsServers.Add(_dnsPolicyFallbackServer);
             }
             // The rewriter receives the raw "dns.server." entries, not the split parts.
-            var dnsServer = String.Join(",", _dnsServers);
-            var dnsRewrite = String.Join(",", _dnsRewrites);
+            var dnsServer = String.Join(",", dnsServers);
+            var dnsRewrite = String.Join(",", dnsRewrites);
             if (hasDnsRewrites)
             {
                 SdpProxyWrapper.sdp_proxy_setup_dns_rewriter(_proxyPtr, dnsServer, dnsRewrite);
@@ -684,14 +684,14 @@ namespace Shared.Proxy
                     IsAutoConfigUrlEnabled = true,
                     AutoConfigUrl = _vpnDeployment.ProxyAutoConfigUrl
                 };
-                string plugScript = pacConfig.GetProxyAutoConfigScript();
-                Log.Debug($"Pac File Content {plugScript}");
+                string pacScript = pacConfig.GetProxyAutoConfigScript();
+                Log.Debug($"Pac File Content {pacScript}");
                 // The native PAC script is only pushed when the policy script changes, which
                 // avoids needless updates on redeploy.
-                if (_enforcePacScript != plugScript)
+                if (_enforcePacScript != pacScript)
                 {
-                    SdpProxyWrapper.sdp_proxy_update_current_pac_script(_proxyPtr, plugScript);
-                    _enforcePacScript = plugScript;
+                    SdpProxyWrapper.sdp_proxy_update_current_pac_script(_proxyPtr, pacScript);
+                    _enforcePacScript = pacScript;
                 }
             }
             else
@@ -819,44 +819,44 @@ namespace Shared.Proxy
             }
         }
 
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                // routeIp4 must have the form "address/prefix". Without a '/', r[1] throws
+                // route must have the form "address/prefix". Without a '/', r[1] throws
                 // IndexOutOfRangeException.
-                var r = routeIp4.Split('/');
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                var r = route.Split('/');
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, r[0], r[1], siteId);
             }
         }
 
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var r = routeIp4.Split('/');
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                var r = route.Split('/');
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, r[0], r[1], siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var r = routeIp4.Split('/');
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                var r = route.Split('/');
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, r[0], r[1], siteId);
             }
         }
 
-        public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+        public void RemoveSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var r = routeIp4.Split('/');
-                Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+                var r = route.Split('/');
+                Log.Debug($"Removing Excluded route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, r[0], r[1], siteId);
             }
         }

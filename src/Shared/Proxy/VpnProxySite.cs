@@ -274,9 +274,9 @@ namespace Shared.Proxy
 
             Log.Info(_debugName.CreateCallerLog("Closing VpnTunnel from Site '" + Name + "'"));
 
-            var tmp = _tunnel;
+            var tunnel = _tunnel;
             _tunnel = 0;
-            SslWrapper.shim_disconnect(tmp);
+            SslWrapper.shim_disconnect(tunnel);
             _natMode = null;
         }
 
@@ -621,9 +621,9 @@ namespace Shared.Proxy
             }
             return true;
         }
-        private uint GetUInt32(byte[] x, int pos)
+        private uint GetUInt32(byte[] buffer, int pos)
         {
-            return (uint)((x[pos] << 24) | (x[pos + 1] << 16) | (x[pos + 2] << 8) | x[pos + 3]);
+            return (uint)((buffer[pos] << 24) | (buffer[pos + 1] << 16) | (buffer[pos + 2] << 8) | buffer[pos + 3]);
         }
 
         private void UpdateDynamicRoutes(List<string> routes, bool excluded)
@@ -721,11 +721,11 @@ namespace Shared.Proxy
                     fragmentBuffer[3] = (byte)((len + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     fragmentBuffer[4] = VpnSubTypeJsonRpc;
                     fragmentBuffer[5] = encBuf[4];
-                    var x = clearTextLen - fragmentHdrPos - len;
-                    fragmentBuffer[6] = (byte)((x >> 24) & 0xff);
-                    fragmentBuffer[7] = (byte)((x >> 16) & 0xff);
-                    fragmentBuffer[8] = (byte)((x >> 8) & 0xff);
-                    fragmentBuffer[9] = (byte)(x & 0xff);
+                    var remaining = clearTextLen - fragmentHdrPos - len;
+                    fragmentBuffer[6] = (byte)((remaining >> 24) & 0xff);
+                    fragmentBuffer[7] = (byte)((remaining >> 16) & 0xff);
+                    fragmentBuffer[8] = (byte)((remaining >> 8) & 0xff);
+                    fragmentBuffer[9] = (byte)(remaining & 0xff);
                     Array.Copy(encBuf, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + fragmentHdrPos, fragmentBuffer, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, len);
                     var ret = SslWrapper.shim_write(_tunnel, fragmentBuffer, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + len, 0);
                     if (ret != (CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + len))
