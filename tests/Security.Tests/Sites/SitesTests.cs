@@ -100,7 +100,7 @@ public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunica
         catch (OnBoardingOtpException)
         {
             loginData.OnBoardingOtpSeed = _login.InitializeOnBoardingOtpSeed();
-            await _login.LoginWithOnBoardingOtpAsync(loginData, Collective.Totp.Code(BobsSecret, DateTimeOffset.UtcNow), () => false);
+            await _login.LoginWithOnBoardingOtpAsync(loginData, Totp.Code(BobsSecret, DateTimeOffset.UtcNow), () => false);
         }
 
         _driver = new VpnDriverService();
@@ -355,7 +355,7 @@ public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunica
         await otp.SubmitAsync();
         Assert.NotNull(otp.ErrorMessage);
         claimsTokenId = session.ClaimsTokenId;
-        otp.Otp = Collective.Totp.Code(otp.Secret, DateTimeOffset.UtcNow);
+        otp.Otp = Totp.Code(otp.Secret, DateTimeOffset.UtcNow);
         await otp.SubmitAsync();
         Assert.Null(_actions.GetUserActionFromId("a4"));
         await RunUntilAsync(() => session.ClaimsTokenId != claimsTokenId);
@@ -473,7 +473,7 @@ public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunica
         otp.Otp = "000000";
         await otp.SubmitAsync();
         Assert.NotNull(otp.ErrorMessage);
-        otp.Otp = Collective.Totp.Code(BobsSecret, DateTimeOffset.UtcNow);
+        otp.Otp = Totp.Code(BobsSecret, DateTimeOffset.UtcNow);
         await otp.SubmitAsync();
         session = await SessionAsync("gwA1", s => s.ClaimsTokenId != claims);
 
@@ -485,7 +485,7 @@ public sealed class SitesTests : IAsyncLifetime, IRemedyConsumer, ITextCommunica
         await RunUntilAsync(() => (otp = _actions.GetPendingConsumerActions().OfType<OtpAction>().FirstOrDefault()) != null);
         await _server.DisposeAsync();
         _server = null;
-        otp.Otp = Collective.Totp.Code(BobsSecret, DateTimeOffset.UtcNow);
+        otp.Otp = Totp.Code(BobsSecret, DateTimeOffset.UtcNow);
         await otp.SubmitAsync();
         Assert.True(failedOver);
         Assert.Empty(_actions.GetPendingConsumerActions());
