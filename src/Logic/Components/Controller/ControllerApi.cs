@@ -340,7 +340,7 @@ namespace Shared.Client.Logic.Components.Controller
             // affect that retry.
             this._coreApi.Initialize(controllerUrl, nextCaCertificate);
             Log.Info("Next CA certificate is in use. Migrating storage.");
-            // This must run before CaCertificate is overwritten on line 322, because it reads the
+            // This must run before CaCertificate is overwritten below, because it reads the
             // current CA as the fingerprint to migrate from. After the swap, old and new
             // fingerprints would be equal.
             this.MigrateProfilesCaFingerprints(nextCaCertificate);
@@ -353,7 +353,7 @@ namespace Shared.Client.Logic.Components.Controller
             this._certificateProvider.CaCertificate = nextCaCertificate;
 
             // After a successful CA switch the VPN certificate is forced to update. When no next
-            // CA exists, line 311 clears any forced update instead.
+            // CA exists, the early return above clears any forced update instead.
             this._certificateProvider.CertificationForceUpdate = CertificationForceUpdate.VpnCert;
             return true;
         }

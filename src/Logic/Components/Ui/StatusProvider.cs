@@ -114,7 +114,7 @@ namespace Shared.Client.Logic.Components.Ui;
 	public SessionDetailsHandler SessionDetailsHandler => CurrentSessionLogic?.SessionDetailsHandler ?? _sessionDetailsHandlerDefault;
 
 	/// <summary>
-	/// With no current session this falls back to the enum value 0.
+	/// With no current session this falls back to Idle.
 	/// </summary>
 	public ConnectionStatus ConnectionStatus => CurrentSessionLogic?.ConnectionStatus ?? ConnectionStatus.Idle;
 
